@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.SharePoint.Taxonomy;
+using Grasp.ServiceLibrary.Tools.WorkOrders;
+
+namespace Grasp.ServiceLibrary.Data.Dynatree
+{
+    public class TreeNodeTools
+    {
+        public static List<TreeNode> createParentsUpToRoot(TermStore termStore, Term t, TreeNode startNode, List<Term> termsAsRootNodes, Dictionary<String, TreeNode> existingNodes, bool showTermset, bool showGroup, bool showRootTerms, bool showSiblings, bool showIcons)
+        {
+            TermTreeNode child = null;
+            List<TreeNode> topList = new List<TreeNode>();
+            List<Term> parents = new List<Term>();
+            TreeNode oldStartNode = startNode;
+
+            if (t.Parent != null)
+            {
+                parents.Add(t.Parent);
+                string[] ids = TermTools.getParentGUIDs(t);
+                foreach (String id in ids)
+                {
+                    Term pt = getTerm(termStore, id);
+                    if (pt == null) continue;
+                    if (!parents.Contains(pt)) parents.Add(pt);
+                }
+
+                foreach (Term parentTerm in parents)
+                {
+                    Term pterm = parentTerm;
+                    startNode = oldStartNode;
+
+                    while (pterm != null)
+                    {
+                        if (!existingNodes.ContainsKey("" + pterm.Id))
+                        {
+                            child = new TermTreeNode(pterm.Id);
+                            if (!showIcons) child.AddClass = "";
+                            child.title = pterm.Name;
+                            child.key = pterm.Name;
+                            child.isFolder = false;
+                            child.isLazy = false;
+                            child.uri = pterm.CustomProperties.ContainsKey("uri") ? pterm.CustomProperties["uri"] : null;
+                            child.addChild(startNode);
+                            existingNodes.Add("" + pterm.Id, child);
+                            startNode = child;
+                        }
+                        else
+                        {
+                            child = (TermTreeNode)existingNodes["" + pterm.Id];
+                            if (!child.children.Contains(startNode) && !child.Equals(startNode))
+                            {
+                                child.addChild(startNode);
+                            }
+                            startNode = child;
+                        }
+
+                        if (showSiblings) addSiblings(startNode, child, pterm);
+
+                        if (termsAsRootNodes != null && termsAsRootNodes.Any(x => x.Id.ToString().Equals(pterm.Id.ToString()))) {
+                            break;
+                        }
+                        pterm = pterm.Parent;
+                    }
+                    if (!topList.Contains(child)) topList.Add(child);
+                }
+            }
+            if (topList.Count == 0)
+            {
+                topList.Add(startNode);
+            }
+
+            if (showRootTerms)
+            {
+                foreach (Term term in t.TermSet.Terms)
+                {
+                    TermTreeNode rootTermNode = new TermTreeNode(term.Id);
+                    rootTermNode.title = term.Name;
+                    rootTermNode.key = term.Name;
+                    rootTermNode.isFolder = false;
+                    rootTermNode.isLazy = term.TermsCount > 0 || TermTools.hasAdditionalChilds(term);
+                    rootTermNode.uri = term.CustomProperties.ContainsKey("uri") ? term.CustomProperties["uri"] : null;
+                    if (!topList.Contains(rootTermNode)) topList.Add(rootTermNode);
+                    topList.Sort(delegate(TreeNode x, TreeNode y)
+                    {
+                        return x.key.CompareTo(y.key);
+                    });
+                }
+            }
+
+            List<TreeNode> retList = new List<TreeNode>();
+            if (showTermset)
+            {
+                TermSetTreeNode ts = new TermSetTreeNode(t.TermSet.Id);
+                ts.title = t.TermSet.Name;
+                ts.key = t.TermSet.Name;
+                ts.isFolder = true;
+                ts.isLazy = false;
+
+                if (!existingNodes.ContainsKey("" + t.TermSet.Id))
+                {
+                    existingNodes.Add("" + t.TermSet.Id, ts);
+                    foreach (TreeNode tn in topList)
+                    {
+                        startNode = tn;
+                        ts.addChild(startNode);
+                    }
+                }
+                else
+                {
+                    ts = (TermSetTreeNode)existingNodes["" + t.TermSet.Id];
+                    foreach (TreeNode tn in topList)
+                    {
+                        startNode = tn;
+                        if (!ts.children.Contains(startNode))
+                        {
+                            ts.addChild(startNode);
+                        }
+                    }
+
+                    if (showRootTerms)
+                    {
+                        foreach (Term term in t.TermSet.Terms)
+                        {
+                            TermTreeNode rootTermNode = new TermTreeNode(term.Id);
+                            rootTermNode.title = term.Name;
+                            rootTermNode.key = term.Name;
+                            rootTermNode.isFolder = false;
+                            rootTermNode.isLazy = term.TermsCount > 0 || TermTools.hasAdditionalChilds(term);
+                            rootTermNode.uri = term.CustomProperties.ContainsKey("uri") ? term.CustomProperties["uri"] : null;
+                            if (!ts.children.Contains(rootTermNode)) ts.addChild(rootTermNode);
+                        }
+                    }
+                }
+
+                if (showGroup)
+                {
+                    GroupTreeNode group = new GroupTreeNode(t.TermSet.Group.Id);
+                    group.title = t.TermSet.Group.Name;
+                    group.key = t.TermSet.Group.Name;
+                    group.isFolder = true;
+                    group.isLazy = false;
+
+                    if (!existingNodes.ContainsKey("" + t.TermSet.Group.Id))
+                    {
+                        existingNodes.Add("" + t.TermSet.Group.Id, group);
+                        group.addChild(ts);
+                    }
+                    else
+                    {
+                        group = (GroupTreeNode)existingNodes["" + t.TermSet.Group.Id];
+                        if (!group.children.Contains(ts))
+                        {
+                            group.addChild(ts);
+                        }
+                    }
+
+                    retList.Add(group);
+                    return retList;
+                }
+
+                retList.Add(ts);
+            }
+            else
+            {
+                retList.AddRange(topList);
+            }
+
+            return retList;
+        }
+
+        public static Term getTerm(TermStore termStore, string guid) {
+            try {
+                return termStore.GetTerm(new Guid(guid));
+            } catch {
+                return null;
+            }
+        }
+
+        private static void addSiblings(TreeNode currentNode, TermTreeNode node, Term parent) {
+            foreach (Term t in parent.Terms) {
+                TermTreeNode child = new TermTreeNode(t.Id);
+                child.title = t.Name;
+                child.key = t.Name;
+                child.isFolder = false;
+                child.isLazy = t.TermsCount > 0 || TermTools.hasAdditionalChilds(t);
+                child.uri = t.CustomProperties.ContainsKey("uri") ? t.CustomProperties["uri"] : null;
+                if (!node.children.Contains(child)) {
+                    node.addChild(child);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Web.UI;
+
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.WebPartPages;
+
+using System.Web.UI.WebControls.WebParts;
+using WebPart = Microsoft.SharePoint.WebPartPages.WebPart;
+using WebPartZone = Microsoft.SharePoint.WebPartPages.WebPartZone;
+    
+
+namespace GraspServiceApplication.Layouts.GraspServiceApplication
+{
+    public class TermTreeBrowser : LayoutsPageBase
+    {
+        public TermTreeBrowser()
+        {
+        }
+
+        protected
+        WebPartZone CenterLeftColumn;
+        protected
+        global::GraspServiceApplication.TermTreeView.TermTreeView TermTreeViewUserControl;
+        protected
+        WebPartZone CenterRightColumn;
+        protected
+        global::GraspServiceApplication.TermDetailsView.TermDetailsView TermDetailsView;
+        
+        
+        
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            String _termstoreguid = Page.Request.QueryString["termstore"];
+            String _groupguid = Page.Request.QueryString["group"];
+            String _termsetguid = Page.Request.QueryString["termset"];
+            String _termguid = Page.Request.QueryString["term"];
+
+            SPWebPartManager _WebPartManager = (SPWebPartManager)WebPartManager.GetCurrentWebPartManager(Page);
+
+
+            // The tree is expected at index 0 and the details view at index 1 of the web part
+            // collection; the casts throw if the zones hold other parts or another order.
+            global::GraspServiceApplication.TermTreeView.TermTreeView __UserControl = (global::GraspServiceApplication.TermTreeView.TermTreeView)_WebPartManager.WebParts[0];
+            // Empty or missing ids fall back to Guid.Empty; a non-empty value that is not a GUID
+            // throws. Parsing and re-formatting puts the GUID in the default form.
+            __UserControl.TermStore = (_termstoreguid == "" || _termstoreguid == null) ? System.Guid.Empty.ToString() : new Guid(_termstoreguid).ToString();
+            __UserControl.Group = (_groupguid == "" || _groupguid == null) ? System.Guid.Empty.ToString() : new Guid(_groupguid).ToString();
+            __UserControl.TermSet = (_termsetguid == "" || _termsetguid == null) ? System.Guid.Empty.ToString() : new Guid(_termsetguid).ToString();
+            // The term id is passed as given, with no GUID check, and missing becomes an empty
+            // string.
+            __UserControl.Term = (_termguid == "" || _termguid == null) ? "" : _termguid;
+            __UserControl.SearchMode = true;
+            __UserControl.Title = " ";
+            __UserControl.DialogCSS = " { \"overflow-y\": \"auto\" } ";
+
+
+
+
+            global::GraspServiceApplication.TermDetailsView.TermDetailsView _UserControl = (global::GraspServiceApplication.TermDetailsView.TermDetailsView)_WebPartManager.WebParts[1];
+            _UserControl.Title = "  ";
+
+
+            WebPart _WebPart1 = (WebPart)_WebPartManager.WebParts[0];
+            // The connection point ids must match the ones the two web parts declare, or the
+            // indexer finds no point.
+            ProviderConnectionPoint _ProviderConnectionPoint = _WebPartManager.GetProviderConnectionPoints(_WebPart1)["grasp_termtreeview_webpart_provider"];
+
+            WebPart _WebPart2 = (WebPart)_WebPartManager.WebParts[1];
+            ConsumerConnectionPoint _ConsumerConnectionPoint = _WebPartManager.GetConsumerConnectionPoints(_WebPart2)["grasp_termtreeview_webpart_consumer"];
+
+
+
+            // The parts are connected only when the manager accepts the pairing.
+            if (_WebPartManager.CanConnectWebParts(_WebPart1, _ProviderConnectionPoint, _WebPart2, _ConsumerConnectionPoint))
+            {
+                _WebPartManager.SPConnectWebParts(_WebPart1, _ProviderConnectionPoint,_WebPart2, _ConsumerConnectionPoint);
+            }
+
+        }
+    }
+}

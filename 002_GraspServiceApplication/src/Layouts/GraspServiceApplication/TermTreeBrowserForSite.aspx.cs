@@ -1,0 +1,61 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.WebControls;
+using System.Web.UI.HtmlControls;
+using Microsoft.SharePoint.Taxonomy;
+
+
+
+namespace GraspServiceApplication.Layouts.GraspServiceApplication
+{
+    public partial class TermTreeBrowserForSite : LayoutsPageBase
+    {
+
+        /// <summary>
+        /// Configures the tree web part from the query string and connects it as provider to the
+        /// details web part.
+        /// </summary>
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            String tsGUID = Page.Request.QueryString["termstore"];
+            String tsgGUID = Page.Request.QueryString["group"];
+            String tsGtsGUID = Page.Request.QueryString["termset"];
+            String tsGtstGUID = Page.Request.QueryString["term"];
+
+            Microsoft.SharePoint.WebPartPages.SPWebPartManager webPartManager = (Microsoft.SharePoint.WebPartPages.SPWebPartManager)System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page);
+
+            // Relies on web part order: index 0 is the tree view, index 1 the details view.
+            global::GraspServiceApplication.TermTreeView.TermTreeView ttvExtended = (global::GraspServiceApplication.TermTreeView.TermTreeView)webPartManager.WebParts[0];
+
+            // Missing ids become the all-zero GUID; a malformed one throws. The term id is passed
+            // through unparsed.
+            ttvExtended.TermStore = (String.IsNullOrEmpty(tsGUID)) ? Guid.Empty.ToString() : (new Guid(tsGUID)).ToString();
+            ttvExtended.Group = (String.IsNullOrEmpty(tsgGUID)) ? Guid.Empty.ToString() : (new Guid(tsgGUID)).ToString();
+            ttvExtended.TermSet = (String.IsNullOrEmpty(tsGtsGUID)) ? Guid.Empty.ToString() : (new Guid(tsGtsGUID)).ToString();
+            ttvExtended.Term = (String.IsNullOrEmpty(tsGtstGUID)) ? "" : tsGtstGUID;
+
+            ttvExtended.SearchMode = true;
+            ttvExtended.Title = " ";
+            ttvExtended.DialogCSS = @" { ""overflow-y"": ""auto"" } ";
+            
+            global::GraspServiceApplication.TermDetailsView.TermDetailsView tdvExtended = (global::GraspServiceApplication.TermDetailsView.TermDetailsView)webPartManager.WebParts[1];
+            tdvExtended.Title = @"  ";
+
+            Microsoft.SharePoint.WebPartPages.WebPart providerWebPart = (Microsoft.SharePoint.WebPartPages.WebPart)webPartManager.WebParts[0];
+            System.Web.UI.WebControls.WebParts.ProviderConnectionPoint p = webPartManager.GetProviderConnectionPoints(providerWebPart)["grasp_termtreeview_webpart_provider"];
+            Microsoft.SharePoint.WebPartPages.WebPart consumerWebPart = (Microsoft.SharePoint.WebPartPages.WebPart)webPartManager.WebParts[1];
+            System.Web.UI.WebControls.WebParts.ConsumerConnectionPoint c = webPartManager.GetConsumerConnectionPoints(consumerWebPart)["grasp_termtreeview_webpart_consumer"];
+
+            // The connection is made only when both connection points are found and compatible.
+            if (webPartManager.CanConnectWebParts(providerWebPart, p, consumerWebPart, c))
+            {
+                webPartManager.SPConnectWebParts(providerWebPart, p, consumerWebPart, c);
+            }
+        }
+    }
+}

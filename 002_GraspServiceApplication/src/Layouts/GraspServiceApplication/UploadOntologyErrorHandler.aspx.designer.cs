@@ -1,0 +1,7 @@
+namespace GraspServiceApplication.Layouts.GraspServiceApplication
+{
+    public partial class UploadOntologyErrorHandler
+    {
+        protected global::System.Web.UI.WebControls.Label ErrorText;
+    }
+}
