@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.SharePoint.Taxonomy;
-using Grasp.ServiceLibrary.Tools.WorkOrders;
 
 namespace Grasp.ServiceLibrary.Data.Dynatree
 {

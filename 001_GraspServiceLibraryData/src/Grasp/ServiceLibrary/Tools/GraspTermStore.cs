@@ -1322,9 +1322,9 @@ GROUP BY t.UniqueId",
 
                     } while (t != null);
 
-                    // The key is the child term's ID. A term with two or more resolvable parents
-                    // would add the same key twice, and Dictionary.Add throws on a duplicate key.
-                    term_to_parents.Add(term.Id.ToString(), path);
+                    // The key is the child term's ID; the paths of all its parents share one list.
+                    if (term_to_parents.ContainsKey(term.Id.ToString())) term_to_parents[term.Id.ToString()].AddRange(path);
+                    else term_to_parents.Add(term.Id.ToString(), path);
                 }
 
             }
