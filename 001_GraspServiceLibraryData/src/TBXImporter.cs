@@ -9,8 +9,6 @@ using System.Xml;
 using System.IO;
 using Grasp.ServiceLibrary.Tools;
 using VDS.RDF;
-using System.Text.RegularExpressions;
-using Grasp.ServiceLibrary.Tools.WorkOrders;
 
 namespace Grasp.ServiceLibrary.Data {
     public class TBXImporter : TermImporter {
@@ -42,7 +40,7 @@ namespace Grasp.ServiceLibrary.Data {
             using (Stream sourceStream = file.OpenBinaryStream()) {
                 CopyStream(sourceStream, target);
                 target.Close();
-                return transform(fileName);
+                return transform(fileName, file.Name);
             }
         }
 
@@ -55,13 +53,12 @@ namespace Grasp.ServiceLibrary.Data {
         }
 
         private String createSKOSfile(String fileName) {
-            return transform(fileName);
+            return transform(fileName, cropFileName(fileName));
         }
 
-        String transform(String inputFileName) {
+        String transform(String inputFileName, String schemaName) {
             // create tempfile
             String outputFileName = Path.GetTempFileName();
-            String schemaName = cropFileName(inputFileName);
             Logger.log("Reading TBX File  :" + inputFileName);
             Logger.log("Creating SKOS File:" + outputFileName);
             Logger.log("Using schema name :" + schemaName);
@@ -103,7 +100,9 @@ namespace Grasp.ServiceLibrary.Data {
             settings.ValidationType = ValidationType.None;
             settings.XmlResolver = new IgnoreDTDResolver();
             settings.MaxCharactersFromEntities = 10000000L;
-            xmlReader = XmlReader.Create(inputFileName, settings);
+            // opened here, since the resolver hands out no document but the DTD stub
+            settings.CloseInput = true;
+            xmlReader = XmlReader.Create(File.OpenRead(inputFileName), settings);
             XPathDocument doc = new XPathDocument(xmlReader);
             return doc;
         }

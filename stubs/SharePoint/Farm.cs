@@ -114,6 +114,25 @@ namespace Microsoft.SharePoint.Administration
         public bool IsAdministrationWebApplication { get { return isAdministrationWebApplication; } }
     }
 
+    /// <summary>The web applications of the farm: content (the portal) and administration.</summary>
+    public class SPWebService
+    {
+        private readonly bool administration;
+
+        private SPWebService(bool administration)
+        {
+            this.administration = administration;
+        }
+
+        public static SPWebService ContentService { get { return new SPWebService(false); } }
+        public static SPWebService AdministrationService { get { return new SPWebService(true); } }
+
+        public IEnumerable<SPWebApplication> WebApplications
+        {
+            get { return SPFarm.Local.WebApplications.Where(w => w.IsAdministrationWebApplication == administration); }
+        }
+    }
+
     /// <summary>
     /// The farm. Its state is kept in the file that the setting GRASP_FARM_FILE names; every
     /// update saves it there, and every access reloads it when another process has changed it.

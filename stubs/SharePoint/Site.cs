@@ -48,6 +48,11 @@ namespace Microsoft.SharePoint
         public SPWebApplication WebApplication { get { return webApplication; } }
         public SPWeb RootWeb { get { return rootWeb; } }
 
+        public override string ToString()
+        {
+            return "SPSite Url=" + url;
+        }
+
         public void Dispose() { }
     }
 

@@ -192,12 +192,14 @@ namespace Microsoft.SharePoint.Taxonomy
         internal List<Term> terms = new List<Term>();
         private Dictionary<string, string> customProperties = new Dictionary<string, string>();
         private bool isAvailableForTagging = true;
+        private string owner = "SHAREPOINT\\system";
 
         protected TermSetItem(string name, Guid id) : base(name, id) { }
 
         public TermCollection Terms { get { return new TermCollection(terms); } }
         public ReadOnlyDictionary<string, string> CustomProperties { get { return new ReadOnlyDictionary<string, string>(customProperties); } }
         public bool IsAvailableForTagging { get { return isAvailableForTagging; } set { isAvailableForTagging = value; Touch(); } }
+        public string Owner { get { return owner; } set { owner = value; Touch(); } }
 
         internal abstract TermSet OwningTermSet { get; }
         public abstract TermStore TermStore { get; }
