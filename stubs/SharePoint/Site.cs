@@ -62,6 +62,7 @@ namespace Microsoft.SharePoint
         private SPSite site;
         private string title;
         private string url;
+        private int language = 1033;
 
         internal SPWeb(SPSite site, string title, string url)
         {
@@ -74,6 +75,7 @@ namespace Microsoft.SharePoint
         public SPSite Site { get { return site; } }
         public string Title { get { return title; } set { title = value; } }
         public string Url { get { return url; } }
+        public int Language { get { return language; } }
 
         public void Dispose() { }
     }

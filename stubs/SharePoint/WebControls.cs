@@ -1,0 +1,81 @@
+// Stand-in for SharePoint 2010's page controls (Microsoft.SharePoint.WebControls) that the
+// stand-in's master pages and the project's pages use (see README).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.UI;
+using System.Xml.Linq;
+using Microsoft.SharePoint.Utilities;
+
+namespace Microsoft.SharePoint.WebControls
+{
+    /// <summary>Registers a style sheet for the page's CssLink.</summary>
+    public class CssRegistration : Control
+    {
+        public static void Register(string cssReference)
+        {
+            List<string> links = Links;
+            if (links != null && !links.Contains(cssReference)) links.Add(cssReference);
+        }
+
+        internal static List<string> Links
+        {
+            get
+            {
+                HttpContext http = HttpContext.Current;
+                if (http == null) return null;
+                List<string> links = http.Items["CssRegistration"] as List<string>;
+                if (links == null) http.Items["CssRegistration"] = links = new List<string>();
+                return links;
+            }
+        }
+    }
+
+    /// <summary>Writes a link element for each registered style sheet.</summary>
+    public class CssLink : Control
+    {
+        protected override void Render(HtmlTextWriter writer)
+        {
+            foreach (string href in CssRegistration.Links ?? new List<string>())
+            {
+                writer.WriteLine("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + HttpUtility.HtmlAttributeEncode(href) + "\" />");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Loads the controls that the features' Elements.xml files register for its ControlId
+    /// (Control elements with ControlSrc), the lowest Sequence first.
+    /// </summary>
+    public class DelegateControl : Control
+    {
+        public string ControlId { get; set; }
+        public bool AllowMultipleControls { get; set; }
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            IEnumerable<XElement> registrations = Features.Elements("Control")
+                .Where(c => (string)c.Attribute("Id") == ControlId && c.Attribute("ControlSrc") != null)
+                .OrderBy(c => (int?)c.Attribute("Sequence") ?? 100);
+            foreach (XElement registration in registrations.Take(AllowMultipleControls ? int.MaxValue : 1))
+            {
+                Controls.Add(Page.LoadControl((string)registration.Attribute("ControlSrc")));
+            }
+        }
+    }
+
+    /// <summary>The features laid out under the setup folder's TEMPLATE/FEATURES.</summary>
+    internal static class Features
+    {
+        internal static IEnumerable<XElement> Elements(string name)
+        {
+            string folder = SPUtility.GetGenericSetupPath("TEMPLATE\\FEATURES");
+            if (!Directory.Exists(folder)) return new XElement[0];
+            return Directory.GetFiles(folder, "Elements.xml", SearchOption.AllDirectories)
+                .SelectMany(f => XDocument.Load(f).Root.Elements().Where(e => e.Name.LocalName == name));
+        }
+    }
+}
