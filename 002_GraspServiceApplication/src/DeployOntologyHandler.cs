@@ -1,3 +1,5 @@
+extern alias rdf;
+using VDS = rdf::VDS;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;

@@ -1,6 +1,7 @@
 // Stand-in for SharePoint 2010's site object model (Microsoft.SharePoint): sites, webs and the
 // request context, as the project calls them; kept in the farm (see README).
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.SharePoint.Administration;
 
@@ -47,6 +48,15 @@ namespace Microsoft.SharePoint
         public string Url { get { return url; } }
         public SPWebApplication WebApplication { get { return webApplication; } }
         public SPWeb RootWeb { get { return rootWeb; } }
+        public IEnumerable<SPWeb> AllWebs { get { return new[] { rootWeb }; } }
+        public SPUrlZone Zone { get { return SPUrlZone.Default; } }
+
+        public SPSite(Guid id, SPUrlZone zone) : this(id) { }
+
+        public SPWeb OpenWeb()
+        {
+            return rootWeb;
+        }
 
         public override string ToString()
         {
@@ -63,6 +73,9 @@ namespace Microsoft.SharePoint
         private string title;
         private string url;
         private int language = 1033;
+        internal List<SPList> lists = new List<SPList>();
+        private List<SPField> fields = new List<SPField>();
+        private List<SPContentType> contentTypes = new List<SPContentType>();
 
         internal SPWeb(SPSite site, string title, string url)
         {
@@ -76,6 +89,33 @@ namespace Microsoft.SharePoint
         public string Title { get { return title; } set { title = value; } }
         public string Url { get { return url; } }
         public int Language { get { return language; } }
+        public SPListCollection Lists { get { return new SPListCollection(this); } }
+        public SPFieldCollection Fields { get { return new SPFieldCollection(fields, null); } }
+        public SPContentTypeCollection ContentTypes { get { return new SPContentTypeCollection(contentTypes, null); } }
+
+        /// <summary>The list at a URL (absolute, server-relative or web-relative), ending at the list or a file in it.</summary>
+        public SPList GetList(string strUrl)
+        {
+            string path = relative(strUrl);
+            SPList list = lists.FirstOrDefault(l => path.Equals(l.RelativeUrl, StringComparison.OrdinalIgnoreCase)
+                || path.StartsWith(l.RelativeUrl + "/", StringComparison.OrdinalIgnoreCase));
+            if (list == null) throw new System.IO.FileNotFoundException("The list " + strUrl + " could not be found.");
+            return list;
+        }
+
+        /// <summary>The item of the file at a URL; null when there is none.</summary>
+        public SPListItem GetListItem(string strUrl)
+        {
+            string path = relative(strUrl);
+            return GetList(strUrl).items.FirstOrDefault(i => i.File != null && path.Equals(i.File.Url, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private string relative(string url)
+        {
+            string path = Uri.UnescapeDataString(url);
+            if (path.StartsWith(this.url, StringComparison.OrdinalIgnoreCase)) path = path.Substring(this.url.Length);
+            return path.Trim('/');
+        }
 
         public void Dispose() { }
     }

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint.Taxonomy
@@ -471,5 +472,41 @@ namespace Microsoft.SharePoint.Taxonomy
     public class TermStoreOperationException : Exception
     {
         public TermStoreOperationException(string message) : base(message) { }
+    }
+}
+
+namespace Microsoft.SharePoint.Taxonomy
+{
+    /// <summary>A managed-metadata field: its values are terms of one term set (below an anchor term).</summary>
+    public class TaxonomyField : SPField
+    {
+        private Guid sspId;
+        private Guid termSetId;
+        private Guid anchorId;
+        private bool allowMultipleValues;
+
+        public TaxonomyField(SPFieldCollection fields, string typeName, string displayName) : base(fields, displayName) { }
+
+        public Guid SspId { get { return sspId; } set { sspId = value; } }
+        public Guid TermSetId { get { return termSetId; } set { termSetId = value; } }
+        public Guid AnchorId { get { return anchorId; } set { anchorId = value; } }
+        public bool AllowMultipleValues { get { return allowMultipleValues; } set { allowMultipleValues = value; } }
+    }
+
+    /// <summary>One term as a field value: its label and term id.</summary>
+    public class TaxonomyFieldValue
+    {
+        private string label;
+        private string termGuid;
+
+        public TaxonomyFieldValue(SPField field) { }
+
+        public string Label { get { return label; } set { label = value; } }
+        public string TermGuid { get { return termGuid; } set { termGuid = value; } }
+    }
+
+    public class TaxonomyFieldValueCollection : List<TaxonomyFieldValue>
+    {
+        public TaxonomyFieldValueCollection(SPField field) { }
     }
 }

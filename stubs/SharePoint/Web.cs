@@ -1,6 +1,7 @@
 // Stand-in for SharePoint 2010's request context and application-page base
 // (Microsoft.SharePoint, Microsoft.SharePoint.WebControls): the members the project calls.
 using System;
+using System.Linq;
 using System.Web;
 
 namespace Microsoft.SharePoint
@@ -47,6 +48,19 @@ namespace Microsoft.SharePoint
 
         public SPSite Site { get { return site; } }
         public SPWeb Web { get { return site.RootWeb; } }
+
+        /// <summary>The list the request is about: the List query parameter, or the list the path leads into; else null.</summary>
+        public SPList List
+        {
+            get
+            {
+                HttpRequest request = HttpContext.Current.Request;
+                Guid id;
+                if (Guid.TryParse(request["List"], out id)) return Web.lists.FirstOrDefault(l => l.ID == id);
+                string path = Uri.UnescapeDataString(request.Url.AbsolutePath).Trim('/') + "/";
+                return Web.lists.FirstOrDefault(l => path.StartsWith(l.RelativeUrl + "/", StringComparison.OrdinalIgnoreCase));
+            }
+        }
     }
 }
 

@@ -1,3 +1,4 @@
+extern alias rdf;
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
@@ -17,7 +18,7 @@ using Microsoft.SharePoint.Administration.Claims;
 using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Client;
 using System.Web.Services.Protocols;
-using VDS.RDF.Query;
+using rdf::VDS.RDF.Query;
 using Grasp.ServiceLibrary;
 using Grasp.ServiceLibrary.Client;
 using Grasp.ServiceLibrary.Services.NowShare;

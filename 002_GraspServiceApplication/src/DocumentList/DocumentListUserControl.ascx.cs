@@ -1,11 +1,13 @@
+extern alias rdf;
+using VDS = rdf::VDS;
 using System;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using System.Collections.Generic;
-using VDS.RDF.Query;
-using VDS.RDF.Query.Builder;
+using rdf::VDS.RDF.Query;
+using rdf::VDS.RDF.Query.Builder;
 using System.Linq;
-using VDS.RDF.Query.Builder.Expressions;
+using rdf::VDS.RDF.Query.Builder.Expressions;
 using Newtonsoft.Json;
 using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Client;

@@ -1,10 +1,11 @@
+extern alias rdf;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-using VDS.RDF;
-using VDS.RDF.Query;
+using rdf::VDS.RDF;
+using rdf::VDS.RDF.Query;
 
 namespace GraspServiceApplication.SPARQLBDCModel
 {

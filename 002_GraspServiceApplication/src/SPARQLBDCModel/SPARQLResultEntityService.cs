@@ -1,3 +1,4 @@
+extern alias rdf;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -7,10 +8,10 @@ using System.Reflection.Emit;
 
 using Grasp.ServiceLibrary.Tools;
 using Grasp.ServiceLibrary.Drivers;
-using VDS.RDF.Query;
-using VDS.RDF;
-using VDS.RDF.Writing;
-using VDS.RDF.Storage;
+using rdf::VDS.RDF.Query;
+using rdf::VDS.RDF;
+using rdf::VDS.RDF.Writing;
+using rdf::VDS.RDF.Storage;
 
 namespace GraspServiceApplication.SPARQLBDCModel
 {

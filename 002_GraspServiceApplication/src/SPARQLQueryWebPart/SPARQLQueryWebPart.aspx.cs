@@ -1,6 +1,7 @@
+extern alias rdf;
 namespace GraspServiceApplication.SPARQLQueryWebPart {
     using System;
-    using VDS.RDF.Query;
+    using rdf::VDS.RDF.Query;
     using System.Net;
     using System.Web;
     using System.Web.UI;
@@ -15,8 +16,8 @@ namespace GraspServiceApplication.SPARQLQueryWebPart {
     using System.Text.RegularExpressions;
     using Grasp.ServiceLibrary.Memcached;
     using Grasp.ServiceLibrary.Drivers;
-    using VDS.RDF.Storage;
-    using VDS.RDF;
+    using rdf::VDS.RDF.Storage;
+    using rdf::VDS.RDF;
     using Grasp.ServiceLibrary.QueryPrinters;
     using Grasp.ServiceLibrary.Client;
     using Grasp.ServiceLibrary.Tools;

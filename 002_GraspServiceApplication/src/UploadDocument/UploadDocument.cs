@@ -1,3 +1,4 @@
+extern alias rdf;
 using System;
 using System.Collections.Generic;
 using System.Security.Permissions;
@@ -7,8 +8,8 @@ using Microsoft.SharePoint.Workflow;
 using Grasp.ServiceLibrary.Client;
 using Grasp.ServiceLibrary.Services.NowShare;
 using Grasp.ServiceLibrary.Tools;
-using VDS.RDF;
-using VDS.RDF.Parsing;
+using rdf::VDS.RDF;
+using rdf::VDS.RDF.Parsing;
 using System.IO;
 using System.Text;
 using Microsoft.SharePoint.Administration;

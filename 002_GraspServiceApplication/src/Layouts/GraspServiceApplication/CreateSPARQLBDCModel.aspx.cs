@@ -1,3 +1,4 @@
+extern alias rdf;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -17,8 +18,8 @@ using GraspServiceApplication.SPARQLBDCModel;
 
 using Grasp.ServiceLibrary.Drivers;
 using Grasp.ServiceLibrary.Tools;
-using VDS.RDF;
-using VDS.RDF.Query;
+using rdf::VDS.RDF;
+using rdf::VDS.RDF.Query;
 using Grasp.ServiceLibrary.QueryPrinters;
 
 namespace GraspServiceApplication.Layouts.GraspServiceApplication {

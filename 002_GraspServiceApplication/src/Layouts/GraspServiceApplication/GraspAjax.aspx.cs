@@ -1,3 +1,4 @@
+extern alias rdf;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,13 +16,13 @@ using Grasp.ServiceLibrary.Data;
 using Grasp.ServiceLibrary.Data.Dynatree;
 
 using Newtonsoft.Json;
-using VDS.RDF;
-using VDS.RDF.Query;
-using VDS.RDF.Storage;
+using rdf::VDS.RDF;
+using rdf::VDS.RDF.Query;
+using rdf::VDS.RDF.Storage;
 using Grasp.ServiceLibrary.Drivers;
 using Grasp.ServiceLibrary.QueryPrinters;
 using Grasp.ServiceLibrary.Client;
-using VDS.RDF.Parsing;
+using rdf::VDS.RDF.Parsing;
 using Grasp.ServiceLibrary.QueryDecorators;
 using Group = Microsoft.SharePoint.Taxonomy.Group;
 

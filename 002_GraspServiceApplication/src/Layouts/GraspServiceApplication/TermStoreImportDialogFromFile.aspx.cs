@@ -1,3 +1,4 @@
+extern alias rdf;
 using System;
 using System.Linq;
 using System.Web;
@@ -18,7 +19,7 @@ using Grasp.ServiceLibrary.Data;
 using Grasp.ServiceLibrary.Config;
 using Grasp.ServiceLibrary.Tools;
 using Grasp.ServiceLibrary;
-using VDS.RDF;
+using rdf::VDS.RDF;
 
 namespace GraspServiceApplication.Layouts.GraspServiceApplication
 {

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Taxonomy;
 
 namespace Grasp.ServiceLibrary.Tools
 {
@@ -13,6 +15,27 @@ namespace Grasp.ServiceLibrary.Tools
         /// The site collections of the farm's content web applications, the portal's first; with
         /// withoutAdministration false, Central Administration's sites follow.
         /// </summary>
+        /// <summary>The managed-metadata fields of the site: its site columns, then those of its webs' lists.</summary>
+        public static IEnumerable<ManagedMetadataProperty> getAllManagedMetadataProperties(SPSite site)
+        {
+            List<ManagedMetadataProperty> properties = new List<ManagedMetadataProperty>();
+            foreach (SPField field in site.RootWeb.Fields.OfType<TaxonomyField>())
+            {
+                properties.Add(new ManagedMetadataProperty(field, null));
+            }
+            foreach (SPWeb web in site.AllWebs)
+            {
+                foreach (SPList list in web.Lists)
+                {
+                    foreach (SPField field in list.Fields.OfType<TaxonomyField>())
+                    {
+                        properties.Add(new ManagedMetadataProperty(field, list));
+                    }
+                }
+            }
+            return properties;
+        }
+
         public static List<SPSite> getAllSites(bool withoutAdministration)
         {
             List<SPSite> sites = new List<SPSite>();
