@@ -19,6 +19,7 @@ namespace Microsoft.SharePoint.Administration
         private string name;
         private SPPersistedObject parent;
         private Hashtable properties = new Hashtable();
+        private SPObjectStatus status = SPObjectStatus.Disabled;
 
         protected SPPersistedObject() { }
 
@@ -39,16 +40,65 @@ namespace Microsoft.SharePoint.Administration
         public SPPersistedObject Parent { get { return parent; } }
         public SPFarm Farm { get { return SPFarm.Local; } }
         public Hashtable Properties { get { return properties; } }
+        public SPObjectStatus Status { get { return status; } set { status = value; } }
 
+        /// <summary>Stores the object in the farm (the first time, it joins the farm's objects).</summary>
         public virtual void Update()
         {
+            if (this != SPFarm.Local && SPFarm.Local.GetObject(id) == null) SPFarm.Local.Objects.Add(this);
             SPFarm.Save();
         }
 
+        public virtual void Update(bool ensure)
+        {
+            Update();
+        }
+
+        public virtual void Provision()
+        {
+            status = SPObjectStatus.Online;
+            Update();
+        }
+
+        public virtual void Unprovision()
+        {
+            status = SPObjectStatus.Disabled;
+            Update();
+        }
+
+        /// <summary>Removes the object from the farm's objects.</summary>
         public virtual void Delete()
         {
+            SPFarm.Local.Objects.RemoveAll(o => o.id == id);
             SPFarm.Save();
         }
+    }
+
+    public enum SPObjectStatus { Online, Disabled }
+
+    /// <summary>The farm's objects of one kind, as a view on them.</summary>
+    public class SPPersistedObjectCollection<T> : IEnumerable<T> where T : SPPersistedObject
+    {
+        private readonly Func<IEnumerable<T>> items;
+
+        internal SPPersistedObjectCollection(Func<IEnumerable<T>> items)
+        {
+            this.items = items;
+        }
+
+        public V GetValue<V>() where V : T
+        {
+            return items().OfType<V>().FirstOrDefault();
+        }
+
+        public void Remove(Guid id)
+        {
+            SPPersistedObject item = items().FirstOrDefault(o => o.Id == id);
+            if (item != null) item.Delete();
+        }
+
+        public IEnumerator<T> GetEnumerator() { return items().ToList().GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class SPDatabase : SPPersistedObject
@@ -66,13 +116,21 @@ namespace Microsoft.SharePoint.Administration
     public class SPServiceInstance : SPPersistedObject
     {
         private SPService service;
+        private SPServer server;
 
         public SPServiceInstance(string name, SPService service) : base(name, service)
         {
             this.service = service;
         }
 
+        protected SPServiceInstance(string name, SPServer server, SPService service) : base(name, server)
+        {
+            this.service = service;
+            this.server = server;
+        }
+
         public SPService Service { get { return service; } }
+        public SPServer Server { get { return server; } }
     }
 
     public class SPDatabaseServiceInstance : SPServiceInstance
@@ -93,6 +151,17 @@ namespace Microsoft.SharePoint.Administration
         public SPService(string name, SPFarm farm) : base(name, farm) { }
 
         public List<SPServiceInstance> Instances { get { return instances; } }
+
+        public SPPersistedObjectCollection<SPServiceApplication> Applications
+        {
+            get { return new SPPersistedObjectCollection<SPServiceApplication>(() => Farm.Objects.OfType<SPServiceApplication>().Where(a => a.Service == this)); }
+        }
+
+        /// <summary>The page that creates an application of this service (Central Administration's "New" menu).</summary>
+        public virtual SPAdministrationLink GetCreateApplicationLink(Type serviceApplicationType)
+        {
+            return null;
+        }
     }
 
     public class SPDatabaseService : SPService
@@ -139,7 +208,7 @@ namespace Microsoft.SharePoint.Administration
     /// </summary>
     public class SPFarm : SPPersistedObject
     {
-        private List<SPService> services = new List<SPService>();
+        private List<SPPersistedObject> objects = new List<SPPersistedObject>();
         private List<SPWebApplication> webApplications = new List<SPWebApplication>();
         private List<TermStore> termStores = new List<TermStore>();
 
@@ -149,7 +218,21 @@ namespace Microsoft.SharePoint.Administration
 
         private SPFarm() : base("Farm", null) { }
 
-        public List<SPService> Services { get { return services; } }
+        /// <summary>The persisted objects: services, their instances, applications and proxies.</summary>
+        internal List<SPPersistedObject> Objects { get { return objects; } }
+        public SPPersistedObjectCollection<SPService> Services
+        {
+            get { return new SPPersistedObjectCollection<SPService>(() => objects.OfType<SPService>()); }
+        }
+        public SPPersistedObjectCollection<SPServiceProxy> ServiceProxies
+        {
+            get { return new SPPersistedObjectCollection<SPServiceProxy>(() => objects.OfType<SPServiceProxy>()); }
+        }
+
+        public SPPersistedObject GetObject(Guid id)
+        {
+            return objects.FirstOrDefault(o => o.Id == id);
+        }
         internal List<SPWebApplication> WebApplications { get { return webApplications; } }
         internal List<TermStore> TermStores { get { return termStores; } }
 
@@ -236,7 +319,7 @@ namespace Microsoft.SharePoint.Administration
                 Setting("GRASP_SQL_CONNECTION", "Data Source=127.0.0.1;Initial Catalog={0};Integrated Security=True;Connect Timeout=5"),
                 databaseName)));
             databaseService.Instances.Add(instance);
-            farm.services.Add(databaseService);
+            farm.objects.Add(databaseService);
             return farm;
         }
 

@@ -1190,11 +1190,6 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
                     string[] newRelatedGuids = relatedGuidAsList == "" ? new string[0] : relatedGuidAsList.Split(';');
                     List<string> oldRelatedGuids = TermTools.getRelatedGUIDs(term).ToList();
-                    foreach (Term childTerm in term.Terms) {
-                        if (!oldRelatedGuids.Contains(childTerm.Id.ToString())) {
-                            oldRelatedGuids.Add(childTerm.Id.ToString());
-                        }
-                    }
 
                     IEnumerable<string> unchanged = newRelatedGuids.Intersect(oldRelatedGuids);
                     IEnumerable<string> toAdd = newRelatedGuids.Except(unchanged);

@@ -13,10 +13,8 @@ using Microsoft.SharePoint.Taxonomy;
 
 
 using System.Drawing;
-using Microsoft.SharePoint.Security;
 using System.IO;
 using Grasp.ServiceLibrary.Data;
-using Grasp.ServiceLibrary.Config;
 using Grasp.ServiceLibrary.Tools;
 using Grasp.ServiceLibrary;
 using rdf::VDS.RDF;

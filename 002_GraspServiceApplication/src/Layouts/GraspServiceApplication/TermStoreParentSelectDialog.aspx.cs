@@ -4,6 +4,7 @@ using Microsoft.SharePoint.WebControls;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Taxonomy;
+using Label = System.Web.UI.WebControls.Label;
 using System.Globalization;
 
 

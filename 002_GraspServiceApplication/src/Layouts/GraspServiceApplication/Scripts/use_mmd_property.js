@@ -1,0 +1,48 @@
+/* TermStoreSelectDialog.aspx: picks terms of a managed metadata field's term set into the basket
+ * and hands them back to the form that opened the dialog as "name|id;name|id" (the form of the
+ * dialog's terms parameter). */
+$(function () {
+    var T = GRASP.termTree, lang = GRASP.lang || {};
+    var basket = $('[id$=tss_basket]'), store = $('[id$=tss_termstore]'), message = $('#grasp_message');
+    var termStoreId = $('[id$=tss_termstoreguid]').val() || store.val() || '';
+    var termSetId = $('[id$=tss_selectedtermset]').val() || T.EMPTY;
+    var anchorId = $('[id$=tss_selectedterm]').val() || T.EMPTY;
+
+    // the field's term set (below its anchor term, if it has one), else the whole store
+    function root() {
+        return termSetId !== T.EMPTY ? T.rootWithoutGroup(termStoreId, termSetId, anchorId) : T.root(termStoreId);
+    }
+    function show(text) { message.text(text || ''); }
+    function add(node) {
+        var id = node.data.termGuid;
+        if (id && !basket.find('option[value="' + id + '"]').length) basket.append($('<option>').val(id).text(node.title));
+    }
+    // closes SharePoint's dialog: with the terms, or cancelled (null)
+    function close(value) {
+        var frame = window.frameElement;
+        if (!frame || !frame.commitPopup) return;
+        if (value === null) frame.cancelPopUp(); else frame.commitPopup(value);
+    }
+
+    var tree = T.create('#grasp_tree', { termStoreId: termStoreId, root: root(), pick: add });
+    store.change(function () {
+        termStoreId = tree.options.termStoreId = store.val();
+        tree.reload(T.nodes(root()));
+    });
+    $('#grasp_search').keydown(function (e) {
+        if (e.which !== 13) return;
+        e.preventDefault();
+        var text = $.trim(this.value);
+        show('');
+        if (text === '') { tree.reload(T.nodes(root())); return; }
+        if (text.length < 2) { show(lang.grasp_enter_more_than_one_char); return; }
+        tree.reload(T.nodes(T.call('searchTermTreeWithoutGroup',
+            { termStoreId: termStoreId, termSetId: termSetId, termId: anchorId, substring: text }))).fail(show);
+    });
+    basket.dblclick(function () { basket.find('option:selected').remove(); });
+    $('[id$=tss_dialog_ok_button]').click(function (e) {
+        e.preventDefault();
+        close(basket.find('option').map(function () { return $(this).text() + '|' + this.value; }).get().join(';'));
+    });
+    $('[id$=tss_dialog_cancel_button]').click(function (e) { e.preventDefault(); close(null); });
+});

@@ -1,0 +1,34 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="GraspServiceApplication.Layouts.GraspServiceApplication.TermStoreImportDialogFromFile, GraspServiceApplication" MasterPageFile="~/_layouts/application.master" %>
+
+<asp:Content ID="PageTitle" ContentPlaceHolderID="PlaceHolderPageTitle" runat="server"><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_dialog_term_import_title%>" /></asp:Content>
+<asp:Content ID="PageTitleInTitleArea" ContentPlaceHolderID="PlaceHolderPageTitleInTitleArea" runat="server"><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_dialog_term_import_title%>" /></asp:Content>
+<asp:Content ID="Main" ContentPlaceHolderID="PlaceHolderMain" runat="server">
+    <table class="grasp_dialog">
+        <tr>
+            <td><asp:Label ID="Label4" runat="server" AssociatedControlID="FileUpload" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_file%>" /></td>
+            <td><asp:FileUpload ID="FileUpload" runat="server" /></td>
+        </tr>
+        <tr>
+            <td><asp:Label ID="Label3" runat="server" AssociatedControlID="ts_dialog_termstore_name" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_termstore%>" /></td>
+            <td><asp:DropDownList ID="ts_dialog_termstore_name" runat="server" /></td>
+        </tr>
+        <tr>
+            <td><asp:Label ID="Label2" runat="server" AssociatedControlID="ts_dialog_termstore_group" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_group%>" /></td>
+            <td><asp:DropDownList ID="ts_dialog_termstore_group" runat="server" /></td>
+        </tr>
+        <tr>
+            <td><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_options%>" /></td>
+            <td>
+                <asp:CheckBox ID="ts_dialog_ignoreconstraints" runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_ignoreconstraints%>" /><br />
+                <asp:CheckBox ID="ts_dialog_moveTerms" runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_moveterms%>" /><br />
+                <asp:CheckBox ID="ts_dialog_deleteObsoleteTerms" runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_deleteobsoleteterms%>" /><br />
+                <asp:CheckBox ID="ts_dialog_deleteManuallyCreatedTerms" runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_deletemanuallycreatedterms%>" /><br />
+                <asp:CheckBox ID="ts_dialog_deleteObsoleteLabels" runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_deleteobsoletelabels%>" />
+            </td>
+        </tr>
+    </table>
+    <asp:HiddenField ID="TermstoreId" runat="server" />
+    <asp:HiddenField ID="GroupId" runat="server" />
+    <asp:Button ID="UploadButton" runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_import_button%>" />
+    <p><asp:Label ID="Message" runat="server" /></p>
+</asp:Content>

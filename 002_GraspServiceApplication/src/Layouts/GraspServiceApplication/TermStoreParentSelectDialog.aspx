@@ -1,0 +1,28 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="GraspServiceApplication.Layouts.GraspServiceApplication.TermStoreParentSelectDialog, GraspServiceApplication" MasterPageFile="~/_layouts/application.master" %>
+
+<asp:Content ID="PageTitle" ContentPlaceHolderID="PlaceHolderPageTitle" runat="server"><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_tps_dialog_title%>" /></asp:Content>
+<asp:Content ID="PageTitleInTitleArea" ContentPlaceHolderID="PlaceHolderPageTitleInTitleArea" runat="server"><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_tps_dialog_title%>" /></asp:Content>
+<asp:Content ID="Main" ContentPlaceHolderID="PlaceHolderMain" runat="server">
+    <%-- tree, basket and buttons are driven by Scripts/selectParentTerms.js.js --%>
+    <table class="grasp_tdv">
+        <tr><td><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_termstore%>" /></td><td><asp:Label ID="tdv_termstore_label_content" runat="server" /></td></tr>
+        <tr><td><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_group%>" /></td><td><asp:Label ID="tdv_group_label_content" runat="server" /></td></tr>
+        <tr><td><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ts_dialog_termset%>" /></td><td><asp:Label ID="tdv_termset_label_content" runat="server" /></td></tr>
+    </table>
+    <div id="grasp_message" class="grasp_message"></div>
+    <div class="grasp_tss_panes">
+        <div id="grasp_tree" class="grasp_tss_tree"></div>
+        <div class="grasp_tss_basket">
+            <div id="grasp_basket_title"><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_tps_parent_terms%>" /></div>
+            <asp:ListBox ID="tss_basket" runat="server" SelectionMode="Multiple" Rows="12" />
+        </div>
+    </div>
+    <p class="grasp_hint"><asp:Literal runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_tss_hint%>" /></p>
+    <asp:HiddenField ID="tss_termstoreguid" runat="server" />
+    <asp:HiddenField ID="tss_selectedtermset" runat="server" />
+    <asp:HiddenField ID="tss_selectedterm" runat="server" />
+    <div class="grasp_tss_buttons">
+        <asp:Button ID="tss_dialog_ok_button" runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_ok%>" />
+        <asp:Button ID="tss_dialog_cancel_button" runat="server" Text="<%$Resources:Grasp_ServiceApplication,grasp_cancel%>" />
+    </div>
+</asp:Content>

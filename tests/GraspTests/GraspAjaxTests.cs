@@ -1,0 +1,94 @@
+extern alias app;
+using System;
+using System.IO;
+using System.Linq;
+using System.Web;
+using Grasp.ServiceLibrary.Data;
+using app::GraspServiceApplication.Layouts.GraspServiceApplication;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Taxonomy;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace GraspTests
+{
+    /// <summary>GraspAjax's page methods as the host calls them: in a request to the portal, on imported terms.</summary>
+    public class GraspAjaxTests
+    {
+        private readonly SPSite site = TestFarm.NewFarm();
+        private readonly string store;
+
+        public GraspAjaxTests()
+        {
+            new SkosImporter("Managed Metadata Service", "G").importTaxonomy(site, SkosImporterTests.Sample, false);
+            HttpContext.Current = new HttpContext(new HttpRequest("", TestFarm.PortalUrl + "_layouts/GraspServiceApplication/GraspAjax.aspx", ""), new HttpResponse(new StringWriter()));
+            store = termStore().Id.ToString();
+        }
+
+        private TermStore termStore()
+        {
+            return new TaxonomySession(site).TermStores[0];
+        }
+
+        private string id(string label)
+        {
+            return termStore().Groups["G"].TermSets.SelectMany(s => s.GetTerms(label, false)).Single().Id.ToString();
+        }
+
+        private static string[] names(string json)
+        {
+            return JArray.Parse(json).Select(t => (string)t["name"]).OrderBy(n => n).ToArray();
+        }
+
+        [Fact]
+        public void TreeMethodsWalkFromTheStoreDownToTheTerms()
+        {
+            string empty = Guid.Empty.ToString();
+            JObject root = JObject.Parse(GraspAjax.getTermTreeRoot(store, empty, empty, ""));
+            Assert.Equal("G", (string)root["children"][0]["title"]);
+            Assert.Equal(new[] { "Animals", "Plants" }, root["children"][0]["children"].Select(s => (string)s["title"]));
+
+            string animals = (string)root["children"][0]["children"][0]["termSetGuid"];
+            JObject roots = JObject.Parse(GraspAjax.getTermTreeChildren(store, animals, empty));
+            Assert.Equal(new[] { "Animal" }, roots["children"].Select(t => (string)t["title"]));
+            JObject children = JObject.Parse(GraspAjax.getTermTreeChildren(store, empty, id("Animal")));
+            Assert.Equal(new[] { "Mammal", "Pet" }, children["children"].Select(t => (string)t["title"]).OrderBy(t => t));
+
+            string path = GraspAjax.expandTermByPath(store, animals, id("Dog"), "false", "true", "true");
+            Assert.Contains("\"Dog\"", path);
+            Assert.Contains("\"Pet\"", path);
+            Assert.Contains("\"Mammal\"", path);
+        }
+
+        [Fact]
+        public void RelationReadsAnswerWithTheTermsLinks()
+        {
+            Assert.Equal(new[] { "Mammal", "Pet" }, names(GraspAjax.getParentTerms(store, id("Dog"))));
+            Assert.Equal(new[] { "Cat" }, names(GraspAjax.getRelatedTerms(store, id("Dog"))));
+            Assert.Contains(JArray.Parse(GraspAjax.getCustomProperties(store, id("Dog"))), p => (string)p["key"] == "uri" && (string)p["value"] == "http://example.org/dog");
+            JObject tooltip = JObject.Parse(GraspAjax.getTermTooltip("Managed Metadata Service", id("Animal")));
+            Assert.Equal("A living being.", (string)tooltip["description"]);
+            Assert.Equal(new[] { "Beast" }, tooltip["synonyms"].Select(s => (string)s));
+            Assert.Equal("Managed Metadata Service", (string)JArray.Parse(GraspAjax.getTermStores())[0]["name"]);
+        }
+
+        [Fact]
+        public void WritesChangeTheLinksInTheFarm()
+        {
+            Assert.Contains("\"success\":\"success\"", GraspAjax.updateParentTerms(store, id("Cat"), id("Pet") + ";" + id("Mammal")));
+            Assert.Equal(new[] { "Mammal", "Pet" }, names(GraspAjax.getParentTerms(store, id("Cat"))));
+            Assert.Contains("\"success\":\"success\"", GraspAjax.updateRelatedTerms(store, id("Cat"), id("Pet")));
+            Assert.Equal(new[] { "Pet" }, names(GraspAjax.getRelatedTerms(store, id("Cat"))));
+            Assert.Equal(new[] { "Cat" }, names(GraspAjax.getRelatedTerms(store, id("Pet"))));
+            Assert.Contains("\"success\":\"success\"", GraspAjax.updateChildTerms(store, id("Mammal"), ""));
+            Assert.Equal(new[] { "Pet" }, names(GraspAjax.getParentTerms(store, id("Dog"))));
+        }
+
+        [Fact]
+        public void SearchAnswersWithTheTermStoreDatabasesError()
+        {
+            string empty = Guid.Empty.ToString();
+            Assert.ThrowsAny<Exception>(() => GraspAjax.searchTermTree(store, empty, empty, "", "Dog"));
+        }
+    }
+}
