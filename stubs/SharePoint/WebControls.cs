@@ -79,3 +79,26 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 }
+
+namespace Microsoft.SharePoint
+{
+    /// <summary>
+    /// Markup's &lt;%$Resources:file,key%&gt;: the text of key in the setup folder's resource file,
+    /// in the web's language (SPUtility.GetLocalizedString).
+    /// </summary>
+    public class SPResourceExpressionBuilder : System.Web.Compilation.ExpressionBuilder
+    {
+        public override System.CodeDom.CodeExpression GetCodeExpression(System.Web.UI.BoundPropertyEntry entry, object parsedData, System.Web.Compilation.ExpressionBuilderContext context)
+        {
+            return new System.CodeDom.CodeMethodInvokeExpression(new System.CodeDom.CodeTypeReferenceExpression(typeof(SPResourceExpressionBuilder)),
+                "GetText", new System.CodeDom.CodePrimitiveExpression(entry.Expression));
+        }
+
+        public static string GetText(string expression)
+        {
+            string[] parts = expression.Split(',');
+            int language = SPContext.Current != null ? SPContext.Current.Web.Language : 1033;
+            return SPUtility.GetLocalizedString("$Resources:" + parts[parts.Length - 1].Trim(), parts[0].Trim(), language);
+        }
+    }
+}

@@ -715,15 +715,14 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
         }
 
         /// <summary>
-        /// expand term by path webservice. This is the over load method without the parameters showtermset and showgroup. Both
-        /// are set to false by default.
+        /// expand term by path. This is the over load method without the parameters showtermset and showgroup. Both
+        /// are set to false by default. Page methods are found by name, so only the six-parameter form is one.
         /// </summary>
         /// <param name="termStoreId">The term store id.</param>
         /// <param name="termSetId">The term set id.</param>
         /// <param name="termId">the term id for non lazy loading.</param>
         /// <param name="expandRootTerms">if set to <c>true</c> [expand root terms].</param>
         /// <returns>the term tree json string without information that is not needed.</returns>
-        [WebMethod]
         public static string expandTermByPath(string termStoreId, string termSetId, string termId, string expandRootTerms)
         {
             return expandTermByPath(termStoreId, termSetId, termId, expandRootTerms == "true", false, false);

@@ -38,11 +38,15 @@ GRASP.termTree = (function ($) {
         };
     }
 
-    // The fancytree nodes of an answer of GraspAjax (a promise of its term store node).
-    function nodes(answer) {
+    // The fancytree nodes below a term store node of GraspAjax.
+    function nodes(root) {
+        return $.map(root.children || [], node);
+    }
+
+    // The same for an answer still to come (a promise); it fails with GraspAjax's error.
+    function load(answer) {
         return answer.then(function (root) {
-            if (root && root.error) return $.Deferred().reject(root.error);
-            return $.map(root.children || [], node);
+            return root && root.error ? $.Deferred().reject(root.error) : nodes(root);
         });
     }
 
@@ -78,7 +82,7 @@ GRASP.termTree = (function ($) {
     // when a node is double-clicked.
     function create(element, options) {
         $(element).fancytree({
-            source: nodes(options.root),
+            source: load(options.root),
             termStoreId: options.termStoreId,
             lazyLoad: function (event, data) {
                 data.result = children(data.tree.options.termStoreId, data.node.data);
@@ -97,5 +101,5 @@ GRASP.termTree = (function ($) {
         return $.ui.fancytree.getTree(element);
     }
 
-    return { EMPTY: EMPTY, call: call, nodes: nodes, root: root, rootWithoutGroup: rootWithoutGroup, path: path, create: create };
+    return { EMPTY: EMPTY, call: call, nodes: nodes, load: load, root: root, rootWithoutGroup: rootWithoutGroup, path: path, create: create };
 })(jQuery);

@@ -27,17 +27,17 @@ $(function () {
     var tree = T.create('#grasp_tree', { termStoreId: termStoreId, root: root(), pick: add });
     store.change(function () {
         termStoreId = tree.options.termStoreId = store.val();
-        tree.reload(T.nodes(root()));
+        tree.reload(T.load(root()));
     });
     $('#grasp_search').keydown(function (e) {
         if (e.which !== 13) return;
         e.preventDefault();
         var text = $.trim(this.value);
         show('');
-        if (text === '') { tree.reload(T.nodes(root())); return; }
+        if (text === '') { tree.reload(T.load(root())); return; }
         if (text.length < 2) { show(lang.grasp_enter_more_than_one_char); return; }
-        tree.reload(T.nodes(T.call('searchTermTreeWithoutGroup',
-            { termStoreId: termStoreId, termSetId: termSetId, termId: anchorId, substring: text }))).fail(show);
+        T.call('searchTermTreeWithoutGroup', { termStoreId: termStoreId, termSetId: termSetId, termId: anchorId, substring: text })
+            .then(function (found) { tree.reload(T.nodes(found)); }, show);
     });
     basket.dblclick(function () { basket.find('option:selected').remove(); });
     $('[id$=tss_dialog_ok_button]').click(function (e) {
