@@ -184,7 +184,7 @@ namespace Microsoft.SharePoint.Administration
     }
 
     /// <summary>The web applications of the farm: content (the portal) and administration.</summary>
-    public class SPWebService
+    public partial class SPWebService
     {
         private readonly bool administration;
 
@@ -196,9 +196,9 @@ namespace Microsoft.SharePoint.Administration
         public static SPWebService ContentService { get { return new SPWebService(false); } }
         public static SPWebService AdministrationService { get { return new SPWebService(true); } }
 
-        public IEnumerable<SPWebApplication> WebApplications
+        public SPWebApplicationCollection WebApplications
         {
-            get { return SPFarm.Local.WebApplications.Where(w => w.IsAdministrationWebApplication == administration); }
+            get { return new SPWebApplicationCollection(SPFarm.Local.WebApplications.Where(w => w.IsAdministrationWebApplication == administration)); }
         }
     }
 
@@ -206,7 +206,7 @@ namespace Microsoft.SharePoint.Administration
     /// The farm. Its state is kept in the file that the setting GRASP_FARM_FILE names; every
     /// update saves it there, and every access reloads it when another process has changed it.
     /// </summary>
-    public class SPFarm : SPPersistedObject
+    public partial class SPFarm : SPPersistedObject
     {
         private List<SPPersistedObject> objects = new List<SPPersistedObject>();
         private List<SPWebApplication> webApplications = new List<SPWebApplication>();

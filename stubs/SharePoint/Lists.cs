@@ -98,10 +98,15 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields { get { return new SPFieldCollection(fields, this); } }
         public SPContentTypeCollection ContentTypes { get { return new SPContentTypeCollection(contentTypes, this); } }
         public SPListItemCollection Items { get { return new SPListItemCollection(items); } }
+        public int ItemCount { get { return items.Count; } }
         public SPFolder RootFolder { get { return new SPFolder(this); } }
 
-        /// <summary>The list's address below its web: the title for a document library, Lists/title else.</summary>
-        internal string RelativeUrl { get { return (templateType == SPListTemplateType.DocumentLibrary ? "" : "Lists/") + title; } }
+        /// <summary>The list's address below its web: the title for a document library, _catalogs/wp for the
+        /// web-part gallery, Lists/title else.</summary>
+        internal string RelativeUrl
+        {
+            get { return templateType == SPListTemplateType.WebPartCatalog ? "_catalogs/wp" : (templateType == SPListTemplateType.DocumentLibrary ? "" : "Lists/") + title; }
+        }
 
         public SPListItem GetItemById(int id)
         {

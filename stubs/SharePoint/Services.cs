@@ -35,6 +35,13 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
+    public partial class SPWebService
+    {
+        /// <summary>Copies the application pages to the server's web root; here the build lays
+        /// them out (./grasp start), so there is nothing left to copy.</summary>
+        public void ApplyApplicationContentToLocalServer() { }
+    }
+
     public class SPAdministrationLink
     {
         private readonly string url;

@@ -7,7 +7,7 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
-    public class SPSite : IDisposable
+    public partial class SPSite : IDisposable
     {
         private Guid id;
         private string url;
@@ -66,7 +66,7 @@ namespace Microsoft.SharePoint
         public void Dispose() { }
     }
 
-    public class SPWeb : IDisposable
+    public partial class SPWeb : IDisposable
     {
         private Guid id = Guid.NewGuid();
         private SPSite site;

@@ -51,4 +51,12 @@ namespace Microsoft.SharePoint.Utilities
             return HttpUtility.HtmlEncode(text);
         }
     }
+
+    public static class SPHttpUtility
+    {
+        public static string HtmlEncode(string text)
+        {
+            return HttpUtility.HtmlEncode(text);
+        }
+    }
 }

@@ -5,7 +5,6 @@ using SharePointBCS = Microsoft.SharePoint.BusinessData.Administration.Client;
 using System.Reflection;
 using Microsoft.SharePoint.Client;
 using Microsoft.BusinessData.MetadataModel;
-using Microsoft.BusinessData.Infrastructure;
 using Microsoft.SharePoint.BusinessData.Administration.Client;
 
 namespace GraspServiceApplication.SPARQLBDCModel

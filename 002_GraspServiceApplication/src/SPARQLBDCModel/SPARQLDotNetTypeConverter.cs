@@ -91,8 +91,8 @@ namespace GraspServiceApplication.SPARQLBDCModel
                 // from this row, leaving their slots at default values.
                 if (variableToTypeMapping.ContainsKey(variableName))
                 {
-                    // A column that is in the row's variables but unbound for this row may yield a
-                    // null node. That would fall through to the blank-node cast below.
+                    // A column that is in the row's variables but unbound for this row yields a
+                    // null node, which converts to null.
                     Object val = convertType(row[variableName], variableToTypeMapping[variableName]);
                     // Slots are set by name through reflection. A null result for a value-type
                     // slot such as Integer1 or Boolean1 is left to the default binder, which may
@@ -125,8 +125,12 @@ namespace GraspServiceApplication.SPARQLBDCModel
         private Object convertType(INode value, SPARQLBDCEntity.Types type)
         {
             // Order matters: URI and literal nodes are tested first, and every other node is cast
-            // to IBlankNode, which throws for any other node kind.
-            if (value is IUriNode)
+            // to IBlankNode, which throws for any other node kind. An unbound column is null.
+            if (value == null)
+            {
+                return null;
+            }
+            else if (value is IUriNode)
             {
                 return convertUriNode((IUriNode) value, type);
             }

@@ -1067,8 +1067,8 @@ namespace GraspServiceApplication.SPARQLBDCModel
 
             }
             // SparqlResultContent is a public field and is not one of the typed slots, so the loop
-            // never sets it. It is cleared here rather than rebuilt from the id.
-            entry.SparqlResultContent = "";
+            // never sets it: the item keeps its identifier.
+            entry.SparqlResultContent = id;
             
             return entry;
         }

@@ -14,7 +14,6 @@ using Microsoft.SharePoint.Taxonomy;
 using System.Globalization;
 using Microsoft.SharePoint.WebPartPages;
 using Grasp.ServiceLibrary;
-using GraspServiceApplication.TermsetTreeView;
 using System.Collections.ObjectModel;
 using Grasp.ServiceLibrary.Data;
 using System.Web.Services;

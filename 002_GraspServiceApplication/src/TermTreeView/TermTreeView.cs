@@ -55,7 +55,9 @@ namespace GraspServiceApplication.TermTreeView
         private string _term;
         private string _filtervariable;
 
-        private bool _doPostbackOnSelect;
+        // starts as its DefaultValue(true): the host keeps no value equal to the default, so a kept
+        // "on" must also be what a new part starts with
+        private bool _doPostbackOnSelect = true;
 
         /// <summary>
         /// Use the _search_mode if WebPart should save data for usage with search only.

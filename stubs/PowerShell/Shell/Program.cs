@@ -80,6 +80,11 @@ namespace SharePoint.Shell
                     return (Cmdlet)Activator.CreateInstance(type, true);
                 }
             }
+            // SharePoint's own cmdlets (Enable-SPFeature, ...) come with its assembly
+            Type own = Assembly.LoadFrom(Path.Combine(binFolder, "Microsoft.SharePoint.dll")).GetTypes().FirstOrDefault(t =>
+                t.GetCustomAttribute<CmdletAttribute>() != null && string.Equals(t.GetCustomAttribute<CmdletAttribute>().VerbName + "-"
+                    + t.GetCustomAttribute<CmdletAttribute>().NounName, name, StringComparison.OrdinalIgnoreCase));
+            if (own != null) return (Cmdlet)Activator.CreateInstance(own);
             throw new InvalidOperationException("The term '" + name + "' is not recognized as the name of a cmdlet, function, script file, or operable program.");
         }
 

@@ -15,6 +15,7 @@ using Microsoft.SharePoint.Utilities;
 using System.Globalization;
 using Microsoft.SharePoint.WebControls;
 using GraspServiceApplication.SPARQLBDCModel;
+using Label = System.Web.UI.WebControls.Label;
 
 using Grasp.ServiceLibrary.Drivers;
 using Grasp.ServiceLibrary.Tools;
@@ -199,17 +200,17 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
       // What follows is a crude "MVC" mapper.
       var template = BDCModelXMLSerializer.getBDCMTemplate();
 
-      template = template.Replace("$$NAME$$", name);
+      template = template.Replace("$$NAME$$", System.Security.SecurityElement.Escape(name));
       template = template.Replace("$$DATE$$", NOW);
       template = template.Replace("$$NAMESPACE$$", nameSpace);
       template = template.Replace("$$SPARQL_QUERY$$", query);
-      template = template.Replace("$$ENDPOINT_URL$$", bdc_endpoint_url.Text);
+      template = template.Replace("$$ENDPOINT_URL$$", System.Security.SecurityElement.Escape(bdc_endpoint_url.Text));
       template = template.Replace("$$VARIABLE_MAPPINGS$$", typeAndVarpairs);
       template = template.Replace("$$TYPES$$", types);
 
       // Push the model to the user.
       this.Response.Clear();
-      string clientFilename = this.bdc_modelName.Text.Replace(' ', '_');
+      string clientFilename = name.Replace(' ', '_');
       this.Response.AddHeader("Content-Disposition", "attachment; filename=" + clientFilename + ".bdcm");
       this.Response.AddHeader("Content-Length", this.Response.ContentEncoding.GetByteCount(template).ToString());
       this.Response.ContentType = "application/octet-stream"; // NOT "Application/Octet-Stream"

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using VDS.RDF;
+using VDS.RDF.Parsing.Handlers;
 using VDS.RDF.Query;
 using VDS.RDF.Storage;
 using VDS.RDF.Update;
@@ -11,9 +13,9 @@ namespace Grasp.ServiceLibrary.Drivers
 {
     /// <summary>
     /// A triple store reached over the SPARQL 1.1 protocol: queries go to one endpoint, updates to
-    /// another (dotNetRdf's connector speaks the protocol).
+    /// another (through dotNetRdf's update client); dotNetRdf parses the answers.
     /// </summary>
-    public class GenericManager : ReadWriteSparqlConnector, IQueryRawInterface
+    public class GenericManager : ReadWriteSparqlConnector, IQueryableStorage, IQueryRawInterface
     {
         /// <summary>The triple-store types that Manage.aspx lists.</summary>
         private static readonly string[] types = { "generic", "tsc", "topbraid", "virtuoso" };
@@ -24,19 +26,10 @@ namespace Grasp.ServiceLibrary.Drivers
         public GenericManager(string queryUrl, string updateUrl) : this(queryUrl, updateUrl, httpClient(null, null)) { }
 
         private GenericManager(string queryUrl, string updateUrl, HttpClient client)
-            : base(queryClient(client, queryUrl), new SparqlUpdateClient(client, new Uri(updateUrl)), SparqlConnectorLoadMethod.Construct)
+            : base(new SparqlQueryClient(client, new Uri(queryUrl)), new SparqlUpdateClient(client, new Uri(updateUrl)), SparqlConnectorLoadMethod.Construct)
         {
             this.client = client;
             this.queryUri = new Uri(queryUrl);
-        }
-
-        private static SparqlQueryClient queryClient(HttpClient client, string queryUrl)
-        {
-            SparqlQueryClient queryClient = new SparqlQueryClient(client, new Uri(queryUrl));
-            // the result formats first: an endpoint may answer a SELECT in the first format listed
-            // that it can write, and Virtuoso's N-Triples of a result set do not parse
-            queryClient.RdfAcceptHeader = queryClient.ResultsAcceptHeader + ", " + queryClient.RdfAcceptHeader;
-            return queryClient;
         }
 
         public static string[] getDriverTypesForExternalEndpoints()
@@ -69,22 +62,51 @@ namespace Grasp.ServiceLibrary.Drivers
 
         private static HttpClient httpClient(string user, string password)
         {
-            HttpClientHandler handler = new HttpClientHandler();
+            // the HttpWebRequest handler: Mono's default (sockets) handler fails on digest authentication
+            WebRequestHandler handler = new WebRequestHandler();
             if (!string.IsNullOrEmpty(user)) handler.Credentials = new NetworkCredential(user, password);
             return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
         }
 
+        /// <summary>Runs the query: a SparqlResultSet or a Graph.</summary>
+        public new object Query(string sparqlQuery)
+        {
+            Graph graph = new Graph();
+            SparqlResultSet results = new SparqlResultSet();
+            Query(new GraphHandler(graph), new ResultSetHandler(results), sparqlQuery);
+            return results.ResultsType == SparqlResultsType.Unknown ? (object)graph : results;
+        }
+
+        /// <summary>
+        /// Runs the query; the answer goes to the results handler when it is a result set and to
+        /// the RDF handler when it is a graph.
+        /// </summary>
+        public new void Query(IRdfHandler rdfHandler, ISparqlResultsHandler resultsHandler, string sparqlQuery)
+        {
+            SPARQLResponse<string, string> response = QueryRaw(sparqlQuery);
+            TextReader reader = new StringReader(response.result);
+            if (response.contentType.StartsWith("application/sparql-results") || response.contentType == "text/boolean")
+                MimeTypesHelper.GetSparqlParser(response.contentType).Load(resultsHandler, reader);
+            else
+                MimeTypesHelper.GetParser(response.contentType).Load(rdfHandler, reader);
+        }
+
+        /// <summary>
+        /// The endpoint's answer to the query. Result formats are asked for first: an endpoint may
+        /// answer in the first format listed that it can write (dotNetRdf's own query client lists
+        /// graph formats first, and Virtuoso's N-Triples of a result set do not parse).
+        /// </summary>
         public SPARQLResponse<string, string> QueryRaw(string query)
         {
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, queryUri)
             {
                 Content = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("query", query) }),
             };
-            request.Headers.Accept.ParseAdd(MimeTypesHelper.HttpRdfOrSparqlAcceptHeader);
-            using (HttpResponseMessage response = client.SendAsync(request).Result)
+            request.Headers.Accept.ParseAdd(MimeTypesHelper.HttpSparqlAcceptHeader + ", " + MimeTypesHelper.HttpAcceptHeader);
+            using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
             {
                 response.EnsureSuccessStatusCode();
-                string body = response.Content.ReadAsStringAsync().Result;
+                string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 return new SPARQLResponse<string, string>(body, response.Content.Headers.ContentType.MediaType);
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -11,6 +12,7 @@ using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Taxonomy;
+using Grasp.ServiceLibrary.Drivers;
 
 namespace Grasp.ServiceLibrary.Tools
 {
@@ -146,6 +148,54 @@ namespace Grasp.ServiceLibrary.Tools
             }
             handler.EndResults(true);
             return results;
+        }
+
+        /// <summary>
+        /// The answer of the SPARQL endpoint at endpointUrl to the query (parseSPARQLResult);
+        /// endpointType is one of GenericManager.getDriverTypesForExternalEndpoints, empty for
+        /// "generic". Throws when the endpoint does not answer.
+        /// </summary>
+        public static object doQuery(string endpointUrl, string query, string endpointType)
+        {
+            using (GenericManager manager = GenericManager.getStorage(endpointType == "" ? "generic" : endpointType, endpointUrl, null, null))
+            {
+                SPARQLResponse<string, string> response = manager.QueryRaw(query);
+                return parseSPARQLResult(response.result, response.contentType);
+            }
+        }
+
+        /// <summary>An endpoint's answer read by its content type: a SparqlResultSet for the SPARQL results formats, else a Graph.</summary>
+        public static object parseSPARQLResult(string result, string contentType)
+        {
+            if (contentType.StartsWith("application/sparql-results") || contentType == "text/boolean")
+            {
+                SparqlResultSet results = new SparqlResultSet();
+                MimeTypesHelper.GetSparqlParser(contentType).Load(results, new StringReader(result));
+                return results;
+            }
+            Graph graph = new Graph();
+            MimeTypesHelper.GetParser(contentType).Load(graph, new StringReader(result));
+            return graph;
+        }
+
+        /// <summary>The XML text's root element indented, one element a line.</summary>
+        public static string PrintXML(string xml)
+        {
+            System.Xml.XmlDocument document = new System.Xml.XmlDocument();
+            document.LoadXml(xml);
+            StringWriter text = new StringWriter();
+            using (System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(text, new System.Xml.XmlWriterSettings { Indent = true, OmitXmlDeclaration = true }))
+            {
+                document.DocumentElement.WriteTo(writer);
+            }
+            return text.ToString();
+        }
+
+        /// <summary>"key=value" as { key, value }, split at the first '='; without one, { text, "" }.</summary>
+        public static string[] splitOnFirstEquation(string text)
+        {
+            int at = text.IndexOf('=');
+            return at < 0 ? new[] { text, "" } : new[] { text.Substring(0, at), text.Substring(at + 1) };
         }
     }
 }

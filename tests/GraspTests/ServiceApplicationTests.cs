@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security;
+using System.Text;
+using General.Security;
+using Grasp.ServiceLibrary;
+using Grasp.ServiceLibrary.Client;
+using Grasp.ServiceLibrary.Drivers;
+using Grasp.ServiceLibrary.Memcached;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using VDS.RDF;
+using VDS.RDF.Query;
+using Xunit;
+
+namespace GraspTests
+{
+    /// <summary>The service application, its settings, the triple store (Virtuoso), memcached and the licence.</summary>
+    public class ServiceApplicationTests
+    {
+        private static readonly string SparqlUrl = Environment.GetEnvironmentVariable("GRASP_SPARQL_URL") ?? "http://127.0.0.1:8890/sparql";
+        private static readonly string Password = Environment.GetEnvironmentVariable("GRASP_VIRTUOSO_PASSWORD") ?? "dba";
+        private static readonly int MemcachedPort = int.Parse(Environment.GetEnvironmentVariable("GRASP_MEMCACHED_PORT") ?? "11211");
+        private readonly SPSite site = TestFarm.NewFarm();
+
+        /// <summary>The service and its proxy as the Installer feature makes them, and an application
+        /// with its proxy in the default group as Default.aspx makes them.</summary>
+        private static GraspServiceApplication newApplication()
+        {
+            GraspService service = new GraspService(SPFarm.Local);
+            service.Update();
+            GraspServiceProxy serviceProxy = new GraspServiceProxy(SPFarm.Local);
+            serviceProxy.Update(true);
+            GraspServiceApplication application = new GraspServiceApplication("Grasp", service, new SPIisWebServiceApplicationPool("Grasp"));
+            application.Update(true);
+            application.Provision();
+            GraspServiceApplicationProxy proxy = new GraspServiceApplicationProxy("Grasp Service Proxy", serviceProxy, application.Uri);
+            proxy.Provision();
+            SPServiceApplicationProxyGroup.Default.Add(proxy);
+            SPServiceApplicationProxyGroup.Default.Update();
+            return application;
+        }
+
+        private GraspClient client()
+        {
+            return new GraspClient(SPServiceContext.GetContext(site));
+        }
+
+        [Fact]
+        public void SettingsAreReadBackFromTheFarmFile()
+        {
+            GraspServiceApplication application = newApplication();
+            SPARQLSettingsStorage.storeSettings(application, SparqlUrl, "virtuoso", "dba");
+            SPARQLSettingsStorage.storePasswordForTS(application, "secret");
+            SPARQLSettingsStorage.storeMemcachedData(application, "127.0.0.1", 11211);
+
+            // as another process sees it: the farm read from (a copy of) its file
+            string copy = SPFarm.FilePath + ".copy.json";
+            File.Copy(SPFarm.FilePath, copy);
+            Environment.SetEnvironmentVariable("GRASP_FARM_FILE", copy);
+            GraspServiceApplication reloaded = SPFarm.Local.GetObject(application.Id) as GraspServiceApplication;
+
+            Assert.NotSame(application, reloaded);
+            Assert.Equal(new[] { SparqlUrl, "virtuoso", "dba", "secret", "127.0.0.1" }, new[] {
+                SPARQLSettingsStorage.getTriplestoreURL(reloaded), SPARQLSettingsStorage.getTriplestoreType(reloaded),
+                SPARQLSettingsStorage.getTriplestoreUser(reloaded), SPARQLSettingsStorage.getTriplestorePass(reloaded),
+                SPARQLSettingsStorage.getMemcachedHost(reloaded) });
+            Assert.Equal(11211, SPARQLSettingsStorage.getMemcachedPort(reloaded));
+            Assert.Equal(application.Id.ToString(), client().GetGraspSAGUID());
+        }
+
+        [Fact]
+        public void ConnectionTestPassesForVirtuosoAndFailsForAWrongUrl()
+        {
+            Assert.True(client().IsReady(SparqlUrl, "virtuoso", "dba", Password));
+            Assert.False(client().IsReady(SparqlUrl + "-wrong", "virtuoso", "dba", Password));
+        }
+
+        [Fact]
+        public void ListGraphsShowsALoadedGraph()
+        {
+            GraspServiceApplication application = newApplication();
+            SPARQLSettingsStorage.storeSettings(application, SparqlUrl, "virtuoso", "dba");
+            SPARQLSettingsStorage.storePasswordForTS(application, Password);
+            Uri name = new Uri("urn:grasp-test:" + Guid.NewGuid().ToString("N"));
+            Graph graph = new Graph();
+            graph.LoadFromFile(Path.Combine(Shell.DataFolder, "sample.ttl"));
+            graph.BaseUri = name;
+            Assert.DoesNotContain(name, client().ListGraphs());
+
+            using (GenericManager store = GenericManager.getStorage("virtuoso", SparqlUrl, "dba", Password))
+            {
+                store.SaveGraph(graph);
+                try
+                {
+                    Assert.Contains(name, client().ListGraphs());
+                }
+                finally
+                {
+                    store.Update("DROP SILENT GRAPH <" + name + ">");
+                }
+            }
+        }
+
+        [Fact]
+        public void MemcachedKeepsAResultUntilItIsInvalidated()
+        {
+            Assert.True(MemcachedManager.isAccessible("127.0.0.1", MemcachedPort));
+            Assert.False(MemcachedManager.isAccessible("127.0.0.1", 1));
+            GraspServiceApplication application = newApplication();
+            SPARQLSettingsStorage.storeMemcachedData(application, "127.0.0.1", MemcachedPort);
+            MemcachedManager cache = new MemcachedManager(application);
+            string query = "SELECT ?x WHERE { ?x ?p ?o } # " + Guid.NewGuid();
+            SparqlResultSet results = new SparqlResultSet(new[] {
+                new SparqlResult(new[] { new KeyValuePair<string, INode>("x", new LiteralNode("Café", false)) }) });
+
+            Assert.Null(cache.getSparqlXMLQueryResult(query));
+            cache.storeSparqlXMLResult(query, results);
+            Assert.Equal("Café", ((ILiteralNode)cache.getSparqlXMLQueryResult(query).Results.Single()["x"]).Value);
+            cache.invalidate(query);
+            Assert.Null(cache.getSparqlXMLQueryResult(query));
+        }
+
+        [Fact]
+        public void EveryLicenceIsRefused()
+        {
+            // the key and the product as Manage.aspx reads them: from the solution's resources
+            Assembly solution = Assembly.LoadFrom(Path.Combine(Shell.Root, "002_GraspServiceApplication/bin/Debug/net48/GraspServiceApplication.dll"));
+            Func<string, string, string> resource = (type, name) => (string)solution.GetType("GraspServiceApplication.Properties." + type)
+                .GetProperty(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            License license = License.Load(new MemoryStream(Encoding.ASCII.GetBytes("<License><Product>Grasp-1.0</Product></License>")));
+
+            Assert.Throws<SecurityException>(() => LicenseAuthorization.ValidateLicense(license, resource("LicenseKey", "publicKey"),
+                resource("Metadata", "productName") + "-" + resource("Metadata", "productVersion")));
+        }
+    }
+}
