@@ -134,6 +134,7 @@ namespace Grasp.ServiceLibrary.Data {
         public override void importTaxonomy(SPSite site, SPListItem item, bool ignoreConstraints) {
             String skosFile = createSKOSfile(item);
             skosImporter.importTaxonomy(site, skosFile, ignoreConstraints);
+            skosImporter.recordDeployment(item);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 
@@ -152,6 +153,7 @@ namespace Grasp.ServiceLibrary.Data {
         public override void updateTaxonomy(SPSite site, SPListItem item, bool ignoreConstraints, bool moveTerms, bool deleteObsoleteTerms, bool deleteManuallyCreatedTerms, bool deleteObsoleteLabels) {
             String skosFile = createSKOSfile(item);
             skosImporter.updateTaxonomy(site, skosFile, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+            skosImporter.recordDeployment(item);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 

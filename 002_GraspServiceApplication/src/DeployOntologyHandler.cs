@@ -1,5 +1,4 @@
 extern alias rdf;
-using VDS = rdf::VDS;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -59,7 +58,7 @@ namespace GraspServiceApplication
                         {
                             System.Uri graphUri = (item["Ontology ID"].Equals("") ? null : new Uri((String)item["Ontology ID"]));
 
-                            nowShareService.Sparqlupdate("DROP SILENT GRAPH <" + graphUri.AbsoluteUri + ">");
+                            nowShareService.Sparqlupdate("DROP SILENT GRAPH <" + (graphUri ?? Grasp.ServiceLibrary.Services.NowShare.NowShareService.graphFor(spFile)).AbsoluteUri + ">");
                             item["UploadStatus"] = "not uploaded";
                             item.Update();
                             var statusSetter = new Microsoft.SharePoint.WebControls.SPPageStatusSetter();
@@ -68,7 +67,7 @@ namespace GraspServiceApplication
                             this.Controls.Add(statusSetter);
                         }
                     }
-                    catch (VDS.RDF.Parsing.RdfParseException rdfe)
+                    catch (rdf::VDS.RDF.Parsing.RdfParseException rdfe)
                     {
                         var statusSetter = new Microsoft.SharePoint.WebControls.SPPageStatusSetter();
                         String message = "Ontology import failed: " + SPEncode.HtmlEncode(rdfe.Message);
@@ -126,7 +125,7 @@ namespace GraspServiceApplication
                                      try
                                      {
                                          bool isTBX = false;
-                                         string fileExtension = VDS.RDF.MimeTypesHelper.GetTrueFileExtension(item.File.Name).ToLower();
+                                         string fileExtension = rdf::VDS.RDF.MimeTypesHelper.GetTrueFileExtension(item.File.Name).ToLower();
 
                                          if(fileExtension.Equals(".tbx"))
                                          {

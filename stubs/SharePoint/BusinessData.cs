@@ -2,7 +2,8 @@
 // a site's web application (kept in the farm), the administration client object model that
 // SPARQLContentTypeCreator calls, the model import that a BDC feature's receiver inherits
 // (ImportModelReceiver), and the runtime that reads an imported model and calls its entity's
-// Finder and SpecificFinder in the LobSystem's assembly, as an external list does.
+// Finder and SpecificFinder in the LobSystem's assembly, as an external list does. Also the web
+// applications of a farm feature's parent (SPWebService), as the SPARQLBDCModel receiver reads them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -96,7 +97,7 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
         }
 
         /// <summary>The assembly that a LobSystem's types ("Type, LobSystemName") come from.</summary>
-        public void SetLobSystemAssembly(string lobSystem, string assemblyName)
+        internal void SetLobSystemAssembly(string lobSystem, string assemblyName)
         {
             assemblies[lobSystem] = assemblyName;
             Update();
@@ -143,7 +144,7 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
         public string Name { get { return name; } }
 
         /// <summary>The model file it was imported from; null when it was made through this object model.</summary>
-        public string Xml { get { return xml; } }
+        internal string Xml { get { return xml; } }
 
         public IEnumerable<LobSystem> AllReferencedLobSystems
         {
@@ -193,7 +194,7 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
 
         public string Name { get { return name; } }
         public string Namespace { get { return @namespace; } }
-        public LobSystem LobSystem { get { return lobSystem; } }
+        internal LobSystem LobSystem { get { return lobSystem; } }
         public MethodCollection Methods { get { return methods; } }
         public IdentifierCollection Identifiers { get { return identifiers; } }
 
@@ -377,8 +378,6 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
             childTypeDescriptors = new TypeDescriptorCollection(metadataCatalog);
         }
 
-        public string Name { get { return name; } }
-        public string TypeName { get { return typeName; } }
         public TypeDescriptorCollection ChildTypeDescriptors { get { return childTypeDescriptors; } }
 
         /// <summary>The value that the method instance of that id passes for this descriptor.</summary>
@@ -386,12 +385,6 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
         {
             defaultValues[methodInstanceId] = value;
             metadataCatalog.Update();
-        }
-
-        public object GetDefaultValue(uint methodInstanceId)
-        {
-            object value;
-            return defaultValues.TryGetValue(methodInstanceId, out value) ? value : null;
         }
     }
 
@@ -432,8 +425,7 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
         }
 
         public uint Id { get { return id; } }
-        public string Name { get { return name; } }
-        public MethodInstanceType Type { get { return type; } }
+        internal MethodInstanceType Type { get { return type; } }
     }
 
     public class EntityReference

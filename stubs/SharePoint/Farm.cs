@@ -169,7 +169,7 @@ namespace Microsoft.SharePoint.Administration
         public SPDatabaseService(string name, SPFarm farm) : base(name, farm) { }
     }
 
-    public class SPWebApplication : SPPersistedObject
+    public partial class SPWebApplication : SPPersistedObject
     {
         private List<SPSite> sites = new List<SPSite>();
         private bool isAdministrationWebApplication;

@@ -84,7 +84,7 @@ namespace Microsoft.SharePoint
     public enum SPFeatureScope { Farm, WebApplication, Site, Web }
 
     /// <summary>A feature folder under TEMPLATE/FEATURES, read from its Feature.xml.</summary>
-    public class SPFeatureDefinition
+    public partial class SPFeatureDefinition
     {
         private static readonly XNamespace Sp = "http://schemas.microsoft.com/sharepoint/";
         private readonly string folder;
@@ -206,6 +206,7 @@ namespace Microsoft.SharePoint
                 features.Add(feature);
             }
             if (parent is SPSite) definition.ProvisionFiles(((SPSite)parent).RootWeb);
+            if (parent is SPSite) definition.ProvisionContentTypes(((SPSite)parent).RootWeb);
             SPFarm.Save();
             SPFeatureReceiver receiver = definition.CreateReceiver();
             if (receiver != null) receiver.FeatureActivated(new SPFeatureReceiverProperties(feature));

@@ -173,7 +173,8 @@ namespace Microsoft.SharePoint
 
         public int Count { get { return list.items.Count(i => i.File != null); } }
 
-        /// <summary>Adds a file (its name the last part of urlOfFile) to the library, or replaces the one of that name.</summary>
+        /// <summary>Adds a file (its name the last part of urlOfFile) to the library, or replaces the one of
+        /// that name; the list's event receivers run before and after (Events.cs).</summary>
         public SPFile Add(string urlOfFile, byte[] file, bool overwrite)
         {
             string name = urlOfFile.Substring(urlOfFile.LastIndexOf('/') + 1);
@@ -181,13 +182,17 @@ namespace Microsoft.SharePoint
             if (existing != null)
             {
                 if (!overwrite) throw new SPException("A file with the name " + name + " already exists.");
+                SPEventReceivers.Fire(list, SPEventReceiverType.ItemUpdating, existing, existing.File.Url);
                 existing.File.SaveBinary(file);
+                SPEventReceivers.Fire(list, SPEventReceiverType.ItemUpdated, existing, existing.File.Url);
                 return existing.File;
             }
+            SPEventReceivers.Fire(list, SPEventReceiverType.ItemAdding, null, list.RelativeUrl + "/" + name);
             SPFile added = new SPFile(name, file);
             SPListItem item = list.AddItem(added);
             added.item = item;
             SPFarm.Save();
+            SPEventReceivers.Fire(list, SPEventReceiverType.ItemAdded, item, added.Url);
             return added;
         }
 
@@ -237,7 +242,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPListItem
+    public partial class SPListItem
     {
         private SPList list;
         private int id;

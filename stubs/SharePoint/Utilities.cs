@@ -50,6 +50,11 @@ namespace Microsoft.SharePoint.Utilities
         {
             return HttpUtility.HtmlEncode(text);
         }
+
+        public static string UrlEncode(string text)
+        {
+            return System.Uri.EscapeDataString(text);
+        }
     }
 
     public static class SPHttpUtility

@@ -49,6 +49,9 @@ namespace Microsoft.SharePoint
         public SPSite Site { get { return site; } }
         public SPWeb Web { get { return site.RootWeb; } }
 
+        /// <summary>Whether the page is open in a page designer; never here.</summary>
+        public bool IsDesignTime { get { return false; } }
+
         /// <summary>The list the request is about: the List query parameter, or the list the path leads into; else null.</summary>
         public SPList List
         {
@@ -71,5 +74,15 @@ namespace Microsoft.SharePoint.WebControls
     {
         protected SPSite Site { get { return SPContext.Current.Site; } }
         protected SPWeb Web { get { return SPContext.Current.Web; } }
+
+        /// <summary>Ends the request with a script that closes the page's dialog as done
+        /// (window.frameElement.commitPopup, as the stand-in's dialogs offer it).</summary>
+        protected void SendResponseForPopUI()
+        {
+            Response.Clear();
+            Response.Write("<!DOCTYPE html><html><body><p>Done.</p><script type=\"text/javascript\">"
+                + "if (window.frameElement && window.frameElement.commitPopup) window.frameElement.commitPopup();</script></body></html>");
+            Response.End();
+        }
     }
 }

@@ -46,8 +46,8 @@ namespace Microsoft.SharePoint.WebControls
     }
 
     /// <summary>
-    /// Loads the controls that the features' Elements.xml files register for its ControlId
-    /// (Control elements with ControlSrc), the lowest Sequence first.
+    /// Loads the controls that the features' element manifests register for its ControlId
+    /// (Control elements with ControlSrc, or ControlClass and ControlAssembly), the lowest Sequence first.
     /// </summary>
     public class DelegateControl : Control
     {
@@ -58,11 +58,12 @@ namespace Microsoft.SharePoint.WebControls
         {
             base.OnInit(e);
             IEnumerable<XElement> registrations = Features.Elements("Control")
-                .Where(c => (string)c.Attribute("Id") == ControlId && c.Attribute("ControlSrc") != null)
+                .Where(c => (string)c.Attribute("Id") == ControlId && (c.Attribute("ControlSrc") != null || c.Attribute("ControlClass") != null))
                 .OrderBy(c => (int?)c.Attribute("Sequence") ?? 100);
             foreach (XElement registration in registrations.Take(AllowMultipleControls ? int.MaxValue : 1))
             {
-                Controls.Add(Page.LoadControl((string)registration.Attribute("ControlSrc")));
+                Controls.Add(registration.Attribute("ControlSrc") != null ? Page.LoadControl((string)registration.Attribute("ControlSrc"))
+                    : (Control)Activator.CreateInstance(Type.GetType((string)registration.Attribute("ControlClass") + ", " + (string)registration.Attribute("ControlAssembly"), true)));
             }
         }
     }
@@ -70,12 +71,10 @@ namespace Microsoft.SharePoint.WebControls
     /// <summary>The features laid out under the setup folder's TEMPLATE/FEATURES.</summary>
     internal static class Features
     {
+        /// <summary>The elements of that name in the element manifests of the features.</summary>
         internal static IEnumerable<XElement> Elements(string name)
         {
-            string folder = SPUtility.GetGenericSetupPath("TEMPLATE\\FEATURES");
-            if (!Directory.Exists(folder)) return new XElement[0];
-            return Directory.GetFiles(folder, "Elements.xml", SearchOption.AllDirectories)
-                .SelectMany(f => XDocument.Load(f).Root.Elements().Where(e => e.Name.LocalName == name));
+            return SPFeatureDefinition.All.SelectMany(d => d.Elements(name));
         }
     }
 }

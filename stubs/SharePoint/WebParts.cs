@@ -409,7 +409,7 @@ namespace Microsoft.SharePoint.WebPartPages
         protected override void Render(HtmlTextWriter writer)
         {
             SPWebPartManager manager = WebPartManager.GetCurrentWebPartManager(Page) as SPWebPartManager;
-            writer.Write("<div class=\"ms-WPZone\" id=\"" + ClientID + "\">");
+            writer.Write("<div class=\"ms-WPZone\" id=\"" + ClientID + "\" style=\"overflow: hidden\">");
             foreach (System.Web.UI.WebControls.WebParts.WebPart part in Controls.OfType<System.Web.UI.WebControls.WebParts.WebPart>())
             {
                 writer.Write("<div class=\"ms-WPHeader\"><span class=\"ms-WPTitle\">" + HttpUtility.HtmlEncode(part.Title) + "</span>");
@@ -631,12 +631,7 @@ namespace Microsoft.SharePoint
     }
 }
 
-// namespaces that the web parts' files import without using anything from them
-namespace Microsoft.SharePoint.Security
-{
-    internal class NamespaceOnly { }
-}
-
+// a namespace that the web parts' files import without using anything from it
 namespace Microsoft.SharePoint.Administration.Claims
 {
     internal class NamespaceOnly { }

@@ -37,7 +37,8 @@ namespace GraspTests
                 copy(feature, Path.Combine(setup, "TEMPLATE/FEATURES/GraspServiceApplication_" + Path.GetFileName(feature)));
             Directory.CreateDirectory(Path.Combine(web, "bin"));
             foreach (string dll in Directory.GetFiles(Path.Combine(Shell.Root, "002_GraspServiceApplication/bin/Debug/net48"), "*.dll")
-                .Concat(new[] { typeof(PageHost).Assembly.Location }))
+                .Concat(Directory.GetFiles(Path.GetDirectoryName(typeof(PageHost).Assembly.Location), "*.dll")
+                    .Where(f => Path.GetFileName(f).StartsWith("xunit.") || f == typeof(PageHost).Assembly.Location)))
                 File.Copy(dll, Path.Combine(web, "bin", Path.GetFileName(dll)));
             Environment.SetEnvironmentVariable("GRASP_SETUP_PATH", setup);
             host = (PageHost)ApplicationHost.CreateApplicationHost(typeof(PageHost), "/", web);

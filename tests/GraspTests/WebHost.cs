@@ -30,7 +30,8 @@ namespace GraspTests
             return html;
         }
 
-        /// <summary>The form's hidden fields and the given fields (and files), posted back by the button.</summary>
+        /// <summary>The form's hidden fields and the given fields (and files), posted back by the button
+        /// (none: by a script, with the fields __EVENTTARGET and __EVENTARGUMENT).</summary>
         public static HttpResponseMessage PostBack(string url, string html, string button, Dictionary<string, string> fields, string fileField = null, string file = null)
         {
             MultipartFormDataContent form = new MultipartFormDataContent();
@@ -39,7 +40,7 @@ namespace GraspTests
                 if (!fields.ContainsKey(m.Groups[1].Value)) form.Add(new StringContent(System.Net.WebUtility.HtmlDecode(m.Groups[2].Value)), m.Groups[1].Value);
             }
             foreach (KeyValuePair<string, string> field in fields) form.Add(new StringContent(field.Value), field.Key);
-            form.Add(new StringContent("x"), Name(html, button));
+            if (button != null) form.Add(new StringContent("x"), Name(html, button));
             if (file != null) form.Add(new ByteArrayContent(File.ReadAllBytes(file)), Name(html, fileField), Path.GetFileName(file));
             return Client.PostAsync(url, form).Result;
         }

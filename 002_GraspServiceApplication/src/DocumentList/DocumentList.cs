@@ -21,7 +21,6 @@ using System.Web.Services.Protocols;
 using rdf::VDS.RDF.Query;
 using Grasp.ServiceLibrary;
 using Grasp.ServiceLibrary.Client;
-using Grasp.ServiceLibrary.Services.NowShare;
 using Grasp.ServiceLibrary.QueryPrinters;
 using Grasp.ServiceLibrary.QueryDecorators;
 using System.Reflection;

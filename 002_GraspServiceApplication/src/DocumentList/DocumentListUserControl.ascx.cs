@@ -1,5 +1,4 @@
 extern alias rdf;
-using VDS = rdf::VDS;
 using System;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
@@ -103,7 +102,7 @@ namespace GraspServiceApplication.DocumentList
             qp.Options = QueryPrinterOptions;
             if(IncludeSubterms)
             {
-                qp.CommandOptions.Add("IncludeSubterms", "true");
+                qp.CommandOptions["IncludeSubterms"] = "true";
             }
 
 
@@ -131,9 +130,9 @@ namespace GraspServiceApplication.DocumentList
         private SparqlResultSet createResultSet(string termId)
         {
             SparqlResultSet rset = new SparqlResultSet();
-            VDS.RDF.Parsing.Handlers.ResultSetHandler rsh = new VDS.RDF.Parsing.Handlers.ResultSetHandler(rset);
+            rdf::VDS.RDF.Parsing.Handlers.ResultSetHandler rsh = new rdf::VDS.RDF.Parsing.Handlers.ResultSetHandler(rset);
 
-            VDS.RDF.Parsing.SparqlXmlParser parser = new VDS.RDF.Parsing.SparqlXmlParser();
+            rdf::VDS.RDF.Parsing.SparqlXmlParser parser = new rdf::VDS.RDF.Parsing.SparqlXmlParser();
 
             string xmlresult = string.Format(
 @"<?xml version=""1.0""?>

@@ -1024,9 +1024,9 @@ namespace GraspServiceApplication.SPARQLBDCModel
                         // can change or fail.
                         realValue = Double.Parse(keyValuePairs[1]) ;
                     } catch (FormatException){
-                        // A bad number becomes NaN rather than null, because a Double slot cannot
-                        // take null.
-                        realValue = Double.NaN;
+                        // An empty number (no number in the row) becomes null, the slot's 0, as
+                        // in ReadList.
+                        realValue = null;
                     }
                 }
                 else if (keyValuePairs[0].StartsWith("Boolean"))

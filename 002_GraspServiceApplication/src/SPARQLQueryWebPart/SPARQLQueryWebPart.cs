@@ -12,10 +12,8 @@ using System.Collections.Generic;
 using Microsoft.SharePoint.WebControls;
 using Grasp.ServiceLibrary;
 using System.Web.UI.WebControls;
-using Grasp.ServiceLibrary.QueryExecutors;
 using Microsoft.SharePoint.Utilities;
 using Grasp.ServiceLibrary.QueryPrinters;
-using Grasp.ServiceLibrary.Tool;
 using Grasp.ServiceLibrary.Drivers;
 
 namespace GraspServiceApplication.SPARQLQueryWebPart
@@ -336,9 +334,16 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
                 consumerParameters.Add(new ConsumerParameter(provider.ParameterName, ConsumerParameterCapabilities.SupportsMultipleValues | ConsumerParameterCapabilities.SupportsAllValue));
                 provider.SetConsumerParameters(new ReadOnlyCollection<ConsumerParameter>(consumerParameters));
 
-                // The provider's value collection is stored as it is. Unlike the other consumers,
-                // this one does not rerun the query.
+                // The provider's value collection is stored as it is; then the query is rerun, as
+                // by the other consumers (the host connects after the part's load, when the query
+                // has run without the filter's value).
                 _userValues.Add(provider.ParameterName, provider.ParameterValues);
+                SPARQLQueryWebPartUserControl myControl = Controls[0] as SPARQLQueryWebPartUserControl;
+                if (myControl != null)
+                {
+                    try { myControl.doQuery(myControl.Query, false); }
+                    catch (Exception ex) { myControl.setErrorText(SPEncode.HtmlEncode(ex.Message)); }
+                }
             }
         }
 

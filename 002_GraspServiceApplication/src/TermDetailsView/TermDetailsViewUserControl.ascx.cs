@@ -156,9 +156,10 @@ namespace GraspServiceApplication.TermDetailsView
                 selectedLanguage = CultureInfo.CurrentUICulture.LCID;
             }
 
-            // First throws InvalidOperationException when the term has no default label in the
-            // selected language. It does not fall back to another language.
-            tdv_term__prefered_content.Text = term.Labels.First(x => x.IsDefaultForLanguage && x.Language == selectedLanguage).Value;
+            // A term without a default label in the selected language shows the localized "none";
+            // it does not fall back to another language.
+            var preferred = term.Labels.FirstOrDefault(x => x.IsDefaultForLanguage && x.Language == selectedLanguage);
+            tdv_term__prefered_content.Text = preferred == null ? none : preferred.Value;
 
             // The query is lazy and is evaluated twice, once by the loop and once by Count below.
             // An empty result shows the localized "none" entry.

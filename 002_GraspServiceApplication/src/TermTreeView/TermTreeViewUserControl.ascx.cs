@@ -148,7 +148,7 @@ namespace GraspServiceApplication.TermTreeView
                 Page.ClientScript.RegisterClientScriptInclude("jquery.dynatree_init", "/~/_layouts/GraspServiceApplication/Scripts/termtreeview_webpart.js");
 
                 String url = SPContext.Current.Site.Url;
-                CssRegistration.Register(url + "/_layouts/SemanticSearch/Css/jquery.qtip.min.css");
+                CssRegistration.Register(url + "/_layouts/GraspServiceApplication/Css/jquery.qtip.min.css");
                 CssRegistration.Register(url + "/_layouts/GraspServiceApplication/Scripts/dynatree/ui.dynatree.css");
                 CssRegistration.Register(url + "/_layouts/GraspServiceApplication/Scripts/dynatree/jquery-ui-autocomplete.css");
             }

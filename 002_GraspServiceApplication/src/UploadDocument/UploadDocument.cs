@@ -190,10 +190,10 @@ namespace GraspServiceApplication.UploadDocument
         {
             base.ItemUpdating(properties);
 
-            // A true result, which also comes back when no HTTP context exists, ends the method
-            // here. Only a failed parse, which has already set Cancel and the redirect, goes on to
-            // the graph handling below.
-            if (checkForValidOntology(properties)) 
+            // A failed parse has already set Cancel and the redirect, so it ends the method here
+            // (as does a list without the content type); a valid file, or no HTTP context, goes on
+            // to the graph handling below.
+            if (!checkForValidOntology(properties)) 
             {
                 return;
             }

@@ -73,8 +73,9 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
             label.Text = (colonHeadings[0]);
             label.EnableViewState = true;
 
-            // second cell (type dropdown list).
+            // second cell (type dropdown list), named after its column so that it gets its posted choice.
             DropDownList typeSelector = CreateTypeDropDown();
+            typeSelector.ID = "bdc_type_" + colonHeadings[0];
             switch (colonHeadings[1])
             {
               case "Text":
@@ -338,6 +339,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
         label.EnableViewState = true;
         // right cell.
         DropDownList typeSelector = CreateTypeDropDown();
+        typeSelector.ID = "bdc_type_" + varname;
         typeSelector.SelectedIndex = typeProposals.ContainsKey(varname) ? typeProposals[varname] : 0;
         // create table.
         TableCell cell_label = new TableCell();

@@ -7,6 +7,7 @@ using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
+using Label = System.Web.UI.WebControls.Label;
 
 using Grasp.ServiceLibrary.Client;
 

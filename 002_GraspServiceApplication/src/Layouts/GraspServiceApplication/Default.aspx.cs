@@ -112,7 +112,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                     // Closes the dialog and tells the calling page that it finished.
                     base.SendResponseForPopUI();
                 }
-                catch (Exception ex) { Debug.WriteLine(ex.ToString()); throw; }
+                catch (Exception ex) { System.Diagnostics.Debug.WriteLine(ex.ToString()); throw; }
             }
         }
     }

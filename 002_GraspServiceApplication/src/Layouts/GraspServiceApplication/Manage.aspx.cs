@@ -14,7 +14,6 @@ using Grasp.ServiceLibrary.Tools;
 using Grasp.ServiceLibrary;
 using Grasp.ServiceLibrary.Client;
 using Grasp.ServiceLibrary.Maintenance;
-using Grasp.ServiceLibrary.Diagnostics;
 using Grasp.ServiceLibrary.Memcached;
 using General.Security;
 using System.Security;
@@ -277,6 +276,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                 SPARQLSettingsStorage.storePasswordForTS(this.ServiceApplication, this.gm_triplestore_password.Text);
             }
 
+            var licenseOK = true;
             if (!this.gm_uploadlicensepath.FileName.Equals(""))
             {
                 StreamReader input = new StreamReader(this.gm_uploadlicensepath.FileContent);
@@ -286,7 +286,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                 // keeps the earlier licence.
                 License l = License.Load(new System.IO.MemoryStream(bytes));
 
-                var licenseOK = checkLicense(l);
+                licenseOK = checkLicense(l);
                 if (licenseOK)
                 {
                     this.ServiceApplication.Properties["Grasp.LicenseText"] = content;
@@ -297,6 +297,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             // update bdc site deployment property
             var deploymentURL = this.bdc_sparql_site.SelectedItem.Value;
             SPFarm.Local.Properties["BCSDefaultDeploymentUrl"] = deploymentURL;
+            SPFarm.Local.Update();
 
             var sContext = SPServiceContext.Current;
             var gClient = new GraspClient(sContext);
@@ -306,7 +307,8 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
             updateMemcachedData();
 
-            Context.Response.Redirect(SPContext.Current.Site.Url.ToString() + "/_admin/ServiceApplications.aspx");
+            // a refused licence stays on the page, so that its label shows why
+            if (licenseOK) Context.Response.Redirect(SPContext.Current.Site.Url.ToString() + "/_admin/ServiceApplications.aspx");
         }
 
         public void btnConnectionTest_Click(object sender, EventArgs e)

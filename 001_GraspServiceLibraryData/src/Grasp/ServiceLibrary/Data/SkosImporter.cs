@@ -47,6 +47,7 @@ namespace Grasp.ServiceLibrary.Data
         public override void importTaxonomy(SPSite site, SPListItem item, bool ignoreConstraints)
         {
             importTaxonomy(site, item.File, ignoreConstraints);
+            recordDeployment(item);
         }
 
         public override void importTaxonomy(SPSite site, string fileName, bool ignoreConstraints)
@@ -62,6 +63,7 @@ namespace Grasp.ServiceLibrary.Data
         public override void updateTaxonomy(SPSite site, SPListItem item, bool ignoreConstraints, bool moveTerms, bool deleteObsoleteTerms, bool deleteManuallyCreatedTerms, bool deleteObsoleteLabels)
         {
             updateTaxonomy(site, item.File, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+            recordDeployment(item);
         }
 
         public override void updateTaxonomy(SPSite site, string fileName, bool ignoreConstraints, bool moveTerms, bool deleteObsoleteTerms, bool deleteManuallyCreatedTerms, bool deleteObsoleteLabels)
@@ -211,6 +213,8 @@ namespace Grasp.ServiceLibrary.Data
             }
 
             store.CommitAll();
+            importedTermStore = store.Name;
+            importedGroup = group.Name;
         }
 
         private void tryConcept(TermNode node, Action action)

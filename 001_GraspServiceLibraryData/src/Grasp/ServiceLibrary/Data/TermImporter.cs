@@ -17,6 +17,8 @@ namespace Grasp.ServiceLibrary.Data
         protected Guid termStoreId = Guid.Empty;
         protected Guid groupId = Guid.Empty;
         private List<string> errorMessages = new List<string>();
+        /// <summary>The term store and group of the last import.</summary>
+        protected string importedTermStore, importedGroup;
 
         protected TermImporter(string termStoreName, string groupName)
         {
@@ -31,6 +33,19 @@ namespace Grasp.ServiceLibrary.Data
         }
 
         public List<string> ErrorMessages { get { return errorMessages; } }
+
+        /// <summary>
+        /// Marks an ontology library item with the term store and group of the last import (its
+        /// fields DeployedToTermstore and DeployedToGroup, where it has them): the sync and the
+        /// import dialog read them.
+        /// </summary>
+        internal void recordDeployment(SPListItem item)
+        {
+            if (importedGroup == null || !item.Fields.ContainsField("DeployedToTermstore") || !item.Fields.ContainsField("DeployedToGroup")) return;
+            item["DeployedToTermstore"] = importedTermStore;
+            item["DeployedToGroup"] = importedGroup;
+            item.SystemUpdate(false);
+        }
 
         public abstract void importTaxonomy(SPSite site, SPListItem item, bool ignoreConstraints);
 

@@ -197,5 +197,12 @@ namespace Grasp.ServiceLibrary.Tools
             int at = text.IndexOf('=');
             return at < 0 ? new[] { text, "" } : new[] { text.Substring(0, at), text.Substring(at + 1) };
         }
+
+        /// <summary>The site collections of the content web applications (in getAllSites' order)
+        /// whose root web has the site content type of that name.</summary>
+        public static List<SPSite> getAllSitesWithCT(string contentTypeName)
+        {
+            return getAllSites(true).Where(site => site.RootWeb.ContentTypes[contentTypeName] != null).ToList();
+        }
     }
 }

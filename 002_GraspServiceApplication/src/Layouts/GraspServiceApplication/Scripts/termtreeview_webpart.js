@@ -50,9 +50,10 @@ GRASP.termTree = (function ($) {
         });
     }
 
-    // The groups of a store, or one group or term set with its root terms (getTermTreeRoot).
-    function root(termStoreId, groupId, termSetId) {
-        return call('getTermTreeRoot', { termStoreId: termStoreId, groupId: groupId || EMPTY, termSetId: termSetId || EMPTY, term: '' });
+    // The groups of a store, or one group or term set with its root terms; with a term name, the
+    // terms of that name (getTermTreeRoot).
+    function root(termStoreId, groupId, termSetId, term) {
+        return call('getTermTreeRoot', { termStoreId: termStoreId, groupId: groupId || EMPTY, termSetId: termSetId || EMPTY, term: term || '' });
     }
 
     // A term set, or the children of a term when termId is given (getTermTreeRootWithoutGroup).
@@ -79,7 +80,7 @@ GRASP.termTree = (function ($) {
 
     // Draws the tree into the element and returns it. options: termStoreId; root, an answer of
     // root, rootWithoutGroup, path or a search; termId, the term to show as active; pick(node), run
-    // when a node is double-clicked.
+    // when a node is double-clicked; click(node), when a node's title is clicked.
     function create(element, options) {
         $(element).fancytree({
             source: load(options.root),
@@ -93,6 +94,9 @@ GRASP.termTree = (function ($) {
                     if (n.data.termGuid === options.termId) { n.setActive(); return false; }
                 });
             },
+            click: function (event, data) {
+                if (options.click && data.targetType === 'title') options.click(data.node);
+            },
             dblclick: function (event, data) {
                 if (options.pick) options.pick(data.node);
                 return false;
@@ -103,3 +107,45 @@ GRASP.termTree = (function ($) {
 
     return { EMPTY: EMPTY, call: call, nodes: nodes, load: load, root: root, rootWithoutGroup: rootWithoutGroup, path: path, create: create };
 })(jQuery);
+
+/* The term tree web part (TermTreeViewUserControl.ascx): each part's tree is drawn from its hidden
+ * fields: the term store, group and term set, and a term (its id opens the tree down to it, a name
+ * shows the terms of that name). A term that was picked is shown opened and active. A click on a
+ * term writes its id into grasp_term_tree_view_guid and posts the page back when
+ * grasp_term_tree_dopostback says "true", so that the part passes the term to connected parts.
+ * Terms have tooltips (term_tooltip.js); the search box searches the store (searchTermTree). */
+jQuery(function ($) {
+    var T = GRASP.termTree, GUID = /^[0-9a-f]{8}(-[0-9a-f]{4}){3}-[0-9a-f]{12}$/i;
+    $('.grasp_term_tree_webpart').each(function () {
+        var part = $(this), tree = part.find('.grasp_term_tree'), message = part.find('.grasp_message');
+        function field(name) { return part.find('input[id$="' + name + '"]'); }
+        var store = field('grasp_term_tree_termstore').val(), group = field('grasp_term_tree_group').val(),
+            set = field('grasp_term_tree_termset').val(), term = field('grasp_term_tree_term').val(),
+            css = field('grasp_term_tree_css').val();
+        var termId = field('grasp_term_tree_view_guid').val() || (GUID.test(term) ? term : '');
+        if ($.trim(css)) tree.css($.parseJSON(css));
+
+        function pick(node) {
+            if (!node.data.termGuid) return;
+            field('grasp_term_tree_view_guid').val(node.data.termGuid);
+            if (field('grasp_term_tree_dopostback').val() === 'true') {
+                if (window.__doPostBack) __doPostBack('', ''); else part.closest('form').submit();
+            }
+        }
+
+        function draw(answer) {
+            if (tree.children().length) tree.fancytree('destroy');
+            message.text('');
+            T.load(answer).fail(function (error) { message.text(error); });
+            T.create(tree[0], { termStoreId: store, root: answer, termId: termId, click: pick });
+            if (GRASP.termTooltip) GRASP.termTooltip.attach(tree, store);
+        }
+
+        draw(termId ? T.path(store, set, termId) : T.root(store, group, set, term));
+        part.find('.grasp_term_tree_search_button').click(function () {
+            var text = $.trim(part.find('.grasp_term_tree_searchterm').val());
+            if (!text) return draw(T.root(store, group, set, GUID.test(term) ? '' : term));
+            draw(T.call('searchTermTree', { termStoreId: store, groupId: group, termSetId: set, term: GUID.test(term) ? '' : (term || ''), substring: text }));
+        });
+    });
+});

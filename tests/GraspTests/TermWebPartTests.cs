@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Taxonomy;
+using Xunit;
+
+namespace GraspTests
+{
+    /// <summary>The term tree and term details web parts on their pages, served in this process.</summary>
+    public class TermWebPartTests
+    {
+        private const string Browser = "_layouts/GraspServiceApplication/TermTreeBrowserForSite.aspx";
+        private readonly SPSite site = TestFarm.NewFarm();
+        private readonly TermStore store;
+        private readonly Group group;
+        private readonly TermSet set;
+        private readonly Term dog;
+
+        public TermWebPartTests()
+        {
+            store = new TaxonomySession(site).TermStores[0];
+            group = store.CreateGroup("Nature");
+            set = group.CreateTermSet("Animals");
+            Term mammal = set.CreateTerm("Mammal", 1033);
+            dog = mammal.CreateTerm("Dog", 1033);
+            dog.CreateTerm("Puppy", 1033);
+            dog.CreateLabel("Doggy", 1033, false);
+            dog.SetDescription("A barking mammal", 1033);
+            dog.SetCustomProperty("uri", "http://example.org/dog");
+            store.CommitAll();
+        }
+
+        private static List<string> options(string html, string listId)
+        {
+            string list = System.Text.RegularExpressions.Regex.Match(html, "<select[^>]*id=\"[^\"]*" + listId + "\"[^>]*>(.*?)</select>",
+                System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+            return System.Text.RegularExpressions.Regex.Matches(list, "<option[^>]*>([^<]*)</option>").Cast<System.Text.RegularExpressions.Match>()
+                .Select(m => System.Web.HttpUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+        }
+
+        [Fact]
+        public void TermPickedInTheTreeShowsInTheConnectedDetails()
+        {
+            string html = PageHost.Get(Browser);
+            Assert.Equal("true", PageHost.Value(html, "grasp_term_tree_dopostback"));
+            Assert.Equal("", PageHost.Value(html, "tdv_term__prefered_content"));
+
+            // the tree's script writes the picked term's id into the hidden field and posts back
+            html = PageHost.PostBack(Browser, html, new Dictionary<string, string> { { PageHost.Name(html, "grasp_term_tree_view_guid"), dog.Id.ToString() } });
+
+            Assert.Equal("Dog", PageHost.Value(html, "tdv_term__prefered_content"));
+            Assert.Contains(">Managed Metadata Service<", html);
+            Assert.Contains(">Nature<", html);
+            Assert.Contains(">Animals<", html);
+            Assert.Equal(new[] { "Doggy" }, options(html, "tdv_alternative_labels_content"));
+            Assert.Contains("A barking mammal", html);
+            Assert.Equal(new[] { "Mammal" }, options(html, "tdv_parents_content"));
+            Assert.Equal(new[] { "Puppy" }, options(html, "tdv_children_content"));
+            Assert.Contains("http://example.org/dog", html);
+        }
+
+        private static string editWebPart(string url, string part)
+        {
+            string html = PageHost.Get(url);
+            return PageHost.PostBack(url, html, new Dictionary<string, string> { { "__EVENTTARGET", "ctl00$m" }, { "__EVENTARGUMENT", part } });
+        }
+
+        private void activateGraspFeature()
+        {
+            Environment.SetEnvironmentVariable("GRASP_SETUP_PATH", PageHost.Setup);
+            string output;
+            Assert.True(Shell.Run(out output, "Enable-SPFeature", "GraspServiceApplication_Grasp", "-Url", TestFarm.PortalUrl) == 0, output);
+        }
+
+        [Fact]
+        public void TreeToolPartKeepsStoreGroupTermSetTermVariableAndPostback()
+        {
+            activateGraspFeature();
+            const string page = "_layouts/webpartpage.aspx?parts=TermTreeView";
+            string html = editWebPart(page, "TermTreeView_0");
+            Assert.Contains("TermTreeView Webpart settings", html);
+
+            html = PageHost.PostBack(page, html, new Dictionary<string, string> {
+                { PageHost.Name(html, "$ToolPart2termstore"), store.Id.ToString() }, { PageHost.Name(html, "$ToolPart2group"), group.Id.ToString() },
+                { PageHost.Name(html, "$ToolPart2termset"), set.Id.ToString() }, { PageHost.Name(html, "$ToolPart2term"), "Dog" },
+                { PageHost.Name(html, "$ToolPart2filtervariable"), "Animal" }, { "MSOTlPn_Button", "OK" } });
+            Assert.DoesNotContain("TermTreeView Webpart settings", html);
+
+            html = PageHost.Get(page);
+            Assert.Equal(store.Id.ToString(), PageHost.Value(html, "grasp_term_tree_termstore"));
+            Assert.Equal(group.Id.ToString(), PageHost.Value(html, "grasp_term_tree_group"));
+            Assert.Equal(set.Id.ToString(), PageHost.Value(html, "grasp_term_tree_termset"));
+            Assert.Equal("Dog", PageHost.Value(html, "grasp_term_tree_term"));
+            Assert.Equal("false", PageHost.Value(html, "grasp_term_tree_dopostback"));
+            html = editWebPart(page, "TermTreeView_0");
+            Assert.Equal("Animal", PageHost.Value(html, "grasp_treeview_webpart_filter_variable_name"));
+
+            html = PageHost.PostBack(page, html, new Dictionary<string, string> {
+                { PageHost.Name(html, "$ToolPart2doPostback"), "on" }, { "MSOTlPn_Button", "Apply" } });
+            Assert.Equal("true", PageHost.Value(html, "grasp_term_tree_dopostback"));
+            Assert.Equal("true", PageHost.Value(PageHost.Get(page), "grasp_term_tree_dopostback"));
+        }
+
+        [Fact]
+        public void DetailsToolPartKeepsItsVariable()
+        {
+            activateGraspFeature();
+            const string page = "_layouts/webpartpage.aspx?parts=TermDetailsView";
+            string html = editWebPart(page, "TermDetailsView_0");
+            Assert.Equal("TermNode", PageHost.Value(html, "grasp_treeviewdetails_webpart_filter_variable_name"));
+
+            PageHost.PostBack(page, html, new Dictionary<string, string> { { PageHost.Name(html, "$ToolPart2variable"), "Animal" }, { "MSOTlPn_Button", "OK" } });
+
+            html = editWebPart(page, "TermDetailsView_0");
+            Assert.Equal("Animal", PageHost.Value(html, "grasp_treeviewdetails_webpart_filter_variable_name"));
+        }
+
+        [Fact]
+        public void GraspFeatureFillsTheGalleryAndItsDeactivationEmptiesIt()
+        {
+            activateGraspFeature();
+            SPList gallery = new SPSite(TestFarm.PortalUrl).RootWeb.GetCatalog(SPListTemplateType.WebPartCatalog);
+            Assert.Equal(new[] { "DocumentList.webpart", "SPARQLQueryWebPart.webpart", "TermDetailsView.webpart", "TermTreeView.webpart" },
+                gallery.Items.Select(i => i.Name).OrderBy(n => n));
+
+            string output;
+            Assert.True(Shell.Run(out output, "Disable-SPFeature", "GraspServiceApplication_Grasp", "-Url", TestFarm.PortalUrl, "-Confirm:$false") == 0, output);
+
+            Assert.Equal(0, new SPSite(TestFarm.PortalUrl).RootWeb.GetCatalog(SPListTemplateType.WebPartCatalog).ItemCount);
+            Assert.Null(new SPSite(TestFarm.PortalUrl).Features[new Guid("f56916c7-dbef-4a47-b605-5b66a2c6d08b")]);
+        }
+    }
+}
