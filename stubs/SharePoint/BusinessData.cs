@@ -60,9 +60,23 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
         private AdministrationMetadataCatalog(SPWebApplication webApplication) : base("BDC", webApplication) { }
 
         /// <summary>The catalog of the web application of the site at siteUrl (one of the farm's sites).</summary>
+        /// <summary>
+        /// The catalog of the web application of the site at siteUrl; an address that leads to no
+        /// site of the farm is taken to mean the site that the setting GRASP_BDC_CATALOG_URL names
+        /// (default: the portal).
+        /// </summary>
         public static AdministrationMetadataCatalog GetCatalog(string siteUrl)
         {
-            SPWebApplication webApplication = new SPSite(siteUrl).WebApplication;
+            SPSite site;
+            try
+            {
+                site = new SPSite(siteUrl);
+            }
+            catch (FileNotFoundException)
+            {
+                site = new SPSite(SPFarm.Setting("GRASP_BDC_CATALOG_URL", SPFarm.Setting("GRASP_PORTAL_URL", "http://127.0.0.1:8080/")));
+            }
+            SPWebApplication webApplication = site.WebApplication;
             AdministrationMetadataCatalog catalog = SPFarm.Local.Objects.OfType<AdministrationMetadataCatalog>().FirstOrDefault(c => c.Parent == webApplication);
             if (catalog == null)
             {

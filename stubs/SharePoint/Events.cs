@@ -12,13 +12,9 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public enum SPEventReceiverType
-    {
-        ItemAdding = 1, ItemUpdating = 2, ItemDeleting = 3, ItemCheckingIn = 4, ItemCheckingOut = 5, ItemUncheckingOut = 6,
-        ItemAdded = 10001, ItemUpdated = 10002,
-    }
+    public enum SPEventReceiverType { ItemAdding = 1, ItemUpdating = 2, ItemAdded = 10001, ItemUpdated = 10002 }
 
-    public enum SPEventReceiverStatus { Continue, CancelNoError, CancelWithError, CancelWithRedirectUrl }
+    public enum SPEventReceiverStatus { Continue, CancelWithError, CancelWithRedirectUrl }
 
     public class SPItemEventReceiver
     {
@@ -34,26 +30,22 @@ namespace Microsoft.SharePoint
 
     public class SPItemEventProperties
     {
-        internal SPItemEventProperties(SPEventReceiverType eventType, SPList list, SPListItem item, string url)
+        private readonly SPListItem item;
+
+        internal SPItemEventProperties(SPList list, SPListItem item, string url)
         {
-            EventType = eventType;
             List = list;
-            ListItem = item;
-            BeforeUrl = AfterUrl = url;
+            this.item = item;
+            BeforeUrl = url;
             Status = SPEventReceiverStatus.Continue;
         }
 
-        public SPEventReceiverType EventType { get; private set; }
         public SPList List { get; private set; }
         public string ListTitle { get { return List.Title; } }
-        public Guid ListId { get { return List.ID; } }
-        /// <summary>The item; null before it is added.</summary>
-        public SPListItem ListItem { get; private set; }
-        public int ListItemId { get { return ListItem == null ? 0 : ListItem.ID; } }
-        /// <summary>The file's address below the web, before and after the event (the same here).</summary>
+        /// <summary>The item's id; 0 before it is added.</summary>
+        public int ListItemId { get { return item == null ? 0 : item.ID; } }
+        /// <summary>The file's address below the web.</summary>
         public string BeforeUrl { get; private set; }
-        public string AfterUrl { get; private set; }
-        public string WebUrl { get { return List.ParentWeb.Url; } }
         /// <summary>The web's server-relative address without its last '/' ("" for a root web).</summary>
         public string RelativeWebUrl { get { return new Uri(List.ParentWeb.Url).AbsolutePath.TrimEnd('/'); } }
         public bool Cancel { get; set; }
@@ -75,7 +67,7 @@ namespace Microsoft.SharePoint
         internal static void Fire(SPList list, SPEventReceiverType type, SPListItem item, string url)
         {
             SPSite site = list.ParentWeb.Site;
-            var receivers = site.Features.SelectMany(f => f.Definition.Elements("Receivers"))
+            var receivers = SPFeatureDefinition.All.Where(d => site.Features[d.Id] != null).SelectMany(d => d.Elements("Receivers"))
                 .Where(r => (string)r.Attribute("ListTemplateId") == ((int)list.BaseTemplate).ToString())
                 .SelectMany(r => r.Elements(Sp + "Receiver"))
                 .Where(r => (string)r.Element(Sp + "Type") == type.ToString())
@@ -84,7 +76,7 @@ namespace Microsoft.SharePoint
             {
                 Type receiverType = Type.GetType((string)receiver.Element(Sp + "Class") + ", " + (string)receiver.Element(Sp + "Assembly"), true);
                 SPItemEventReceiver instance = (SPItemEventReceiver)Activator.CreateInstance(receiverType);
-                SPItemEventProperties properties = new SPItemEventProperties(type, list, item, url);
+                SPItemEventProperties properties = new SPItemEventProperties(list, item, url);
                 typeof(SPItemEventReceiver).GetMethod(type.ToString()).Invoke(instance, new object[] { properties });
                 if (!properties.Cancel || (int)type > 10000) continue;
                 if (properties.Status == SPEventReceiverStatus.CancelWithRedirectUrl && HttpContext.Current != null)

@@ -299,14 +299,17 @@ namespace Microsoft.SharePoint.Administration
         }
 
         /// <summary>A new farm: the portal and Central Administration web applications, each
-        /// with its root site, and the managed metadata service with its term store and database.</summary>
+        /// with its root site (titled "Portal", "Central Administration"), and the managed
+        /// metadata service with its term store and database.</summary>
         private static SPFarm Provision()
         {
             SPFarm farm = new SPFarm();
             SPWebApplication portal = new SPWebApplication("SharePoint - 80", farm, false);
             portal.Sites.Add(new SPSite(portal, Setting("GRASP_PORTAL_URL", "http://127.0.0.1:8080/")));
+            portal.Sites[0].RootWeb.Title = "Portal";
             SPWebApplication admin = new SPWebApplication("SharePoint Central Administration v4", farm, true);
             admin.Sites.Add(new SPSite(admin, Setting("GRASP_CA_URL", "http://127.0.0.1:8081/")));
+            admin.Sites[0].RootWeb.Title = "Central Administration";
             farm.webApplications.Add(portal);
             farm.webApplications.Add(admin);
 

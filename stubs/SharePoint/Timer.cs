@@ -1,7 +1,8 @@
 // Stand-in for SharePoint 2010's timer (Microsoft.SharePoint.Administration): job definitions with
 // their one-time schedules, kept in the farm (see README), and the timer service, which runs in the
-// web host: every few seconds (GRASP_TIMER_INTERVAL, default 5) it runs the Execute of each job
-// whose one-time schedule is due, once, and then removes the job, as SharePoint does with one-time jobs.
+// web host: every few seconds (GRASP_TIMER_INTERVAL, default 5; 0: no timer) it runs the Execute of
+// each job whose one-time schedule is due, once, and then removes the job, as SharePoint does with
+// one-time jobs.
 using System;
 using System.Linq;
 using System.Threading;
@@ -20,10 +21,10 @@ namespace Microsoft.SharePoint.Administration
             this.time = time;
         }
 
-        public DateTime Time { get { return time; } set { time = value; } }
+        public DateTime Time { get { return time; } }
     }
 
-    public enum SPJobLockType { None, ContentDatabase, Job }
+    public enum SPJobLockType { Job }
 
     /// <summary>A timer job of a web application; Update saves it with its schedule.</summary>
     public class SPJobDefinition : SPPersistedObject
@@ -40,7 +41,6 @@ namespace Microsoft.SharePoint.Administration
 
         public string Title { get { return title ?? Name; } set { title = value; } }
         public SPSchedule Schedule { get { return schedule; } set { schedule = value; } }
-        public SPWebApplication WebApplication { get { return Parent as SPWebApplication; } }
 
         public virtual void Execute(Guid targetInstanceId) { }
     }
@@ -72,8 +72,8 @@ namespace Microsoft.SharePoint.Administration
         {
             lock (typeof(SPTimerService))
             {
-                if (timer != null) return;
                 int seconds = int.Parse(SPFarm.Setting("GRASP_TIMER_INTERVAL", "5"));
+                if (timer != null || seconds <= 0) return;
                 timer = new Timer(_ => RunDueJobs(), null, seconds * 1000, seconds * 1000);
             }
         }

@@ -523,6 +523,8 @@ namespace Microsoft.SharePoint.WebPartPages
         protected override void Render(HtmlTextWriter writer)
         {
             writer.Write("<input type=\"hidden\" name=\"" + ModeField + "\" value=\"" + DisplayMode.Name + "\" />");
+            // as SharePoint's pages post it: empty in browse mode, "1" while a part is edited
+            writer.Write("<input type=\"hidden\" name=\"MSOLayout_InDesignMode\" value=\"" + (DisplayMode == EditDisplayMode ? "1" : "") + "\" />");
             writer.Write("<input type=\"hidden\" name=\"" + SelectedField + "\" value=\"" + HttpUtility.HtmlAttributeEncode(selectedId) + "\" />");
             base.Render(writer);
         }

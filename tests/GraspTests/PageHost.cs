@@ -41,6 +41,8 @@ namespace GraspTests
                     .Where(f => Path.GetFileName(f).StartsWith("xunit.") || f == typeof(PageHost).Assembly.Location)))
                 File.Copy(dll, Path.Combine(web, "bin", Path.GetFileName(dll)));
             Environment.SetEnvironmentVariable("GRASP_SETUP_PATH", setup);
+            // no timer service here: it would run the test farms' jobs behind the tests' backs
+            Environment.SetEnvironmentVariable("GRASP_TIMER_INTERVAL", "0");
             host = (PageHost)ApplicationHost.CreateApplicationHost(typeof(PageHost), "/", web);
             return host;
         }

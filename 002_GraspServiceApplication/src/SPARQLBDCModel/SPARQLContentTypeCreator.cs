@@ -1,6 +1,4 @@
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
-using Grasp.ServiceLibrary.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,30 +7,17 @@ using SharePointBCS = Microsoft.SharePoint.BusinessData.Administration.Client;
 namespace GraspServiceApplication.SPARQLBDCModel
 {
     /// <summary>
-    /// Creates a BCS model and entity for one query through the administration API, in the
-    /// catalog of the site that the SPARQLBDCModel feature deploys to.
+    /// Creates a BCS model and entity for one query through the administration API. The catalog
+    /// address is fixed in code.
     /// </summary>
     class SPARQLContentTypeCreator
     {
-        /// <summary>
-        /// The farm property BCSDefaultDeploymentUrl when it is set, else the first portal site (as
-        /// the SPARQLBDCModel feature's receiver chooses).
-        /// </summary>
-        static string CatalogUrl
-        {
-            get
-            {
-                object url = SPFarm.Local.Properties["BCSDefaultDeploymentUrl"];
-                return url != null && url.ToString() != "" ? url.ToString() : GraspTools.getAllSites(true).First().Url;
-            }
-        }
-
         /// <summary>
         /// Deletes every model that GetModels returns for this name.
         /// </summary>
         static void RemoveModel(string modelName)
         {
-            var bdc = SharePointBCS.AdministrationMetadataCatalog.GetCatalog(CatalogUrl);
+            var bdc = SharePointBCS.AdministrationMetadataCatalog.GetCatalog("http://bcs-server.example:4711/");
             var models = bdc.GetModels(modelName);
             foreach (var model in models)
             {
@@ -47,7 +32,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
         /// </summary>
         public static void createModel(string name, string endPointURL, string queryText, string variableMapping)
         {
-            var bdc = SharePointBCS.AdministrationMetadataCatalog.GetCatalog(CatalogUrl);
+            var bdc = SharePointBCS.AdministrationMetadataCatalog.GetCatalog("http://bcs-server.example:4711/");
 
             // The LobSystem is borrowed from an already deployed "SPARQLBDCModel" model. First
             // throws if that model does not reference a LobSystem with that name.

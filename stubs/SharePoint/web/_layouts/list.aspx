@@ -61,7 +61,7 @@
             return;
         }
         List<SPField> fields = list.Fields.ToList();
-        Items.Rows.Add(row(new[] { "Name", "URL" }.Concat(fields.Select(f => HttpUtility.HtmlEncode(f.Title))).Concat(new[] { "" }).ToArray()));
+        Items.Rows.Add(row(new[] { "Name", "", "URL" }.Concat(fields.Select(f => HttpUtility.HtmlEncode(f.Title))).ToArray()));
         List<XElement> menu = actions().ToList();
         foreach (SPListItem item in list.Items)
         {
@@ -71,8 +71,8 @@
                 string url = ((string)a.Element(a.Name.Namespace + "UrlAction").Attribute("Url")).Replace("{ItemId}", item.ID.ToString()).Replace("{ListId}", list.ID.ToString("B"));
                 return "<div class=\"ms-MenuUIULItem\" text=\"" + title + "\"><a href=\"" + HttpUtility.HtmlAttributeEncode(url) + "\">" + title + "</a></div>";
             }));
-            Items.Rows.Add(row(new[] { HttpUtility.HtmlEncode(item.Name), HttpUtility.HtmlEncode(web.Url + "/" + item.Url) }
-                .Concat(fields.Select(f => HttpUtility.HtmlEncode(Convert.ToString(item[f.InternalName])))).Concat(new[] { links }).ToArray()));
+            Items.Rows.Add(row(new[] { HttpUtility.HtmlEncode(item.Name), links, HttpUtility.HtmlEncode(web.Url + "/" + item.Url) }
+                .Concat(fields.Select(f => HttpUtility.HtmlEncode(Convert.ToString(item[f.InternalName])))).ToArray()));
         }
     }
 

@@ -11,9 +11,8 @@ namespace Grasp.ServiceLibrary.Tools
     /// <summary>
     /// An ontology read from its file, in any RDF syntax that dotNetRdf reads (the syntax is
     /// guessed from the content): its IRI (the owl:Ontology, else the skos:ConceptScheme, the first
-    /// by IRI), title,
-    /// version, documentation, syntax, and the numbers of its triples, classes, properties and
-    /// individuals. Content that is no RDF, or holds no triple, throws.
+    /// by IRI), title, version, documentation, syntax, and the numbers of its triples, classes,
+    /// properties and individuals. Content that is no RDF, or holds no triple, throws.
     /// </summary>
     public class OntologyMetadata
     {

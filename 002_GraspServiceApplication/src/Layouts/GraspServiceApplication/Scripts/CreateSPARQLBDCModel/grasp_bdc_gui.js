@@ -1,9 +1,9 @@
 /* The BDC model page (CreateSPARQLBDCModel.aspx). ASPNETObjs holds the page's controls as jQuery
  * objects, named as in the page's code, and the query editor bdc_cm_sparql (CodeMirror, which
  * writes the query back into its text area when the form posts). The buttons post back; here the
- * endpoint URL is checked (GRASP.BDC, bdc_sparql.js) when the page opens and when it changes, the
- * "no results" texts show only while there is no response, and the model file can be asked for
- * only when there are columns to type. */
+ * endpoint URL is checked (GRASP.BDC, bdc_sparql.js) when the page opens and when it changes, and
+ * the results' count, the raw response and the model file are offered only while there are
+ * columns to type; else the "no results" texts show. */
 var GRASP = GRASP || {};
 GRASP.BDC_GUI = function (ASPNETObjs) {
     var o = ASPNETObjs;
@@ -20,11 +20,13 @@ GRASP.BDC_GUI = function (ASPNETObjs) {
     }
 
     this.init = function () {
-        var answered = jQuery.trim(o.bdc_sparqlxml_results.val()) !== '';
+        // the last query answered when its columns are there to type (a failed one clears them)
+        var answered = o.bdc_variable_mapping.find('select').length > 0;
         o.bdc_no_results_text.toggle(!answered);
         o.bdc_no_results_text2.toggle(!answered);
         o.bdc_sparqlxml_results.toggle(answered);
-        o.bdc_createBDCFile.prop('disabled', o.bdc_variable_mapping.find('select').length === 0);
+        if (!answered) o.bdc_result_info.text('');
+        o.bdc_createBDCFile.prop('disabled', !answered);
         o.bdc_endpoint_url.change(checkEndpoint);
         checkEndpoint();
     };
