@@ -48,12 +48,12 @@ namespace GraspTests
         }
 
         [Fact]
-        public void WithoutGroupNameANewGroupIsNamedAfterTheFile()
+        public void WithoutGroupNameANewGroupIsNamedAfterTheOntology()
         {
             new SkosImporter("Managed Metadata Service", "").importTaxonomy(site, Sample, false);
             new SkosImporter("Managed Metadata Service", "").importTaxonomy(site, Sample, false);
 
-            Assert.Equal(new[] { "sample", "sample (2)" }, store().Groups.Select(g => g.Name));
+            Assert.Equal(new[] { "Animals", "Animals (2)" }, store().Groups.Select(g => g.Name));
             Assert.Throws<ArgumentException>(() => new SkosImporter("No such store", "G").importTaxonomy(site, Sample, false));
         }
 

@@ -140,7 +140,8 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
         void UploadButton_Click(object sender, EventArgs e)
         {
             //Upload file and save to local directory
-            String damnedPath = Path.GetTempFileName();
+            // under the upload's own name, which the TBX import gives its term set
+            String damnedPath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, Path.GetFileName(FileUpload.FileName));
             // The importers read from a path, so the upload is first written to a temp file.
             FileUpload.SaveAs(damnedPath);
 

@@ -176,7 +176,8 @@ namespace Grasp.ServiceLibrary.Data
             int numOfConcepts;
             List<TermNode> nodes = readTermHierarchy(g, out numOfConcepts).ToList();
             TermStore store = findTermStore(site);
-            Group group = findGroup(store, Path.GetFileNameWithoutExtension(sourceName));
+            string firstScheme = nodes.Select(n => n.SchemeUri).Where(u => u != null).OrderBy(u => u, StringComparer.Ordinal).FirstOrDefault();
+            Group group = findGroup(store, firstScheme != null ? title(g, firstScheme, store.DefaultLanguage) : Path.GetFileNameWithoutExtension(sourceName));
 
             Dictionary<string, Term> terms = new Dictionary<string, Term>();
             foreach (Term t in group.TermSets.SelectMany(s => s.GetAllTerms()).Where(t => t.CustomProperties.ContainsKey("uri")))
@@ -315,7 +316,8 @@ namespace Grasp.ServiceLibrary.Data
             return store;
         }
 
-        /// <summary>The named group, created when missing; without a name a new group named after the source.</summary>
+        /// <summary>The named group, created when missing; without a name a new group named after the
+        /// ontology (its first concept scheme, else its file).</summary>
         private Group findGroup(TermStore store, string sourceName)
         {
             Group group = groupId != Guid.Empty
