@@ -34,22 +34,23 @@ namespace GraspTests
         }
 
         [Fact]
-        public void ExportDialogDownloadsTheTermSetInTheChosenFormat()
+        public void ExportDialogDownloadsTheChosenGroupInTheChosenFormat()
         {
             SPSite site = WebHost.Farm();
             string name = "Export " + Guid.NewGuid().ToString("N").Substring(0, 6);
             new SkosImporter("Managed Metadata Service", name).importTaxonomy(site, SkosImporterTests.Sample, false);
             TermStore store = new TaxonomySession(site).TermStores[0];
-            string url = TestFarm.PortalUrl + Layouts + "TermStoreExportDialog.aspx?termstore=" + store.Id + "&group=" + Uri.EscapeDataString(name) + "&termset=Animals";
+            string url = TestFarm.PortalUrl + Layouts + "TermStoreExportDialog.aspx?termstore=" + store.Id + "&group=" + Uri.EscapeDataString(name);
 
             string html = WebHost.Get(url);
+            Assert.DoesNotMatch("ts_dialog_export_submitbutton\"[^>]*disabled", html);
             HttpResponseMessage response = WebHost.PostBack(url, html, "ts_dialog_export_submitbutton",
                 new Dictionary<string, string> { { WebHost.Name(html, "ts_dialog_format"), "TURTLE" } });
 
             Assert.EndsWith(".ttl", response.Content.Headers.ContentDisposition?.FileName ?? response.Headers.ToString().Split('\n').First(l => l.Contains("filename")).Trim());
             string skos = response.Content.ReadAsStringAsync().Result;
             Assert.Contains("http://example.org/dog", skos);
-            Assert.DoesNotContain("http://example.org/tree", skos);
+            Assert.Contains("http://example.org/tree", skos);
         }
     }
 }

@@ -101,7 +101,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
 
                         string grasp_please_select = SPUtility.GetLocalizedString("$Resources:grasp_please_select", "Grasp_ServiceApplication",
                             Microsoft.SharePoint.SPContext.Current.Web.Language);
-                        ts_dialog_export_submitbutton.Enabled = !(grasp_please_select == termstore_name || grasp_please_select == group_name ||
+                        ts_dialog_export_submitbutton.Enabled = !(grasp_please_select == termstore_name && grasp_please_select == group_name &&
                             grasp_please_select == termset_name);
 
                         if (grasp_please_select == termstore_name)
