@@ -316,7 +316,6 @@ namespace Microsoft.SharePoint
         public Guid Id { get { return id; } }
         public string Title { get { return title; } set { title = value; } }
         public string InternalName { get { return internalName; } }
-        public string StaticName { get { return internalName; } }
         public SPFieldType Type { get { return type; } }
     }
 

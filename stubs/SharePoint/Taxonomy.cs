@@ -124,11 +124,6 @@ namespace Microsoft.SharePoint.Taxonomy
             return group;
         }
 
-        public Group GetGroup(Guid id)
-        {
-            return groups.FirstOrDefault(g => g.Id == id);
-        }
-
         public TermSet GetTermSet(Guid id)
         {
             return AllTermSets.FirstOrDefault(s => s.Id == id);
@@ -239,7 +234,6 @@ namespace Microsoft.SharePoint.Taxonomy
     {
         private Group group;
         private string description = "";
-        private string contact = "";
 
         internal TermSet(Group group, string name, Guid id) : base(name, id)
         {
@@ -250,7 +244,6 @@ namespace Microsoft.SharePoint.Taxonomy
         internal override TermSet OwningTermSet { get { return this; } }
         public Group Group { get { return group; } }
         public string Description { get { return description; } set { description = value ?? ""; Touch(); } }
-        public string Contact { get { return contact; } set { contact = value ?? ""; Touch(); } }
 
         /// <summary>The term set's terms at every level, parents before children.</summary>
         internal IEnumerable<Term> AllTerms
@@ -337,11 +330,6 @@ namespace Microsoft.SharePoint.Taxonomy
         {
             Label label = labels.FirstOrDefault(l => l.IsDefaultForLanguage && l.Language == lcid);
             return label == null ? null : label.Value;
-        }
-
-        public LabelCollection GetAllLabels(int lcid)
-        {
-            return new LabelCollection(labels.Where(l => l.Language == lcid));
         }
 
         public Label CreateLabel(string labelName, int lcid, bool isDefault)
