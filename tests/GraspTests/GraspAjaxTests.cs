@@ -49,6 +49,10 @@ namespace GraspTests
             Assert.Equal(new[] { "Animals", "Plants" }, root["children"][0]["children"].Select(s => (string)s["title"]));
 
             string animals = (string)root["children"][0]["children"][0]["termSetGuid"];
+            termStore().CreateGroup("A first group");
+            termStore().CommitAll();
+            JObject set = JObject.Parse(GraspAjax.getTermTreeRoot(store, empty, animals, ""));
+            Assert.Equal(new[] { "Animal" }, set["children"][0]["children"].Select(t => (string)t["title"]));
             JObject roots = JObject.Parse(GraspAjax.getTermTreeChildren(store, animals, empty));
             Assert.Equal(new[] { "Animal" }, roots["children"].Select(t => (string)t["title"]));
             JObject children = JObject.Parse(GraspAjax.getTermTreeChildren(store, empty, id("Animal")));

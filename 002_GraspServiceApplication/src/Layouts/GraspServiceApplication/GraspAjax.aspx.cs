@@ -387,7 +387,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             //// when empty then the termsetId is used to optimize the finding of the active path in the dynatree
             else if (!termSetId.Equals(Guid.Empty.ToString()))
             {
-                TermSetTreeNode tsNode = (TermSetTreeNode)termstoreNode.getFirstChild().getFirstChild();
+                TermSetTreeNode tsNode = (TermSetTreeNode)termstoreNode.children.Select(g => g.getFirstChild()).First(t => t != null);
                 TermSet termSet = termStore.GetTermSet(new Guid(termSetId));
                 foreach (Term itterm in termSet.Terms)
                 {
