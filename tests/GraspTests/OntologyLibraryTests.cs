@@ -24,8 +24,6 @@ namespace GraspTests
     public class OntologyLibraryTests : IDisposable
     {
         private const string LibraryName = "GRASP ontologies";
-        private static readonly string SparqlUrl = Environment.GetEnvironmentVariable("GRASP_SPARQL_URL") ?? "http://127.0.0.1:8890/sparql";
-        private static readonly string Password = Environment.GetEnvironmentVariable("GRASP_VIRTUOSO_PASSWORD") ?? "dba";
         private readonly string id = Guid.NewGuid().ToString("N").Substring(0, 8);
         private readonly List<string> files = new List<string>(), groups = new List<string>();
 
@@ -59,21 +57,9 @@ namespace GraspTests
                 application = (GraspServiceApplication)farm.GetObject(new Guid(new GraspClient(SPServiceContext.GetContext(new SPSite(TestFarm.PortalUrl))).GetGraspSAGUID()));
             }
             catch (InvalidOperationException) { }
-            if (application == null)
-            {
-                GraspService service = farm.Services.GetValue<GraspService>() ?? new GraspService(farm);
-                service.Update();
-                GraspServiceProxy serviceProxy = farm.ServiceProxies.GetValue<GraspServiceProxy>() ?? new GraspServiceProxy(farm);
-                serviceProxy.Update(true);
-                application = new GraspServiceApplication("Grasp", service, new SPIisWebServiceApplicationPool("Grasp"));
-                application.Provision();
-                GraspServiceApplicationProxy proxy = new GraspServiceApplicationProxy("Grasp Service Proxy", serviceProxy, application.Uri);
-                proxy.Provision();
-                SPServiceApplicationProxyGroup.Default.Add(proxy);
-                SPServiceApplicationProxyGroup.Default.Update();
-            }
-            SPARQLSettingsStorage.storeSettings(application, SparqlUrl, "virtuoso", "dba");
-            SPARQLSettingsStorage.storePasswordForTS(application, Password);
+            if (application == null) application = TestFarm.NewServiceApplication("Grasp");
+            SPARQLSettingsStorage.storeSettings(application, TestFarm.SparqlUrl, "virtuoso", "dba");
+            SPARQLSettingsStorage.storePasswordForTS(application, TestFarm.Password);
             return application;
         }
 

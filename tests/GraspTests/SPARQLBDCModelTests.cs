@@ -20,7 +20,6 @@ namespace GraspTests
     /// <summary>SPARQL results in Business Connectivity Services: the connector, its feature and the endpoint check, on Virtuoso.</summary>
     public class SPARQLBDCModelTests : IDisposable
     {
-        public static readonly string SparqlUrl = Environment.GetEnvironmentVariable("GRASP_SPARQL_URL") ?? "http://127.0.0.1:8890/sparql";
         private static readonly Guid FeatureId = new Guid("f1f53d60-78f8-482c-976d-a3e1020e4829");
         private readonly string setupPath = Environment.GetEnvironmentVariable("GRASP_SETUP_PATH");
         private readonly SPSite site = TestFarm.NewFarm();
@@ -61,7 +60,7 @@ SELECT ?text ?note ?integer ?number ?boolean ?date ?uri ?anyuri ?unbound WHERE {
         public void ReadListConvertsEachColumnToItsType()
         {
             SPARQLBDCEntity row = SPARQLResultEntityService.ReadList(Query,
-                "text=Text,note=Note,integer=Integer,number=Number,boolean=Boolean,date=DateTime,uri=URL,anyuri=URL,unbound=Text", SparqlUrl).Single();
+                "text=Text,note=Note,integer=Integer,number=Number,boolean=Boolean,date=DateTime,uri=URL,anyuri=URL,unbound=Text", TestFarm.SparqlUrl).Single();
 
             Assert.Equal("a|b", row.Text1);
             Assert.Equal("line 1\nline 2", row.Note1);
@@ -79,7 +78,7 @@ SELECT ?text ?note ?integer ?number ?boolean ?date ?uri ?anyuri ?unbound WHERE {
         public void ValuesOfAnotherKindLeaveTheSlotEmpty()
         {
             SPARQLBDCEntity row = SPARQLResultEntityService.ReadList(Query,
-                "text=Integer,note=URL,uri=Boolean,integer=Text,boolean=Number,number=DateTime", SparqlUrl).Single();
+                "text=Integer,note=URL,uri=Boolean,integer=Text,boolean=Number,number=DateTime", TestFarm.SparqlUrl).Single();
 
             Assert.Equal(0, row.Integer1);
             Assert.Null(row.URL1);
@@ -97,7 +96,7 @@ SELECT ?text ?note ?integer ?number ?boolean ?date ?uri ?anyuri ?unbound WHERE {
         {
             activateFeature();
             // a model file as CreateSPARQLBDCModel.aspx writes it (the column count typed Number), on this machine's endpoint
-            string model = File.ReadAllText(Path.Combine(Shell.DataFolder, "SPARQL_connector.bdcm")).Replace("http://127.0.0.1:8890/sparql", SparqlUrl);
+            string model = File.ReadAllText(Path.Combine(Shell.DataFolder, "SPARQL_connector.bdcm")).Replace("http://127.0.0.1:8890/sparql", TestFarm.SparqlUrl);
             XElement entity = XElement.Parse(model).Descendants().First(e => e.Name.LocalName == "Entity");
             AdministrationMetadataCatalog catalog = AdministrationMetadataCatalog.GetCatalog(site.Url);
             catalog.ImportModel(model);
@@ -136,7 +135,7 @@ SELECT ?name ?count ?when ?page WHERE {
             string url = TestFarm.PortalUrl + "_layouts/GraspServiceApplication/CreateSPARQLBDCModel.aspx";
             string html = WebHost.Get(url);
             Dictionary<string, string> query = new Dictionary<string, string> {
-                { WebHost.Name(html, "bdc_endpoint_type"), "virtuoso" }, { WebHost.Name(html, "bdc_endpoint_url"), SparqlUrl },
+                { WebHost.Name(html, "bdc_endpoint_type"), "virtuoso" }, { WebHost.Name(html, "bdc_endpoint_url"), TestFarm.SparqlUrl },
                 { WebHost.Name(html, "bdc_sparqlquery"), PeopleQuery } };
 
             string results = WebHost.PostBack(url, html, "bdc_send_query", query).Content.ReadAsStringAsync().Result;
@@ -163,7 +162,7 @@ SELECT ?name ?count ?when ?page WHERE {
             XElement element = root.Descendants(bdc + "TypeDescriptor").Single(t => (string)t.Attribute("Name") == "ReadListElement");
             Assert.Equal(new[] { "Text1 System.String name", "Number1 System.Double count", "DateTime1 System.DateTime when", "URL1 System.String page", "SparqlResultContent System.String " },
                 element.Element(bdc + "TypeDescriptors").Elements().Select(t => t.Attribute("Name").Value + " " + t.Attribute("TypeName").Value + " " + (string)t.Attribute("DefaultDisplayName")));
-            Assert.Equal(new[] { PeopleQuery.Replace("\r", ""), "name=Text,count=Number,when=DateTime,page=URL", SparqlUrl },
+            Assert.Equal(new[] { PeopleQuery.Replace("\r", ""), "name=Text,count=Number,when=DateTime,page=URL", TestFarm.SparqlUrl },
                 root.Descendants(bdc + "DefaultValue").Select(v => v.Value.Replace("\r", "")));
         }
 
@@ -173,7 +172,7 @@ SELECT ?name ?count ?when ?page WHERE {
             string url = TestFarm.PortalUrl + "_layouts/GraspServiceApplication/CreateSPARQLBDCModel.aspx";
             string html = WebHost.Get(url);
             Dictionary<string, string> query = new Dictionary<string, string> {
-                { WebHost.Name(html, "bdc_endpoint_url"), SparqlUrl }, { WebHost.Name(html, "bdc_sparqlquery"), PeopleQuery } };
+                { WebHost.Name(html, "bdc_endpoint_url"), TestFarm.SparqlUrl }, { WebHost.Name(html, "bdc_sparqlquery"), PeopleQuery } };
             string results = WebHost.PostBack(url, html, "bdc_send_query", query).Content.ReadAsStringAsync().Result;
             string name = "People " + Guid.NewGuid().ToString("N").Substring(0, 6);
 
@@ -209,7 +208,7 @@ SELECT ?name ?count ?when ?page WHERE {
             activateFeature();
             MethodInfo createModel = typeof(SPARQLBDCEntity).Assembly.GetType("GraspServiceApplication.SPARQLBDCModel.SPARQLContentTypeCreator").GetMethod("createModel");
 
-            createModel.Invoke(null, new object[] { "People", SparqlUrl, "SELECT ?name WHERE { ?s ?p ?name }", "name=Text" });
+            createModel.Invoke(null, new object[] { "People", TestFarm.SparqlUrl, "SELECT ?name WHERE { ?s ?p ?name }", "name=Text" });
 
             Model model = AdministrationMetadataCatalog.GetCatalog(site.Url).GetModel("People");
             Entity entity = model.Entities.Single();
@@ -221,8 +220,8 @@ SELECT ?name ?count ?when ?page WHERE {
         [Fact]
         public void EndpointCheckAnswersWhetherTheEndpointAnswers()
         {
-            Assert.True(CreateSPARQLBDCAjax.checkIfEndpointIsValid(SparqlUrl));
-            Assert.False(CreateSPARQLBDCAjax.checkIfEndpointIsValid(SparqlUrl + "-nothere"));
+            Assert.True(CreateSPARQLBDCAjax.checkIfEndpointIsValid(TestFarm.SparqlUrl));
+            Assert.False(CreateSPARQLBDCAjax.checkIfEndpointIsValid(TestFarm.SparqlUrl + "-nothere"));
             Assert.False(CreateSPARQLBDCAjax.checkIfEndpointIsValid("no address"));
         }
     }

@@ -19,9 +19,6 @@ namespace GraspTests
     /// </summary>
     public class SPARQLWebPartTests : IDisposable
     {
-        private static readonly string SparqlUrl = Environment.GetEnvironmentVariable("GRASP_SPARQL_URL") ?? "http://127.0.0.1:8890/sparql";
-        private static readonly string Password = Environment.GetEnvironmentVariable("GRASP_VIRTUOSO_PASSWORD") ?? "dba";
-        private static readonly int MemcachedPort = int.Parse(Environment.GetEnvironmentVariable("GRASP_MEMCACHED_PORT") ?? "11211");
         private const string Prefixes = "PREFIX rdfs: <http://www.w3.org/2000/01/rdf-schema#> PREFIX ex: <http://ex.org/> ";
 
         private readonly string graph = "urn:grasp-sq-test:" + Guid.NewGuid().ToString("N");
@@ -46,7 +43,7 @@ namespace GraspTests
 
         private static void update(string sparql)
         {
-            using (GenericManager store = GenericManager.getStorage("virtuoso", SparqlUrl, "dba", Password))
+            using (GenericManager store = GenericManager.getStorage("virtuoso", TestFarm.SparqlUrl, "dba", TestFarm.Password))
             {
                 store.Update(sparql);
             }
@@ -55,20 +52,10 @@ namespace GraspTests
         /// <summary>A service application (its proxy in the default group) whose settings name Virtuoso and, when asked, memcached.</summary>
         private static GraspServiceApplication newApplication(bool memcached)
         {
-            GraspService service = new GraspService(SPFarm.Local);
-            service.Update();
-            GraspServiceProxy serviceProxy = new GraspServiceProxy(SPFarm.Local);
-            serviceProxy.Update(true);
-            GraspServiceApplication application = new GraspServiceApplication("Grasp", service, new SPIisWebServiceApplicationPool("Grasp"));
-            application.Update(true);
-            application.Provision();
-            GraspServiceApplicationProxy proxy = new GraspServiceApplicationProxy("Grasp Service Proxy", serviceProxy, application.Uri);
-            proxy.Provision();
-            SPServiceApplicationProxyGroup.Default.Add(proxy);
-            SPServiceApplicationProxyGroup.Default.Update();
-            SPARQLSettingsStorage.storeSettings(application, SparqlUrl, "virtuoso", "dba");
-            SPARQLSettingsStorage.storePasswordForTS(application, Password);
-            if (memcached) SPARQLSettingsStorage.storeMemcachedData(application, "127.0.0.1", MemcachedPort);
+            GraspServiceApplication application = TestFarm.NewServiceApplication("Grasp");
+            SPARQLSettingsStorage.storeSettings(application, TestFarm.SparqlUrl, "virtuoso", "dba");
+            SPARQLSettingsStorage.storePasswordForTS(application, TestFarm.Password);
+            if (memcached) SPARQLSettingsStorage.storeMemcachedData(application, "127.0.0.1", TestFarm.MemcachedPort);
             return application;
         }
 
@@ -136,14 +123,14 @@ namespace GraspTests
         {
             // no service application: only the endpoint given in the tool pane answers
             const string page = "_layouts/webpartpage.aspx?parts=SPARQLQueryWebPart";
-            setUp(page, "SPARQLQueryWebPart_0", new Dictionary<string, string> { { "message", cities }, { "endpointURL", SparqlUrl }, { "endpointType", "generic" } });
+            setUp(page, "SPARQLQueryWebPart_0", new Dictionary<string, string> { { "message", cities }, { "endpointURL", TestFarm.SparqlUrl }, { "endpointType", "generic" } });
             string html = PageHost.Get(page);
             Assert.Null(error(html));
             Assert.Contains("<td>Paris</td><td>2100000</td>", result(html));
 
             setUp(page, "SPARQLQueryWebPart_0", new Dictionary<string, string> {
                 { "message", Prefixes + "CONSTRUCT { ?c rdfs:label ?label } WHERE { GRAPH <" + graph + "> { ?c rdfs:label ?label } }" },
-                { "endpointURL", SparqlUrl }, { "endpointType", "virtuoso" }, { "qprinter", "graph" } });
+                { "endpointURL", TestFarm.SparqlUrl }, { "endpointType", "virtuoso" }, { "qprinter", "graph" } });
             html = PageHost.Get(page);
             Assert.Null(error(html));
             Assert.Contains("class=\"grasp_qp_graph\"", result(html));
@@ -151,7 +138,7 @@ namespace GraspTests
 
             // the tool pane shows what is kept
             html = edit(page, "SPARQLQueryWebPart_0");
-            Assert.Equal(SparqlUrl, PageHost.Value(html, "grasp_sparql_endpoint_url"));
+            Assert.Equal(TestFarm.SparqlUrl, PageHost.Value(html, "grasp_sparql_endpoint_url"));
             Assert.Contains("<option name=\"virtuoso\" value=\"virtuoso\" selected=\"true\">", html);
             Assert.Contains("id='grasp_sparql_use_other_endpoint' checked=\"checked\"", html);
         }

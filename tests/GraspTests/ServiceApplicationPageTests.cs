@@ -16,8 +16,6 @@ namespace GraspTests
     public class ServiceApplicationPageTests
     {
         private static readonly string CentralAdministration = Environment.GetEnvironmentVariable("GRASP_CA_URL") ?? "http://127.0.0.1:8081/";
-        private static readonly string SparqlUrl = Environment.GetEnvironmentVariable("GRASP_SPARQL_URL") ?? "http://127.0.0.1:8890/sparql";
-        private static readonly string Password = Environment.GetEnvironmentVariable("GRASP_VIRTUOSO_PASSWORD") ?? "dba";
         private const string Layouts = "_layouts/GraspServiceApplication/";
 
         /// <summary>An application with its proxy in the default group, in the host's farm (whose
@@ -25,16 +23,7 @@ namespace GraspTests
         private static GraspServiceApplication newApplication()
         {
             WebHost.Farm();
-            GraspServiceApplication application = new GraspServiceApplication("Grasp " + Guid.NewGuid().ToString("N").Substring(0, 6),
-                SPFarm.Local.Services.GetValue<GraspService>(), new SPIisWebServiceApplicationPool("Grasp"));
-            application.Update(true);
-            application.Provision();
-            GraspServiceApplicationProxy proxy = new GraspServiceApplicationProxy(application.Name + " Service Proxy",
-                SPFarm.Local.ServiceProxies.GetValue<GraspServiceProxy>(), application.Uri);
-            proxy.Provision();
-            SPServiceApplicationProxyGroup.Default.Add(proxy);
-            SPServiceApplicationProxyGroup.Default.Update();
-            return application;
+            return TestFarm.NewServiceApplication("Grasp " + Guid.NewGuid().ToString("N").Substring(0, 6));
         }
 
         /// <summary>Removes the application and its proxy from the host's farm.</summary>
@@ -105,15 +94,15 @@ namespace GraspTests
                 string site = TestFarm.PortalUrl.TrimEnd('/');
                 HttpResponseMessage response = WebHost.PostBack(manageUrl(application), html, "btnSubmit", new Dictionary<string, string> {
                     { WebHost.Name(html, "gm_triplestore_type"), "virtuoso" },
-                    { WebHost.Name(html, "gm_triplestore_url"), SparqlUrl },
+                    { WebHost.Name(html, "gm_triplestore_url"), TestFarm.SparqlUrl },
                     { WebHost.Name(html, "gm_triplestore_user"), "dba" },
-                    { WebHost.Name(html, "gm_triplestore_password"), Password },
+                    { WebHost.Name(html, "gm_triplestore_password"), TestFarm.Password },
                     { WebHost.Name(html, "gm_memcached_url"), "127.0.0.1:11211" },
                     { WebHost.Name(html, "bdc_sparql_site"), site } });
 
                 Assert.Equal(CentralAdministration + "_admin/ServiceApplications.aspx", response.RequestMessage.RequestUri.ToString());
                 GraspServiceApplication saved = reloaded(application);
-                Assert.Equal(new[] { SparqlUrl, "virtuoso", "dba", Password, "127.0.0.1" }, new[] {
+                Assert.Equal(new[] { TestFarm.SparqlUrl, "virtuoso", "dba", TestFarm.Password, "127.0.0.1" }, new[] {
                     SPARQLSettingsStorage.getTriplestoreURL(saved), SPARQLSettingsStorage.getTriplestoreType(saved),
                     SPARQLSettingsStorage.getTriplestoreUser(saved), SPARQLSettingsStorage.getTriplestorePass(saved),
                     SPARQLSettingsStorage.getMemcachedHost(saved) });
@@ -137,10 +126,10 @@ namespace GraspTests
                     { WebHost.Name(html, "gm_triplestore_type"), "virtuoso" },
                     { WebHost.Name(html, "gm_triplestore_url"), endpoint },
                     { WebHost.Name(html, "gm_triplestore_user"), "dba" },
-                    { WebHost.Name(html, "gm_triplestore_password"), Password } }).Content.ReadAsStringAsync().Result, "gm_ConnectionTestLabel");
+                    { WebHost.Name(html, "gm_triplestore_password"), TestFarm.Password } }).Content.ReadAsStringAsync().Result, "gm_ConnectionTestLabel");
 
-                Assert.Equal("Green: Successfully connected.", test(SparqlUrl));
-                Assert.Equal("Red: Connection failed.", test(SparqlUrl + "-wrong"));
+                Assert.Equal("Green: Successfully connected.", test(TestFarm.SparqlUrl));
+                Assert.Equal("Red: Connection failed.", test(TestFarm.SparqlUrl + "-wrong"));
             }
             finally
             {

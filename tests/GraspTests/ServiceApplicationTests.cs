@@ -21,28 +21,7 @@ namespace GraspTests
     /// <summary>The service application, its settings, the triple store (Virtuoso), memcached and the licence.</summary>
     public class ServiceApplicationTests
     {
-        private static readonly string SparqlUrl = Environment.GetEnvironmentVariable("GRASP_SPARQL_URL") ?? "http://127.0.0.1:8890/sparql";
-        private static readonly string Password = Environment.GetEnvironmentVariable("GRASP_VIRTUOSO_PASSWORD") ?? "dba";
-        private static readonly int MemcachedPort = int.Parse(Environment.GetEnvironmentVariable("GRASP_MEMCACHED_PORT") ?? "11211");
         private readonly SPSite site = TestFarm.NewFarm();
-
-        /// <summary>The service and its proxy as the Installer feature makes them, and an application
-        /// with its proxy in the default group as Default.aspx makes them.</summary>
-        private static GraspServiceApplication newApplication()
-        {
-            GraspService service = new GraspService(SPFarm.Local);
-            service.Update();
-            GraspServiceProxy serviceProxy = new GraspServiceProxy(SPFarm.Local);
-            serviceProxy.Update(true);
-            GraspServiceApplication application = new GraspServiceApplication("Grasp", service, new SPIisWebServiceApplicationPool("Grasp"));
-            application.Update(true);
-            application.Provision();
-            GraspServiceApplicationProxy proxy = new GraspServiceApplicationProxy("Grasp Service Proxy", serviceProxy, application.Uri);
-            proxy.Provision();
-            SPServiceApplicationProxyGroup.Default.Add(proxy);
-            SPServiceApplicationProxyGroup.Default.Update();
-            return application;
-        }
 
         private GraspClient client()
         {
@@ -52,8 +31,8 @@ namespace GraspTests
         [Fact]
         public void SettingsAreReadBackFromTheFarmFile()
         {
-            GraspServiceApplication application = newApplication();
-            SPARQLSettingsStorage.storeSettings(application, SparqlUrl, "virtuoso", "dba");
+            GraspServiceApplication application = TestFarm.NewServiceApplication("Grasp");
+            SPARQLSettingsStorage.storeSettings(application, TestFarm.SparqlUrl, "virtuoso", "dba");
             SPARQLSettingsStorage.storePasswordForTS(application, "secret");
             SPARQLSettingsStorage.storeMemcachedData(application, "127.0.0.1", 11211);
 
@@ -64,7 +43,7 @@ namespace GraspTests
             GraspServiceApplication reloaded = SPFarm.Local.GetObject(application.Id) as GraspServiceApplication;
 
             Assert.NotSame(application, reloaded);
-            Assert.Equal(new[] { SparqlUrl, "virtuoso", "dba", "secret", "127.0.0.1" }, new[] {
+            Assert.Equal(new[] { TestFarm.SparqlUrl, "virtuoso", "dba", "secret", "127.0.0.1" }, new[] {
                 SPARQLSettingsStorage.getTriplestoreURL(reloaded), SPARQLSettingsStorage.getTriplestoreType(reloaded),
                 SPARQLSettingsStorage.getTriplestoreUser(reloaded), SPARQLSettingsStorage.getTriplestorePass(reloaded),
                 SPARQLSettingsStorage.getMemcachedHost(reloaded) });
@@ -75,23 +54,23 @@ namespace GraspTests
         [Fact]
         public void ConnectionTestPassesForVirtuosoAndFailsForAWrongUrl()
         {
-            Assert.True(client().IsReady(SparqlUrl, "virtuoso", "dba", Password));
-            Assert.False(client().IsReady(SparqlUrl + "-wrong", "virtuoso", "dba", Password));
+            Assert.True(client().IsReady(TestFarm.SparqlUrl, "virtuoso", "dba", TestFarm.Password));
+            Assert.False(client().IsReady(TestFarm.SparqlUrl + "-wrong", "virtuoso", "dba", TestFarm.Password));
         }
 
         [Fact]
         public void ListGraphsShowsALoadedGraph()
         {
-            GraspServiceApplication application = newApplication();
-            SPARQLSettingsStorage.storeSettings(application, SparqlUrl, "virtuoso", "dba");
-            SPARQLSettingsStorage.storePasswordForTS(application, Password);
+            GraspServiceApplication application = TestFarm.NewServiceApplication("Grasp");
+            SPARQLSettingsStorage.storeSettings(application, TestFarm.SparqlUrl, "virtuoso", "dba");
+            SPARQLSettingsStorage.storePasswordForTS(application, TestFarm.Password);
             Uri name = new Uri("urn:grasp-test:" + Guid.NewGuid().ToString("N"));
             Graph graph = new Graph();
             graph.LoadFromFile(Path.Combine(Shell.DataFolder, "sample.ttl"));
             graph.BaseUri = name;
             Assert.DoesNotContain(name, client().ListGraphs());
 
-            using (GenericManager store = GenericManager.getStorage("virtuoso", SparqlUrl, "dba", Password))
+            using (GenericManager store = GenericManager.getStorage("virtuoso", TestFarm.SparqlUrl, "dba", TestFarm.Password))
             {
                 store.SaveGraph(graph);
                 try
@@ -108,10 +87,10 @@ namespace GraspTests
         [Fact]
         public void MemcachedKeepsAResultUntilItIsInvalidated()
         {
-            Assert.True(MemcachedManager.isAccessible("127.0.0.1", MemcachedPort));
+            Assert.True(MemcachedManager.isAccessible("127.0.0.1", TestFarm.MemcachedPort));
             Assert.False(MemcachedManager.isAccessible("127.0.0.1", 1));
-            GraspServiceApplication application = newApplication();
-            SPARQLSettingsStorage.storeMemcachedData(application, "127.0.0.1", MemcachedPort);
+            GraspServiceApplication application = TestFarm.NewServiceApplication("Grasp");
+            SPARQLSettingsStorage.storeMemcachedData(application, "127.0.0.1", TestFarm.MemcachedPort);
             MemcachedManager cache = new MemcachedManager(application);
             string query = "SELECT ?x WHERE { ?x ?p ?o } # " + Guid.NewGuid();
             SparqlResultSet results = new SparqlResultSet(new[] {
