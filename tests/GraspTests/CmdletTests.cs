@@ -54,14 +54,21 @@ namespace GraspTests
         }
 
         [Fact]
-        public void ClaML2SKOSPrintsItsTwoLinesAndWantsAFileName()
+        public void ClaML2SKOSWritesASKOSFileThatTheImportReads()
         {
             string output;
-            Assert.Equal(0, Shell.Run(out output, "Push-GraspClaML2SKOS", "-FileName", "x.claml"));
-            Assert.Equal(new[] { "Translating ClaML file into SKOS format...", "done." }, output.Trim().Split('\n').Select(l => l.Trim()));
+            Assert.Equal(0, Shell.Run(out output, "Push-GraspClaML2SKOS", "sample.claml"));
+            Assert.Equal(0, Shell.Run(out output, "Push-GraspImportOntologyFileIntoTermStore", "sample.rdf", "Managed Metadata Service", "C"));
 
-            Assert.Equal(1, Shell.Run(out output, "Push-GraspClaML2SKOS"));
-            Assert.Contains("FileName", output);
+            TermSet set = groups()["C"].TermSets.Single();
+            Assert.Equal("Zoo classification", set.Name);
+            Term animals = set.Terms.Single();
+            Assert.Equal("Tiere", animals.Labels.Single(l => l.Language == 1031).Value);
+            Assert.Equal(new[] { "Cats", "Dogs" }, animals.Terms.Select(t => t.Name).OrderBy(n => n));
+            Assert.Equal("Hunde", animals.Terms["Dogs"].Labels.Single(l => l.Language == 1031).Value);
+
+            Assert.Equal(1, Shell.Run(out output, "Push-GraspClaML2SKOS", "missing.claml"));
+            Assert.StartsWith("Push-GraspClaML2SKOS : ", output.Trim().Split('\n').Last());
         }
     }
 }

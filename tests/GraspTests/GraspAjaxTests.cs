@@ -89,6 +89,44 @@ namespace GraspTests
         }
 
         [Fact]
+        public void ExpandTermByPathShowsTheTermUnderEachOfItsParents()
+        {
+            JObject path = JObject.Parse(GraspAjax.expandTermByPath(store, Guid.Empty.ToString(), id("Dog"), "false", "false", "false"));
+            JToken animal = Assert.Single(path["children"]);
+            Assert.Equal(new[] { "Mammal", "Pet" }, animal["children"].Select(n => (string)n["title"]));
+            Assert.All(animal["children"], parent => Assert.Contains(parent["children"], n => (string)n["title"] == "Dog"));
+        }
+
+        [Fact]
+        public void DeleteTermDeletesTheTermWithItsSubtreeAndItsLinks()
+        {
+            Assert.Contains("\"success\":\"success\"", GraspAjax.deleteTerm(store, id("Pet")));
+            Assert.Equal(new[] { "Animal", "Dog", "Mammal" }, termStore().Groups["G"].TermSets["Animals"].GetAllTerms().Select(t => t.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Mammal" }, names(GraspAjax.getParentTerms(store, id("Dog"))));
+        }
+
+        [Fact]
+        public void MultipleRootNodesListEachTermOnce()
+        {
+            JToken subtree = Assert.Single(JArray.Parse(GraspAjax.getMultipleRootNodes(id("Pet"))));
+            Assert.Equal(new[] { "Pet", "Dog" }, subtree["terms"].Select(t => (string)t["label"]));
+        }
+
+        [Fact]
+        public void AnUpdateThatMovesAndDeletesTermsLeavesTheLinksOfTheFile()
+        {
+            string changed = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ttl");
+            File.WriteAllText(changed, File.ReadAllText(SkosImporterTests.Sample)
+                .Replace("skos:broader ex:pet, ex:mammal", "skos:broader ex:pet").Replace(" ; skos:related ex:cat", "")
+                .Replace("ex:cat a skos:Concept ; skos:inScheme ex:animals ; skos:broader ex:pet ; skos:prefLabel \"Cat\"@en .", ""));
+            new SkosImporter("Managed Metadata Service", "G").updateTaxonomy(site, changed, false, true, true, false, false);
+
+            Assert.Equal(new[] { "Pet" }, names(GraspAjax.getParentTerms(store, id("Dog"))));
+            Assert.Empty(TermTools.getRelatedGUIDs(termStore().GetTerm(new Guid(id("Dog")))));
+            Assert.Contains("\"success\":\"success\"", GraspAjax.updateRelatedTerms(store, id("Dog"), id("Mammal")));
+        }
+
+        [Fact]
         public void SearchAnswersWithTheTermStoreDatabasesError()
         {
             string empty = Guid.Empty.ToString();

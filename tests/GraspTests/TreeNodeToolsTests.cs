@@ -57,5 +57,22 @@ namespace GraspTests
             Assert.Equal("", top[0].addClass);
             Assert.Equal(new[] { "A1", "A2" }, top[0].children.Select(n => n.title));
         }
+
+        [Fact]
+        public void ASearchHitWithTwoParentsShowsUnderBothWhateverTheRowOrder()
+        {
+            TermSet set = TestFarm.NewTermSet();
+            Term animal = set.CreateTerm("Animal", 1033);
+            Term mammal = animal.CreateTerm("Mammal", 1033);
+            Term dog = mammal.CreateTerm("Dog", 1033);
+            TermTools.addParentGUID(dog, animal.CreateTerm("Pet", 1033));
+
+            foreach (List<Term> rows in new[] { new List<Term> { mammal, dog }, new List<Term> { dog, mammal } })
+            {
+                TreeNode top = Assert.Single(TreeNodeTools.createSearchTree(set.TermStore, rows, null, false, false).children);
+                Assert.Equal(new[] { "Mammal", "Pet" }, top.children.Select(n => n.title));
+                Assert.All(top.children, parent => Assert.Equal("Dog", Assert.Single(parent.children).title));
+            }
+        }
     }
 }

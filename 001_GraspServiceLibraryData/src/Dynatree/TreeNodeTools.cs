@@ -55,7 +55,7 @@ namespace Grasp.ServiceLibrary.Data.Dynatree
                             startNode = child;
                         }
 
-                        if (showSiblings) addSiblings(startNode, child, pterm);
+                        if (showSiblings) addSiblings(startNode, child, pterm, existingNodes);
 
                         if (termsAsRootNodes != null && termsAsRootNodes.Any(x => x.Id.ToString().Equals(pterm.Id.ToString()))) {
                             break;
@@ -169,6 +169,47 @@ namespace Grasp.ServiceLibrary.Data.Dynatree
             return retList;
         }
 
+        /// <summary>
+        /// The tree of a search's hits below the term store's node: each hit with its paths up to the
+        /// root (createParentsUpToRoot); a hit's node is kept among the nodes, so that a later hit
+        /// below it is joined to it.
+        /// </summary>
+        public static TermstoreTreeNode createSearchTree(TermStore termStore, List<Term> terms, List<Term> termsAsRootNodes, bool showTermset, bool showGroup)
+        {
+            //// some temporary containers wos nodes can be put in while the json is build up
+            Dictionary<string, TreeNode> nodes = new Dictionary<string, TreeNode>();
+            List<TreeNode> termstoreChildNodes = new List<TreeNode>();
+
+            TermstoreTreeNode termstoreNode = new TermstoreTreeNode(termStore.Id);
+
+            //// for each found term do recursive search to get all parent nodes
+            foreach (Term term in terms)
+            {
+                if (!nodes.ContainsKey(term.Id.ToString()))
+                {
+                    TermTreeNode termNode = new TermTreeNode(term.Id);
+                    termNode.title = term.Name;
+                    termNode.key = term.Name;
+                    termNode.isFolder = false;
+                    termNode.isLazy = term.TermsCount > 0 || TermTools.hasAdditionalChilds(term);
+                    termNode.uri = term.CustomProperties.ContainsKey("uri") ? term.CustomProperties["uri"] : null;
+                    nodes.Add(term.Id.ToString(), termNode);
+
+                    List<TreeNode> rootNodes = createParentsUpToRoot(termStore, term, termNode, termsAsRootNodes, nodes, showTermset, showGroup, false, false, true);
+                    foreach (TreeNode n in rootNodes)
+                    {
+                        if (!termstoreChildNodes.Contains(n))
+                        {
+                            termstoreChildNodes.Add(n);
+                        }
+                    }
+                }
+            }
+
+            termstoreNode.children = termstoreChildNodes.ToArray();
+            return termstoreNode;
+        }
+
         public static Term getTerm(TermStore termStore, string guid) {
             try {
                 return termStore.GetTerm(new Guid(guid));
@@ -177,7 +218,7 @@ namespace Grasp.ServiceLibrary.Data.Dynatree
             }
         }
 
-        private static void addSiblings(TreeNode currentNode, TermTreeNode node, Term parent) {
+        private static void addSiblings(TreeNode currentNode, TermTreeNode node, Term parent, Dictionary<String, TreeNode> existingNodes) {
             foreach (Term t in parent.Terms) {
                 TermTreeNode child = new TermTreeNode(t.Id);
                 child.title = t.Name;
@@ -187,6 +228,8 @@ namespace Grasp.ServiceLibrary.Data.Dynatree
                 child.uri = t.CustomProperties.ContainsKey("uri") ? t.CustomProperties["uri"] : null;
                 if (!node.children.Contains(child)) {
                     node.addChild(child);
+                    // a later path through this sibling finds it here
+                    if (!existingNodes.ContainsKey("" + t.Id)) existingNodes.Add("" + t.Id, child);
                 }
             }
         }

@@ -210,37 +210,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                 terms = GraspTermStore.GetTerms(termStore, substring, (uint)termStore.DefaultLanguage, false, 1000);
             }
 
-            //// some temporary containers wos nodes can be put in while the json is build up
-            Dictionary<string, TreeNode> nodes = new Dictionary<string, TreeNode>();
-            List<TreeNode> termstoreChildNodes = new List<TreeNode>();
-
-            TermstoreTreeNode termstoreNode = new TermstoreTreeNode(termStore.Id);
-
-            //// for each found term do recursive search to get all parent nodes
-            foreach (Term term in terms)
-            {
-                if (!nodes.ContainsKey(term.Id.ToString()))
-                {
-                    TermTreeNode termNode = new TermTreeNode(term.Id);
-                    termNode.title = term.Name;
-                    termNode.key = term.Name;
-                    termNode.isFolder = false;
-                    termNode.isLazy = term.TermsCount > 0 || TermTools.hasAdditionalChilds(term);
-                    termNode.uri = term.CustomProperties.ContainsKey("uri") ? term.CustomProperties["uri"] : null;
-
-                    List<TreeNode> rootNodes = TreeNodeTools.createParentsUpToRoot(termStore, term, termNode, termId != "" ? termsAsStartpoints : null, nodes, termId == Guid.Empty.ToString(), false, false, false, true);
-                    foreach (TreeNode n in rootNodes)
-                    {
-                        if (!termstoreChildNodes.Contains(n))
-                        {
-                            termstoreChildNodes.Add(n);
-                        }
-                    }
-                }
-            }
-
-            termstoreNode.children = termstoreChildNodes.ToArray();
-            return JsonConvert.SerializeObject(termstoreNode);
+            return JsonConvert.SerializeObject(TreeNodeTools.createSearchTree(termStore, terms, termId != "" ? termsAsStartpoints : null, termId == Guid.Empty.ToString(), false));
         }
 
         /// <summary>
@@ -573,39 +543,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                 terms.AddRange(whole);
             }
 
-            //// some temporary containers wos nodes can be put in while the json is build up
-            Dictionary<string, TreeNode> nodes = new Dictionary<string, TreeNode>();
-            List<TreeNode> termstoreChildNodes = new List<TreeNode>();
-
-
-
-            TermstoreTreeNode termstoreNode = new TermstoreTreeNode(termStore.Id);
-
-            //// for each found term do recursive search to get all parent nodes
-            foreach (Term trm in terms)
-            {
-                if (!nodes.ContainsKey(trm.Id.ToString()))
-                {
-                    TermTreeNode termNode = new TermTreeNode(trm.Id);
-                    termNode.title = trm.Name;
-                    termNode.key = trm.Name;
-                    termNode.isFolder = false;
-                    termNode.isLazy = trm.TermsCount > 0 || TermTools.hasAdditionalChilds(trm);
-                    termNode.uri = trm.CustomProperties.ContainsKey("uri") ? trm.CustomProperties["uri"] : null;
-
-                    List<TreeNode> rootNodes = TreeNodeTools.createParentsUpToRoot(termStore, trm, termNode, term!=""?termsAsStartpoints:null, nodes, termSetId == Guid.Empty.ToString(), groupId == Guid.Empty.ToString(),false,false,true);
-                    foreach (TreeNode n in rootNodes)
-                    {
-                        if (!termstoreChildNodes.Contains(n))
-                        {
-                            termstoreChildNodes.Add(n);
-                        }
-                    }
-                }
-            }
-
-            termstoreNode.children = termstoreChildNodes.ToArray();
-            return JsonConvert.SerializeObject(termstoreNode);
+            return JsonConvert.SerializeObject(TreeNodeTools.createSearchTree(termStore, terms, term != "" ? termsAsStartpoints : null, termSetId == Guid.Empty.ToString(), groupId == Guid.Empty.ToString()));
         }
 
         /// <summary>
@@ -975,6 +913,9 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
                 termStore.CommitAll();
             }
+
+            term.Delete();
+            termStore.CommitAll();
 
 
                 TextWriter tw = new StringWriter();
@@ -1379,7 +1320,6 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                 (t, nodes) =>
                 {
                     List<object> terms = new List<object>();
-                    terms.Add(new { id = t.Id.ToString(), label = t.Labels.First(x => x.IsDefaultForLanguage).Value });
                     terms.AddRange(nodes.Select(x => new { id = x, label = t.TermStore.GetTerm(x).Labels.First(y => y.IsDefaultForLanguage).Value }).ToArray());
                     keyvalues.Add(new { id = t.Id.ToString(), terms = terms.ToArray() });
                 });

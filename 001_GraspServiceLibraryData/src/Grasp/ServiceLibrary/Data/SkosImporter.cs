@@ -209,7 +209,11 @@ namespace Grasp.ServiceLibrary.Data
                 if (manual ? deleteManuallyCreatedTerms : deleteObsoleteTerms && !uris.Contains(t.CustomProperties["uri"]))
                 {
                     if (t.TermsCount > 0) ErrorMessages.Add("The term \"" + t.Name + "\" was not deleted, it has child terms.");
-                    else t.Delete();
+                    else
+                    {
+                        unlink(t);
+                        t.Delete();
+                    }
                 }
             }
 
@@ -240,6 +244,8 @@ namespace Grasp.ServiceLibrary.Data
             {
                 if (moveTerms && term.TermSet == termSet && term.Parent != parent)
                 {
+                    // the new parent leaves the extra parents, on both sides
+                    if (parent != null && TermTools.containsParentGUID(term, parent.Id.ToString())) TermTools.removeParentGUID(term, parent);
                     if (parent == null) term.Move(termSet); else term.Move(parent);
                 }
             }
@@ -304,6 +310,15 @@ namespace Grasp.ServiceLibrary.Data
             {
                 TermTools.addRelatedGUID(term, terms[related.Uri]);
             }
+        }
+
+        /// <summary>Drops the term's extra parents, extra children and related terms on both sides, so
+        /// that no other term links to it once it is deleted.</summary>
+        private static void unlink(Term t)
+        {
+            foreach (string id in TermTools.getRelatedGUIDs(t)) TermTools.removeRelatedGUID(t, id);
+            foreach (string id in TermTools.getParentGUIDs(t)) TermTools.removeParentGUID(t, id);
+            foreach (string id in TermTools.getChildGUIDs(t)) TermTools.removeChildGUID(t, id);
         }
 
         private TermStore findTermStore(SPSite site)
