@@ -1,12 +1,14 @@
 // Stand-in for SharePoint 2010's Business Connectivity Services (see README): the BDC catalog of
 // a site's web application (kept in the farm), the administration client object model that
 // SPARQLContentTypeCreator calls, the model import that a BDC feature's receiver inherits
-// (ImportModelReceiver), and the runtime that reads an imported model and calls its entity's
-// Finder and SpecificFinder in the LobSystem's assembly, as an external list does. Also the web
+// (ImportModelReceiver) and that the cmdlet Import-SPBusinessDataCatalogModel runs, and the
+// runtime that reads a model of the catalog (imported or created) and calls its entity's Finder
+// and SpecificFinder in the LobSystem's assembly, as an external list does. Also the web
 // applications of a farm feature's parent (SPWebService), as the SPARQLBDCModel receiver reads them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -86,9 +88,10 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
             return catalog;
         }
 
+        /// <summary>The models of that name; "*": all.</summary>
         public IEnumerable<Model> GetModels(string name)
         {
-            return models.Where(m => m.Name == name).ToList();
+            return models.Where(m => name == "*" || m.Name == name).ToList();
         }
 
         public Model GetModel(string name)
@@ -98,16 +101,60 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
             return model;
         }
 
-        /// <summary>Imports a model file (.bdcm), in place of a model of its name.</summary>
+        /// <summary>
+        /// Imports a model file (.bdcm), in place of a model of its name: its LobSystems and their
+        /// entities with their properties, identifiers, methods, parameters, type descriptors
+        /// (with their default values) and method instances.
+        /// </summary>
         public Model ImportModel(string xml)
         {
             XElement root = XElement.Parse(xml);
-            Model model = new Model(this, (string)root.Attribute("Name"), xml);
-            model.lobSystems.AddRange(root.Descendants(root.Name.Namespace + "LobSystem").Select(l => new LobSystem((string)l.Attribute("Name"))));
-            models.RemoveAll(m => m.Name == model.Name);
-            models.Add(model);
-            Update();
+            XNamespace bdc = root.Name.Namespace;
+            models.RemoveAll(m => m.Name == (string)root.Attribute("Name"));
+            Model model = Model.Create((string)root.Attribute("Name"), true, this);
+            foreach (XElement system in root.Descendants(bdc + "LobSystem"))
+            {
+                LobSystem lobSystem = new LobSystem((string)system.Attribute("Name"));
+                model.lobSystems.Add(lobSystem);
+                foreach (XElement e in system.Descendants(bdc + "Entity"))
+                {
+                    Entity entity = Entity.Create((string)e.Attribute("Name"), (string)e.Attribute("Namespace"), true, new Version((string)e.Attribute("Version")), 0, 0, lobSystem, model, this);
+                    foreach (XElement property in e.Elements(bdc + "Properties").Elements()) entity.Properties[(string)property.Attribute("Name")] = property.Value;
+                    foreach (XElement identifier in e.Descendants(bdc + "Identifier")) entity.Identifiers.Create((string)identifier.Attribute("Name"), true, (string)identifier.Attribute("TypeName"));
+                    foreach (XElement m in e.Descendants(bdc + "Method")) importMethod(m, entity);
+                }
+            }
             return model;
+        }
+
+        private void importMethod(XElement m, Entity entity)
+        {
+            XNamespace bdc = m.Name.Namespace;
+            Method method = entity.Methods.Create((string)m.Attribute("Name"), true, (string)m.Attribute("IsStatic") == "true", (string)m.Attribute("Name"));
+            Dictionary<XElement, TypeDescriptor> descriptors = new Dictionary<XElement, TypeDescriptor>();
+            foreach (XElement p in m.Descendants(bdc + "Parameter"))
+            {
+                Parameter parameter = method.Parameters.Create((string)p.Attribute("Name"), true, (DirectionType)Enum.Parse(typeof(DirectionType), (string)p.Attribute("Direction")));
+                foreach (XElement t in p.Descendants(bdc + "TypeDescriptor"))
+                {
+                    string name = (string)t.Attribute("Name");
+                    IdentifierReference reference = t.Attribute("IdentifierName") == null ? null
+                        : new IdentifierReference((string)t.Attribute("IdentifierName"), new EntityReference(entity.Namespace, entity.Name, this), this);
+                    TypeDescriptorFlags flags = (string)t.Attribute("IsCollection") == "true" ? TypeDescriptorFlags.IsCollection : TypeDescriptorFlags.None;
+                    descriptors[t] = t.Parent == p ? parameter.CreateRootTypeDescriptor(name, true, (string)t.Attribute("TypeName"), name, reference, null, flags, null, this)
+                        : descriptors[t.Parent.Parent].ChildTypeDescriptors.Create(name, true, (string)t.Attribute("TypeName"), name, reference, null, flags, null);
+                }
+            }
+            foreach (XElement i in m.Descendants(bdc + "MethodInstance"))
+            {
+                XElement returned = m.Descendants(bdc + "Parameter").First(p => (string)p.Attribute("Name") == (string)i.Attribute("ReturnParameterName")).Element(bdc + "TypeDescriptor");
+                MethodInstance instance = method.MethodInstances.Create((string)i.Attribute("Name"), true, descriptors[returned],
+                    (MethodInstanceType)Enum.Parse(typeof(MethodInstanceType), (string)i.Attribute("Type")), (string)i.Attribute("Default") == "true");
+                foreach (XElement value in m.Descendants(bdc + "DefaultValue").Where(v => (string)v.Attribute("MethodInstanceName") == (string)i.Attribute("Name")))
+                {
+                    descriptors[value.Parent.Parent].SetDefaultValue(instance.Id, value.Value);
+                }
+            }
         }
 
         /// <summary>The assembly that a LobSystem's types ("Type, LobSystemName") come from.</summary>
@@ -134,22 +181,20 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
     {
         private AdministrationMetadataCatalog catalog;
         private string name;
-        private string xml;
         internal List<LobSystem> lobSystems = new List<LobSystem>();
         internal List<Entity> entities = new List<Entity>();
 
-        internal Model(AdministrationMetadataCatalog catalog, string name, string xml)
+        private Model(AdministrationMetadataCatalog catalog, string name)
         {
             this.catalog = catalog;
             this.name = name;
-            this.xml = xml;
         }
 
         /// <summary>A new, empty model in the catalog; its name must be new there.</summary>
         public static Model Create(string name, bool isCached, AdministrationMetadataCatalog metadataCatalog)
         {
             if (metadataCatalog.Models.Any(m => m.name == name)) throw new ArgumentException("The BDC catalog already has a model named '" + name + "'.");
-            Model model = new Model(metadataCatalog, name, null);
+            Model model = new Model(metadataCatalog, name);
             metadataCatalog.Models.Add(model);
             metadataCatalog.Update();
             return model;
@@ -157,12 +202,9 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
 
         public string Name { get { return name; } }
 
-        /// <summary>The model file it was imported from; null when it was made through this object model.</summary>
-        internal string Xml { get { return xml; } }
-
         public IEnumerable<LobSystem> AllReferencedLobSystems
         {
-            get { return lobSystems.Concat(entities.Select(e => e.LobSystem)).ToList(); }
+            get { return lobSystems.Concat(entities.Select(e => e.LobSystem)).Distinct().ToList(); }
         }
 
         public IEnumerable<Entity> Entities { get { return entities.ToList(); } }
@@ -192,6 +234,7 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
         private string @namespace;
         private string version;
         private LobSystem lobSystem;
+        private Dictionary<string, object> properties = new Dictionary<string, object>();
         private MethodCollection methods;
         private IdentifierCollection identifiers;
 
@@ -209,6 +252,7 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
         public string Name { get { return name; } }
         public string Namespace { get { return @namespace; } }
         internal LobSystem LobSystem { get { return lobSystem; } }
+        public IDictionary<string, object> Properties { get { return properties; } }
         public MethodCollection Methods { get { return methods; } }
         public IdentifierCollection Identifiers { get { return identifiers; } }
 
@@ -303,6 +347,7 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
         }
 
         public string Name { get { return name; } }
+        internal string LobName { get { return lobName; } }
         public IDictionary<string, object> Properties { get { return properties; } }
         public ParameterCollection Parameters { get { return parameters; } }
         public MethodInstanceCollection MethodInstances { get { return methodInstances; } }
@@ -339,6 +384,7 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
             this.direction = direction;
         }
 
+        internal DirectionType Direction { get { return direction; } }
         public TypeDescriptor RootTypeDescriptor { get { return rootTypeDescriptor; } }
 
         public TypeDescriptor CreateRootTypeDescriptor(string name, bool isCached, string typeName, string lobName, IdentifierReference identifierReference,
@@ -392,7 +438,16 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
             childTypeDescriptors = new TypeDescriptorCollection(metadataCatalog);
         }
 
+        internal string Name { get { return name; } }
+        internal string TypeName { get { return typeName; } }
+        internal bool IsIdentifier { get { return identifierReference != null; } }
         public TypeDescriptorCollection ChildTypeDescriptors { get { return childTypeDescriptors; } }
+
+        internal object DefaultValue(uint methodInstanceId)
+        {
+            object value;
+            return defaultValues.TryGetValue(methodInstanceId, out value) ? value : null;
+        }
 
         /// <summary>The value that the method instance of that id passes for this descriptor.</summary>
         public void SetDefaultValue(uint methodInstanceId, object value)
@@ -440,6 +495,8 @@ namespace Microsoft.SharePoint.BusinessData.Administration.Client
 
         public uint Id { get { return id; } }
         internal MethodInstanceType Type { get { return type; } }
+        internal TypeDescriptor ReturnTypeDescriptor { get { return returnTypeDescriptor; } }
+        internal bool IsDefault { get { return isDefault; } }
     }
 
     public class EntityReference
@@ -513,89 +570,107 @@ namespace Microsoft.Office.SharePoint.ClientExtensions.Deployment
 namespace Microsoft.BusinessData.Runtime
 {
     /// <summary>
-    /// An entity of a model imported into a BDC catalog, read as an external list reads it: the
-    /// rows of its Finder and one row by its identifier (SpecificFinder), each row the entity's
-    /// fields by their type descriptors' names. The methods are those of the class that the
-    /// entity's property Class names; the Finder's parameters take their default values.
+    /// An entity of a model in a BDC catalog, read as an external list reads it: the rows of its
+    /// Finder and one row by its identifier (SpecificFinder), each row the entity's fields by their
+    /// type descriptors' names, as values of the descriptors' types. The methods (by their
+    /// LobName) are those of the class that the entity's property Class names; the in parameters,
+    /// in their order, take the identifier (the parameter whose descriptor refers to it) or the
+    /// method instance's default values.
     /// </summary>
     public class ExternalEntity
     {
         private readonly AdministrationMetadataCatalog catalog;
-        private readonly XElement entity;
-        private readonly XNamespace bdc;
+        private readonly Entity entity;
 
         public ExternalEntity(AdministrationMetadataCatalog catalog, string @namespace, string name)
         {
             this.catalog = catalog;
-            entity = catalog.Models.Where(m => m.Xml != null).SelectMany(m => XElement.Parse(m.Xml).Descendants())
-                .FirstOrDefault(e => e.Name.LocalName == "Entity" && (string)e.Attribute("Namespace") == @namespace && (string)e.Attribute("Name") == name);
-            if (entity == null) throw new ArgumentException("The BDC catalog has no imported entity " + @namespace + "/" + name + ".");
-            bdc = entity.Name.Namespace;
+            entity = catalog.Models.SelectMany(m => m.Entities).FirstOrDefault(e => e.Namespace == @namespace && e.Name == name);
+            if (entity == null) throw new ArgumentException("The BDC catalog has no entity " + @namespace + "/" + name + ".");
         }
 
         /// <summary>The rows of the default Finder.</summary>
         public List<Dictionary<string, object>> FindFiltered()
         {
-            XElement instance = methodInstance("Finder");
-            XElement element = returnDescriptor(instance).Element(bdc + "TypeDescriptors").Element(bdc + "TypeDescriptor");
-            List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
-            foreach (object item in (IEnumerable)call(instance, null))
-            {
-                rows.Add(row(element, item));
-            }
-            return rows;
+            MethodInstance instance = methodInstance(MethodInstanceType.Finder);
+            return ((IEnumerable)call(instance, null)).Cast<object>().Select(item => row(element(instance), item)).ToList();
+        }
+
+        /// <summary>The rows' field that holds their identifier.</summary>
+        public string IdentifierField
+        {
+            get { return element(methodInstance(MethodInstanceType.Finder)).ChildTypeDescriptors.items.First(d => d.IsIdentifier).Name; }
+        }
+
+        /// <summary>The descriptor of the Finder's rows.</summary>
+        private static TypeDescriptor element(MethodInstance finder)
+        {
+            return finder.ReturnTypeDescriptor.ChildTypeDescriptors.items.Single();
         }
 
         /// <summary>The row of the default SpecificFinder for the identifier.</summary>
         public Dictionary<string, object> FindSpecific(object identifier)
         {
-            XElement instance = methodInstance("SpecificFinder");
-            return row(returnDescriptor(instance), call(instance, identifier));
+            MethodInstance instance = methodInstance(MethodInstanceType.SpecificFinder);
+            return row(instance.ReturnTypeDescriptor, call(instance, identifier));
         }
 
-        private XElement methodInstance(string type)
+        private MethodInstance methodInstance(MethodInstanceType type)
         {
-            XElement instance = entity.Descendants(bdc + "MethodInstance").Where(i => (string)i.Attribute("Type") == type)
-                .OrderByDescending(i => (string)i.Attribute("Default") == "true").FirstOrDefault();
-            if (instance == null) throw new InvalidOperationException("The entity " + (string)entity.Attribute("Name") + " has no " + type + ".");
+            MethodInstance instance = entity.Methods.items.SelectMany(m => m.MethodInstances.items).Where(i => i.Type == type)
+                .OrderByDescending(i => i.IsDefault).FirstOrDefault();
+            if (instance == null) throw new InvalidOperationException("The entity " + entity.Name + " has no " + type + ".");
             return instance;
         }
 
-        private XElement returnDescriptor(XElement instance)
+        private object call(MethodInstance instance, object identifier)
         {
-            return instance.Parent.Parent.Element(bdc + "Parameters").Elements(bdc + "Parameter")
-                .First(p => (string)p.Attribute("Name") == (string)instance.Attribute("ReturnParameterName")).Element(bdc + "TypeDescriptor");
-        }
-
-        /// <summary>Calls the instance's method with the identifier for the identifier's parameter and default values for the others.</summary>
-        private object call(XElement instance, object identifier)
-        {
-            XElement method = instance.Parent.Parent;
-            string className = entity.Element(bdc + "Properties").Elements(bdc + "Property").First(p => (string)p.Attribute("Name") == "Class").Value;
-            Type type = catalog.LoadType(className);
-            List<object> arguments = new List<object>();
-            foreach (XElement parameter in method.Element(bdc + "Parameters").Elements(bdc + "Parameter").Where(p => (string)p.Attribute("Direction") == "In"))
-            {
-                XElement descriptor = parameter.Element(bdc + "TypeDescriptor");
-                XElement value = descriptor.Descendants(bdc + "DefaultValue").FirstOrDefault(v => (string)v.Attribute("MethodInstanceName") == (string)instance.Attribute("Name"));
-                if (descriptor.Attribute("IdentifierName") != null) arguments.Add(identifier);
-                else arguments.Add(value == null ? null : Convert.ChangeType(value.Value, Type.GetType((string)descriptor.Attribute("TypeName"), true)));
-            }
-            MethodInfo info = type.GetMethod((string)method.Attribute("Name"));
-            return info.Invoke(info.IsStatic ? null : Activator.CreateInstance(type), arguments.ToArray());
+            Method method = entity.Methods.items.First(m => m.MethodInstances.items.Contains(instance));
+            Type type = catalog.LoadType((string)entity.Properties["Class"]);
+            object[] arguments = method.Parameters.items.Where(p => p.Direction == DirectionType.In).Select(p => p.RootTypeDescriptor)
+                .Select(d => typed(d, d.IsIdentifier ? identifier : d.DefaultValue(instance.Id))).ToArray();
+            MethodInfo info = type.GetMethod(method.LobName);
+            return info.Invoke(info.IsStatic ? null : Activator.CreateInstance(type), arguments);
         }
 
         /// <summary>The item's fields and properties that the descriptor's children name.</summary>
-        private Dictionary<string, object> row(XElement descriptor, object item)
+        private Dictionary<string, object> row(TypeDescriptor descriptor, object item)
         {
             Dictionary<string, object> row = new Dictionary<string, object>();
-            foreach (XElement field in descriptor.Element(bdc + "TypeDescriptors").Elements(bdc + "TypeDescriptor"))
+            foreach (TypeDescriptor field in descriptor.ChildTypeDescriptors.items)
             {
-                string name = (string)field.Attribute("Name");
-                PropertyInfo property = item.GetType().GetProperty(name);
-                row[name] = property != null ? property.GetValue(item, null) : item.GetType().GetField(name).GetValue(item);
+                PropertyInfo property = item.GetType().GetProperty(field.Name);
+                row[field.Name] = typed(field, property != null ? property.GetValue(item, null) : item.GetType().GetField(field.Name).GetValue(item));
             }
             return row;
+        }
+
+        /// <summary>The value as a value of the descriptor's type.</summary>
+        private object typed(TypeDescriptor descriptor, object value)
+        {
+            return value == null ? null : Convert.ChangeType(value, catalog.LoadType(descriptor.TypeName), CultureInfo.InvariantCulture);
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.PowerShell
+{
+    using System.Management.Automation;
+
+    /// <summary>Import-SPBusinessDataCatalogModel -Path model.bdcm -Identity site: imports a model file
+    /// into the BDC catalog; the site's URL stands for the catalog (SharePoint's metadata store object).</summary>
+    [Cmdlet("Import", "SPBusinessDataCatalogModel")]
+    public class SPCmdletImportBusinessDataCatalogModel : PSCmdlet
+    {
+        [Parameter(Mandatory = true)]
+        public string Path { get; set; }
+
+        [Parameter(Mandatory = true)]
+        public string Identity { get; set; }
+
+        protected override void ProcessRecord()
+        {
+            AdministrationMetadataCatalog.GetCatalog(Identity).ImportModel(File.ReadAllText(Path));
         }
     }
 }

@@ -203,18 +203,19 @@ SELECT ?name ?count ?when ?page WHERE {
         }
 
         [Fact]
-        public void CreateModelPutsTheEntityWithItsFinderAndSpecificFinderIntoTheCatalog()
+        public void ModelMadeByCreateModelReadsTheSameRowsAsTheDownloadedOne()
         {
             activateFeature();
-            MethodInfo createModel = typeof(SPARQLBDCEntity).Assembly.GetType("GraspServiceApplication.SPARQLBDCModel.SPARQLContentTypeCreator").GetMethod("createModel");
+            typeof(SPARQLBDCEntity).Assembly.GetType("GraspServiceApplication.SPARQLBDCModel.SPARQLContentTypeCreator").GetMethod("createModel")
+                .Invoke(null, new object[] { "People", TestFarm.SparqlUrl, PeopleQuery, "name=Text,count=Number,when=DateTime,page=URL" });
+            AdministrationMetadataCatalog catalog = AdministrationMetadataCatalog.GetCatalog(site.Url);
+            catalog.ImportModel(File.ReadAllText(Path.Combine(Shell.DataFolder, "SPARQL_connector.bdcm")).Replace("http://127.0.0.1:8890/sparql", TestFarm.SparqlUrl));
+            ExternalEntity created = new ExternalEntity(catalog, "GraspServiceApplication.SPARQLBDCModel", "People");
 
-            createModel.Invoke(null, new object[] { "People", TestFarm.SparqlUrl, "SELECT ?name WHERE { ?s ?p ?name }", "name=Text" });
+            List<Dictionary<string, object>> rows = created.FindFiltered();
 
-            Model model = AdministrationMetadataCatalog.GetCatalog(site.Url).GetModel("People");
-            Entity entity = model.Entities.Single();
-            Assert.Equal("People", entity.Name);
-            Assert.Equal(new[] { "SPARQLBDCModel" }, model.AllReferencedLobSystems.Select(l => l.Name));
-            Assert.Empty(entity.Validate());
+            Assert.Equal(new ExternalEntity(catalog, "http://127.0.0.1:8080", "SPARQL connector").FindFiltered(), rows);
+            Assert.Equal(rows[1], created.FindSpecific(rows[1]["SparqlResultContent"]));
         }
 
         [Fact]

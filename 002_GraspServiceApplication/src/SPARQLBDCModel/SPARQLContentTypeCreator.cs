@@ -43,12 +43,14 @@ namespace GraspServiceApplication.SPARQLBDCModel
             // on how the catalog handles duplicates.
             SharePointBCS.Model model2 = SharePointBCS.Model.Create(name, true, bdc);
             var entity = SharePointBCS.Entity.Create(name, "GraspServiceApplication.SPARQLBDCModel", true, new Version(1, 0, 0, 0), 1000, 0, system, model2, bdc);
+            // The class whose methods the LobSystem's connector calls.
+            entity.Properties.Add("Class", typeof(SPARQLResultEntityService).FullName + ", " + system.Name);
 
             var entityReference = entity.GetReference();
 
             // The identifier's name has to match the descriptor name that later refers to it in
             // ReadItem.
-            var SparqlResultContent = entity.CreateIdentifier("SparqlResultContent", true, typeof(int));
+            var SparqlResultContent = entity.CreateIdentifier("SparqlResultContent", true, typeof(string));
             var SparqlResultContentReference = SparqlResultContent.GetReference();
 
             // The endpoint, query and mapping are stored both as method properties and, further
@@ -59,7 +61,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
             readMethod.Properties.Add("VariableMapping", variableMapping);
 
             //Type descriptors that will be used few times during the model creation.
-            var tidInt = new TypeDescriptorParams() { IsCached = true, Type = typeof(int), Flags = 0 };
+            var tidString = new TypeDescriptorParams() { IsCached = true, Type = typeof(string), Flags = 0 };
             // These templates are copied, via the copy constructor, for each descriptor; Name is
             // then set on each copy.
             var tidDateTime = new TypeDescriptorParams() { IsCached = true, Type = typeof(DateTime), Flags = 0 };
@@ -69,19 +71,10 @@ namespace GraspServiceApplication.SPARQLBDCModel
 
             // Create a filter parameter to be used as an input value.
             // The value will be provided at run time from the default instance.
-            var endpointURLParam = readMethod.Parameters.Create("EndpointURL", true,
-                Microsoft.BusinessData.MetadataModel.DirectionType.In);
-            endpointURLParam.CreateRootTypeDescriptor(
-                new TypeDescriptorParams(tidInt)
-                {
-                    Name = "EndpointURL",
-                    MetadataCatalog = bdc
-                });
-
             var queryTextParam = readMethod.Parameters.Create("SPARQLquery", true,
                 Microsoft.BusinessData.MetadataModel.DirectionType.In);
             queryTextParam.CreateRootTypeDescriptor(
-                new TypeDescriptorParams(tidInt)
+                new TypeDescriptorParams(tidString)
                 {
                     Name = "SPARQLquery",
                     MetadataCatalog = bdc
@@ -90,9 +83,18 @@ namespace GraspServiceApplication.SPARQLBDCModel
             var variableMappingParam = readMethod.Parameters.Create("VariableMapping", true,
                 Microsoft.BusinessData.MetadataModel.DirectionType.In);
             variableMappingParam.CreateRootTypeDescriptor(
-                new TypeDescriptorParams(tidInt)
+                new TypeDescriptorParams(tidString)
                 {
                     Name = "VariableMapping",
+                    MetadataCatalog = bdc
+                });
+
+            var endpointURLParam = readMethod.Parameters.Create("EndpointURL", true,
+                Microsoft.BusinessData.MetadataModel.DirectionType.In);
+            endpointURLParam.CreateRootTypeDescriptor(
+                new TypeDescriptorParams(tidString)
+                {
+                    Name = "EndpointURL",
                     MetadataCatalog = bdc
                 });
 
@@ -140,7 +142,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
                 {
                     case "URL":
                         tdReadListReturnRootElement.CreateChildTypeDescriptor(
-                            new TypeDescriptorParams(tidInt)
+                            new TypeDescriptorParams(tidString)
                             {
                                 Name = "URL" + urlCounter
                             });
@@ -148,7 +150,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
                         break;
                     case "Text":
                         tdReadListReturnRootElement.CreateChildTypeDescriptor(
-                            new TypeDescriptorParams(tidInt)
+                            new TypeDescriptorParams(tidString)
                             {
                                 Name = "Text" + textCounter
                             });
@@ -156,7 +158,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
                         break;
                     case "Note":
                         tdReadListReturnRootElement.CreateChildTypeDescriptor(
-                             new TypeDescriptorParams(tidInt)
+                             new TypeDescriptorParams(tidString)
                              {
                                  Name = "Note" + noteCounter
                              });
@@ -196,6 +198,9 @@ namespace GraspServiceApplication.SPARQLBDCModel
                         break;
                 }
             }
+            // The identifier of each row, after its fields, as in the model file.
+            tdReadListReturnRootElement.CreateChildTypeDescriptor(
+                new TypeDescriptorParams(tidString) { Name = "SparqlResultContent", IdentifierReference = SparqlResultContentReference });
             
             // The method instance must exist before the default values are set, because the values
             // are keyed by its Id.
@@ -210,7 +215,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
             var readItemMethod = entity.Methods.Create("ReadItem", true, true, "ReadItem");
             var idParam2 = readItemMethod.Parameters.Create("@SparqlResultContent", true, Microsoft.BusinessData.MetadataModel.DirectionType.In);
             idParam2.CreateRootTypeDescriptor(
-                new TypeDescriptorParams(tidInteger)
+                new TypeDescriptorParams(tidString)
                 {
                     Name = "SparqlResultContent",
                     IdentifierReference = SparqlResultContentReference,
@@ -249,7 +254,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
                 {
                     case "URL":
                         tdReadItemReturnRootElement.CreateChildTypeDescriptor(
-                            new TypeDescriptorParams(tidInt)
+                            new TypeDescriptorParams(tidString)
                             {
                                 Name = "URL" + urlCounter
                             });
@@ -257,7 +262,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
                         break;
                     case "Text":
                         tdReadItemReturnRootElement.CreateChildTypeDescriptor(
-                            new TypeDescriptorParams(tidInt)
+                            new TypeDescriptorParams(tidString)
                             {
                                 Name = "Text" + textCounter
                             });
@@ -265,7 +270,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
                         break;
                     case "Note":
                         tdReadItemReturnRootElement.CreateChildTypeDescriptor(
-                             new TypeDescriptorParams(tidInt)
+                             new TypeDescriptorParams(tidString)
                              {
                                  Name = "Note" + noteCounter
                              });
@@ -305,6 +310,8 @@ namespace GraspServiceApplication.SPARQLBDCModel
                         break;
                 }
             }
+            tdReadItemReturnRootElement.CreateChildTypeDescriptor(
+                new TypeDescriptorParams(tidString) { Name = "SparqlResultContent", IdentifierReference = SparqlResultContentReference });
 
             var readItemMethodInstance = readItemMethod.MethodInstances.Create(readItemMethod.Name, true, tdReadItemReturnRootElement,
         Microsoft.BusinessData.MetadataModel.MethodInstanceType.SpecificFinder, true);
