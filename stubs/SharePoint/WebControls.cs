@@ -7,6 +7,7 @@ using System.Linq;
 using System.Web;
 using System.Web.UI;
 using System.Xml.Linq;
+using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 
 namespace Microsoft.SharePoint.WebControls
@@ -46,8 +47,9 @@ namespace Microsoft.SharePoint.WebControls
     }
 
     /// <summary>
-    /// Loads the controls that the features' element manifests register for its ControlId
-    /// (Control elements with ControlSrc, or ControlClass and ControlAssembly), the lowest Sequence first.
+    /// Loads the controls that the element manifests of the features activated on the page's site
+    /// (or on the farm) register for its ControlId (Control elements with ControlSrc, or
+    /// ControlClass and ControlAssembly), the lowest Sequence first.
     /// </summary>
     public class DelegateControl : Control
     {
@@ -57,7 +59,10 @@ namespace Microsoft.SharePoint.WebControls
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
-            IEnumerable<XElement> registrations = Features.Elements("Control")
+            SPSite site = SPContext.Current.Site;
+            IEnumerable<XElement> registrations = SPFeatureDefinition.All
+                .Where(d => (d.Scope == SPFeatureScope.Farm ? SPWebService.ContentService.Features : site.Features)[d.Id] != null)
+                .SelectMany(d => d.Elements("Control"))
                 .Where(c => (string)c.Attribute("Id") == ControlId && (c.Attribute("ControlSrc") != null || c.Attribute("ControlClass") != null))
                 .OrderBy(c => (int?)c.Attribute("Sequence") ?? 100);
             foreach (XElement registration in registrations.Take(AllowMultipleControls ? int.MaxValue : 1))
@@ -65,16 +70,6 @@ namespace Microsoft.SharePoint.WebControls
                 Controls.Add(registration.Attribute("ControlSrc") != null ? Page.LoadControl((string)registration.Attribute("ControlSrc"))
                     : (Control)Activator.CreateInstance(Type.GetType((string)registration.Attribute("ControlClass") + ", " + (string)registration.Attribute("ControlAssembly"), true)));
             }
-        }
-    }
-
-    /// <summary>The features laid out under the setup folder's TEMPLATE/FEATURES.</summary>
-    internal static class Features
-    {
-        /// <summary>The elements of that name in the element manifests of the features.</summary>
-        internal static IEnumerable<XElement> Elements(string name)
-        {
-            return SPFeatureDefinition.All.SelectMany(d => d.Elements(name));
         }
     }
 }
