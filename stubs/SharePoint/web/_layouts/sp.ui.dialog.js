@@ -1,6 +1,7 @@
 /* Stand-in for SharePoint 2010's SP.UI.Dialog.js (see README): the members the project's scripts
- * call. A modal dialog is an iframe over the page; the page inside closes it through
- * window.frameElement.commitPopup(value) or cancelPopUp(). The wait screen covers the page until
+ * call. A modal dialog is an iframe over the page under a bar with its title and a close button
+ * (cancel); the page inside closes it through window.frameElement.commitPopup(value) or
+ * cancelPopUp(). The wait screen covers the page until
  * it is left (the project shows it before a postback). */
 var SP = window.SP || {};
 SP.UI = SP.UI || {};
@@ -17,8 +18,14 @@ SP.UI.ModalDialog = (function () {
     function showModalDialog(options) {
         var frame = document.createElement('iframe');
         frame.className = 'ms-dlgFrame';
-        frame.style.cssText = 'display:block;margin:40px auto;width:' + (options.width || 640) + 'px;height:' + (options.height || 480) + 'px;background:#fff;border:1px solid #888';
-        var overlay = cover(frame);
+        frame.style.cssText = 'display:block;width:' + (options.width || 640) + 'px;height:' + (options.height || 480) + 'px;background:#fff;border:1px solid #888';
+        var box = document.createElement('div');
+        box.style.cssText = 'margin:40px auto;width:' + (options.width || 640) + 'px;background:#fff';
+        box.innerHTML = '<div class="ms-dlgTitle"><b></b> <button type="button" class="ms-dlgCloseBtn" style="float:right">&times;</button></div>';
+        box.firstChild.firstChild.textContent = options.title || '';
+        box.firstChild.lastChild.onclick = function () { frame.cancelPopUp(); };
+        box.appendChild(frame);
+        var overlay = cover(box);
         function done(result, value) {
             document.body.removeChild(overlay);
             if (options.dialogReturnValueCallback) options.dialogReturnValueCallback(result, value);
