@@ -222,6 +222,36 @@ namespace GraspTests
         }
 
         [Fact]
+        public void LoadKeepsTheBlankNodesOfARestrictionAndAList()
+        {
+            openList();
+            string name = "onto-" + id + ".ttl";
+            upload(name, ontology("1") + "ex:Dog rdfs:subClassOf [ a owl:Restriction ; owl:onProperty ex:eats ; owl:someValuesFrom [ owl:unionOf ( ex:Animal ex:Plant ) ] ] .\n");
+
+            menu("LoadOntologyIntoTriplestore", name);
+
+            Assert.True(inTripleStore(iri, "<" + iri + "#Dog> ?sub [ ?on <" + iri + "#eats> ; ?from [ ?union ( <" + iri + "#Animal> <" + iri + "#Plant> ) ] ]"));
+            Assert.Equal(18, new GraspClient(SPServiceContext.GetContext(WebHost.Farm())).Sparql("SELECT * WHERE { GRAPH <" + iri + "> { ?s ?p ?o } }").Count);
+        }
+
+        [Fact]
+        public void ReplacingAFileWithoutIriReplacesTheGraphAtItsAddress()
+        {
+            openList();
+            string name = "no-iri-" + id + ".ttl";
+            upload(name, "<urn:dog-" + id + "> a <urn:Animal> .");
+            menu("LoadOntologyIntoTriplestore", name);
+            string graph = Grasp.ServiceLibrary.Services.NowShare.NowShareService.graphFor(item(name).File).AbsoluteUri;
+
+            upload(name, "<urn:cat-" + id + "> a <urn:Animal> .");
+
+            bool cat = inTripleStore(graph, "<urn:cat-" + id + "> ?p ?o"), dog = inTripleStore(graph, "<urn:dog-" + id + "> ?p ?o");
+            new Grasp.ServiceLibrary.Services.NowShare.NowShareService(application()).Sparqlupdate("DROP SILENT GRAPH <" + graph + ">");
+            Assert.True(cat);
+            Assert.False(dog);
+        }
+
+        [Fact]
         public void LoadIntoTermStoreImportsIntoTheChosenGroupWithTheOptions()
         {
             openList();

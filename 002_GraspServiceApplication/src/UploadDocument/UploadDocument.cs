@@ -233,21 +233,24 @@ namespace GraspServiceApplication.UploadDocument
 
                 INowShareService nowShareService;
                 nowShareService = new NowShareService(serviceApp as Grasp.ServiceLibrary.GraspServiceApplication);
+                // as on upload, an ontology without IRI stands under its file's address
+                string oldUri = oldMeta.uri ?? NowShareService.graphFor(file).AbsoluteUri;
+                string newUri = ontologymetadata.uri ?? NowShareService.graphFor(file).AbsoluteUri;
                 //if uri is the same: replace graph (drop,load)
-                if (oldMeta.uri.Equals(ontologymetadata.uri))
+                if (oldUri.Equals(newUri))
                 {
                     // DROP SILENT makes the drop succeed even when the graph is absent, so the
                     // load that follows still runs. The old ID is escaped because it is spliced
                     // between angle brackets in the update text.
-                    nowShareService.Sparqlupdate("DROP SILENT GRAPH <" + EscapeIri(oldMeta.uri) + ">");
+                    nowShareService.Sparqlupdate("DROP SILENT GRAPH <" + EscapeIri(oldUri) + ">");
                     using (Stream stream = GenerateStreamFromString(newContent))
-                        nowShareService.LoadGraphFromStream(new StreamReader(stream), new Uri(ontologymetadata.uri));
+                        nowShareService.LoadGraphFromStream(new StreamReader(stream), new Uri(newUri));
                 }
                 //else: check if other uri is used. update meta data
                 else
                 {
                     List<Uri> loadedOntologies = graspClient.ListGraphs();
-                    bool namespaceAlreadyUsed = loadedOntologies.Contains(new Uri(ontologymetadata.uri));
+                    bool namespaceAlreadyUsed = loadedOntologies.Contains(new Uri(newUri));
                     // Any UploadStatus value other than exactly "uploaded" counts as not uploaded,
                     // including the "not uploaded" value that ItemAdded sets.
                     bool isUploaded = listItem["UploadStatus"] != null && listItem["UploadStatus"].Equals("uploaded");
@@ -259,10 +262,10 @@ namespace GraspServiceApplication.UploadDocument
                     {
                         try
                         {
-                            nowShareService.Sparqlupdate("DROP SILENT GRAPH <" + EscapeIri(oldMeta.uri) + ">");
+                            nowShareService.Sparqlupdate("DROP SILENT GRAPH <" + EscapeIri(oldUri) + ">");
                             using (Stream stream = GenerateStreamFromString(newContent))
-                                nowShareService.LoadGraphFromStream(new StreamReader(stream), new Uri(ontologymetadata.uri));
-                            listItem["OntologyID"] = ontologymetadata.uri;
+                                nowShareService.LoadGraphFromStream(new StreamReader(stream), new Uri(newUri));
+                            listItem["OntologyID"] = ontologymetadata.uri ?? "";
                             listItem.SystemUpdate(false);
                         }
                         catch (RdfParseException ex)
@@ -284,7 +287,7 @@ namespace GraspServiceApplication.UploadDocument
                     // is not touched.
                     if (!isUploaded)
                     {
-                        listItem["OntologyID"] = ontologymetadata.uri;
+                        listItem["OntologyID"] = ontologymetadata.uri ?? "";
                         listItem.SystemUpdate(false);
                     }
                 }

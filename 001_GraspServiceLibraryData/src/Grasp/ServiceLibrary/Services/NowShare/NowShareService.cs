@@ -13,8 +13,9 @@ namespace Grasp.ServiceLibrary.Services.NowShare
 {
     /// <summary>
     /// The triple store that the service application's settings name: ontologies (any RDF syntax,
-    /// see OntologyMetadata) are added to a named graph with SPARQL updates (INSERT DATA), some
-    /// hundred triples each, the triples that share a blank node in one update.
+    /// see OntologyMetadata) are added to a named graph with SPARQL updates (INSERT ... WHERE {}, as
+    /// Virtuoso refuses blank nodes in INSERT DATA), some hundred triples each, the triples that
+    /// share a blank node in one update.
     /// </summary>
     public class NowShareService : INowShareService
     {
@@ -56,7 +57,7 @@ namespace Grasp.ServiceLibrary.Services.NowShare
             NTriplesFormatter formatter = new NTriplesFormatter(NTriplesSyntax.Rdf11);
             foreach (List<Triple> batch in batches(g.Triples))
             {
-                Sparqlupdate("INSERT DATA { GRAPH <" + graph.AbsoluteUri + "> {\n" + string.Join("\n", batch.Select(formatter.Format)) + "\n} }");
+                Sparqlupdate("INSERT { GRAPH <" + graph.AbsoluteUri + "> {\n" + string.Join("\n", batch.Select(formatter.Format)) + "\n} } WHERE {}");
             }
         }
 
