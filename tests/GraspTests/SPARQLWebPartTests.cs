@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -141,6 +143,44 @@ namespace GraspTests
             Assert.Equal(TestFarm.SparqlUrl, PageHost.Value(html, "grasp_sparql_endpoint_url"));
             Assert.Contains("<option name=\"virtuoso\" value=\"virtuoso\" selected=\"true\">", html);
             Assert.Contains("id='grasp_sparql_use_other_endpoint' checked=\"checked\"", html);
+        }
+
+        [Fact]
+        public void ConstructOnTheServiceTripleStoreIsShownByTheGraphPrinter()
+        {
+            newApplication(false);
+            const string page = "_layouts/webpartpage.aspx?parts=SPARQLQueryWebPart";
+            setUp(page, "SPARQLQueryWebPart_0", new Dictionary<string, string> {
+                { "message", Prefixes + "CONSTRUCT { ?c rdfs:label ?label } WHERE { GRAPH <" + graph + "> { ?c rdfs:label ?label } }" }, { "qprinter", "graph" } });
+
+            string html = PageHost.Get(page);
+            Assert.Null(error(html));
+            Assert.Contains("class=\"grasp_qp_graph\"", result(html));
+            Assert.Contains("Paris", result(html));
+        }
+
+        [Fact]
+        public void RefusedQueryShowsTheEndpointsReason()
+        {
+            newApplication(false);
+            const string page = "_layouts/webpartpage.aspx?parts=SPARQLQueryWebPart";
+            setUp(page, "SPARQLQueryWebPart_0", new Dictionary<string, string> { { "message", "SELECT WHERE" } });
+
+            Assert.Contains("SP030: SPARQL compiler", error(PageHost.Get(page)));
+        }
+
+        [Fact]
+        public void ToolPaneCheckMarksAreGreenAndRed()
+        {
+            foreach (string mark in new[] { "green", "red" })
+            {
+                byte[] png = WebHost.Client.GetByteArrayAsync(TestFarm.PortalUrl + "_layouts/GraspServiceApplication/Css/Images/check_mark_" + mark + ".png").Result;
+                using (Bitmap image = new Bitmap(new MemoryStream(png)))
+                {
+                    Assert.Contains(Enumerable.Range(0, image.Width * image.Height).Select(i => image.GetPixel(i % image.Width, i / image.Width)),
+                        c => c.A > 128 && (mark == "green" ? c.G > 2 * c.R : c.R > 2 * c.G));
+                }
+            }
         }
 
         [Fact]

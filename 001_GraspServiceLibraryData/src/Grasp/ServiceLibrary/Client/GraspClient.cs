@@ -33,12 +33,12 @@ namespace Grasp.ServiceLibrary.Client
             }
         }
 
-        /// <summary>Runs a SELECT or ASK query on the application's triple store.</summary>
+        /// <summary>Runs a query on the application's triple store; a graph (CONSTRUCT, DESCRIBE) comes as
+        /// results of s, p and o, as the SPARQL web part gives an external endpoint's graph.</summary>
         public SparqlResultSet Sparql(string query)
         {
-            SparqlResultSet results = application.Storage.Query(query) as SparqlResultSet;
-            if (results == null) throw new InvalidOperationException("The query gave a graph, not a result set.");
-            return results;
+            object results = application.Storage.Query(query);
+            return results as SparqlResultSet ?? GraspTools.convertGraphToSparqlResultSet((Graph)results);
         }
 
         /// <summary>The named graphs of the triple store.</summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -20,15 +19,19 @@ namespace Grasp.ServiceLibrary.Drivers
         /// <summary>The triple-store types that Manage.aspx lists.</summary>
         private static readonly string[] types = { "generic", "tsc", "topbraid", "virtuoso" };
 
-        private readonly HttpClient client;
+        private readonly NetworkCredential credentials;
         private readonly Uri queryUri;
 
-        public GenericManager(string queryUrl, string updateUrl) : this(queryUrl, updateUrl, httpClient(null, null)) { }
+        public GenericManager(string queryUrl, string updateUrl) : this(queryUrl, updateUrl, (NetworkCredential)null) { }
+
+        private GenericManager(string queryUrl, string updateUrl, NetworkCredential credentials) : this(queryUrl, updateUrl, httpClient(credentials))
+        {
+            this.credentials = credentials;
+        }
 
         private GenericManager(string queryUrl, string updateUrl, HttpClient client)
             : base(new SparqlQueryClient(client, new Uri(queryUrl)), new SparqlUpdateClient(client, new Uri(updateUrl)), SparqlConnectorLoadMethod.Construct)
         {
-            this.client = client;
             this.queryUri = new Uri(queryUrl);
         }
 
@@ -57,14 +60,13 @@ namespace Grasp.ServiceLibrary.Drivers
         {
             if (Array.IndexOf(types, type) < 0) throw new ArgumentException("Unknown triple store type '" + type + "'.");
             string updateUrl = type == "virtuoso" ? url.TrimEnd('/') + "-auth" : url;
-            return new GenericManager(url, updateUrl, httpClient(user, password));
+            return new GenericManager(url, updateUrl, string.IsNullOrEmpty(user) ? null : new NetworkCredential(user, password));
         }
 
-        private static HttpClient httpClient(string user, string password)
+        private static HttpClient httpClient(NetworkCredential credentials)
         {
             // the HttpWebRequest handler: Mono's default (sockets) handler fails on digest authentication
-            WebRequestHandler handler = new WebRequestHandler();
-            if (!string.IsNullOrEmpty(user)) handler.Credentials = new NetworkCredential(user, password);
+            WebRequestHandler handler = new WebRequestHandler { Credentials = credentials };
             return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
         }
 
@@ -94,20 +96,33 @@ namespace Grasp.ServiceLibrary.Drivers
         /// <summary>
         /// The endpoint's answer to the query. Result formats are asked for first: an endpoint may
         /// answer in the first format listed that it can write (dotNetRdf's own query client lists
-        /// graph formats first, and Virtuoso's N-Triples of a result set do not parse).
+        /// graph formats first, and Virtuoso's N-Triples of a result set do not parse). An endpoint
+        /// that refuses the query gives a WebException with its response, its answer (the reason)
+        /// read into the message.
         /// </summary>
         public SPARQLResponse<string, string> QueryRaw(string query)
         {
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, queryUri)
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(queryUri);
+            request.Method = "POST";
+            request.Credentials = credentials;
+            request.Timeout = 30000;
+            request.Accept = MimeTypesHelper.HttpSparqlAcceptHeader + ", " + MimeTypesHelper.HttpAcceptHeader;
+            request.ContentType = "application/x-www-form-urlencoded";
+            using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
             {
-                Content = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("query", query) }),
-            };
-            request.Headers.Accept.ParseAdd(MimeTypesHelper.HttpSparqlAcceptHeader + ", " + MimeTypesHelper.HttpAcceptHeader);
-            using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
+                writer.Write("query=" + Uri.EscapeDataString(query));
+            }
+            try
             {
-                response.EnsureSuccessStatusCode();
-                string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                return new SPARQLResponse<string, string>(body, response.Content.Headers.ContentType.MediaType);
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                {
+                    return new SPARQLResponse<string, string>(reader.ReadToEnd(), response.ContentType.Split(';')[0].Trim());
+                }
+            }
+            catch (WebException e) when (e.Response != null)
+            {
+                throw new WebException(e.Message + " " + new StreamReader(e.Response.GetResponseStream()).ReadToEnd(), e, e.Status, e.Response);
             }
         }
     }
