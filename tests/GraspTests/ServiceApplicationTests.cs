@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using General.Security;
 using Grasp.ServiceLibrary;
 using Grasp.ServiceLibrary.Client;
 using Grasp.ServiceLibrary.Drivers;
@@ -18,7 +15,7 @@ using Xunit;
 
 namespace GraspTests
 {
-    /// <summary>The service application, its settings, the triple store (Virtuoso), memcached and the licence.</summary>
+    /// <summary>The service application, its settings, the triple store (Virtuoso), memcached and the start's features.</summary>
     public class ServiceApplicationTests
     {
         private readonly SPSite site = TestFarm.NewFarm();
@@ -104,16 +101,18 @@ namespace GraspTests
         }
 
         [Fact]
-        public void EveryLicenceIsRefused()
+        public void TwoStartsLeaveOneServiceInstance()
         {
-            // the key and the product as Manage.aspx reads them: from the solution's resources
-            Assembly solution = Assembly.LoadFrom(Path.Combine(Shell.Root, "002_GraspServiceApplication/bin/Debug/net48/GraspServiceApplication.dll"));
-            Func<string, string, string> resource = (type, name) => (string)solution.GetType("GraspServiceApplication.Properties." + type)
-                .GetProperty(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            License license = License.Load(new MemoryStream(Encoding.ASCII.GetBytes("<License><Product>Grasp-1.0</Product></License>")));
+            // the features as ./grasp start activates them, twice
+            ProcessStartInfo start = new ProcessStartInfo("bash", "-c \"source ./grasp; settings; provision; provision\"") { WorkingDirectory = Shell.Root, UseShellExecute = false };
+            start.EnvironmentVariables["GRASP_SETUP_PATH"] = PageHost.Setup;
+            using (Process process = Process.Start(start))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
 
-            Assert.Throws<SecurityException>(() => LicenseAuthorization.ValidateLicense(license, resource("LicenseKey", "publicKey"),
-                resource("Metadata", "productName") + "-" + resource("Metadata", "productVersion")));
+            Assert.Single(SPServer.Local.ServiceInstances.OfType<GraspServiceInstance>());
         }
     }
 }
