@@ -103,6 +103,8 @@ namespace GraspTests
             Assert.Contains("\"success\":\"success\"", GraspAjax.deleteTerm(store, id("Pet")));
             Assert.Equal(new[] { "Animal", "Dog", "Mammal" }, termStore().Groups["G"].TermSets["Animals"].GetAllTerms().Select(t => t.Name).OrderBy(n => n));
             Assert.Equal(new[] { "Mammal" }, names(GraspAjax.getParentTerms(store, id("Dog"))));
+            Assert.Empty(names(GraspAjax.getRelatedTerms(store, id("Dog"))));
+            Assert.Contains("\"success\":\"success\"", GraspAjax.updateRelatedTerms(store, id("Dog"), id("Animal")));
         }
 
         [Fact]
@@ -124,6 +126,17 @@ namespace GraspTests
             Assert.Equal(new[] { "Pet" }, names(GraspAjax.getParentTerms(store, id("Dog"))));
             Assert.Empty(TermTools.getRelatedGUIDs(termStore().GetTerm(new Guid(id("Dog")))));
             Assert.Contains("\"success\":\"success\"", GraspAjax.updateRelatedTerms(store, id("Dog"), id("Mammal")));
+        }
+
+        [Fact]
+        public void AnUpdateThatChangesARelatedTermLeavesTheRelatedTermsOfTheFile()
+        {
+            string changed = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ttl");
+            File.WriteAllText(changed, File.ReadAllText(SkosImporterTests.Sample).Replace("skos:related ex:cat", "skos:related ex:mammal"));
+            new SkosImporter("Managed Metadata Service", "G").updateTaxonomy(site, changed, false, true, true, false, false);
+
+            Assert.Equal(new[] { "Mammal" }, names(GraspAjax.getRelatedTerms(store, id("Dog"))));
+            Assert.Empty(names(GraspAjax.getRelatedTerms(store, id("Cat"))));
         }
 
         [Fact]

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using Grasp.ServiceLibrary;
@@ -167,6 +169,12 @@ namespace GraspTests
             setUp(page, "SPARQLQueryWebPart_0", new Dictionary<string, string> { { "message", "SELECT WHERE" } });
 
             Assert.Contains("SP030: SPARQL compiler", error(PageHost.Get(page)));
+
+            // the tool pane's preview, GraspAjax's page method on the started host
+            string body = "{\"queryText\":\"SELECT WHERE\",\"queryPrinter\":\"table\",\"endpointURL\":\"" + TestFarm.SparqlUrl
+                + "\",\"endpointType\":\"virtuoso\",\"options\":\"\",\"variableDecoration\":\"\"}";
+            Assert.Contains("SP030: SPARQL compiler", WebHost.Client.PostAsync(TestFarm.PortalUrl + "_layouts/GraspServiceApplication/GraspAjax.aspx/query",
+                new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]

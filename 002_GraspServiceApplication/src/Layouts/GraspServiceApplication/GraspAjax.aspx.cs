@@ -911,6 +911,11 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                     TermTools.removeParentGUID(trm, parentGUID);
                 }
 
+                foreach (string relatedGUID in TermTools.getRelatedGUIDs(trm))
+                {
+                    TermTools.removeRelatedGUID(trm, relatedGUID);
+                }
+
                 termStore.CommitAll();
             }
 

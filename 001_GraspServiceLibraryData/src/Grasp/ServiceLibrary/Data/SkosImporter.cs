@@ -197,12 +197,12 @@ namespace Grasp.ServiceLibrary.Data
                 }
             }
 
+            HashSet<string> uris = new HashSet<string>(nodes.Select(n => n.Uri));
             foreach (TermNode node in nodes.Where(n => terms.ContainsKey(n.Uri)))
             {
-                tryConcept(node, () => writeLinks(node, terms, created.Contains(terms[node.Uri]), moveTerms));
+                tryConcept(node, () => writeLinks(node, terms, uris, created.Contains(terms[node.Uri]), moveTerms));
             }
 
-            HashSet<string> uris = new HashSet<string>(nodes.Select(n => n.Uri));
             foreach (Term t in termSets.SelectMany(s => s.GetAllTerms().Reverse()))
             {
                 bool manual = !t.CustomProperties.ContainsKey("uri");
@@ -287,8 +287,10 @@ namespace Grasp.ServiceLibrary.Data
             return label;
         }
 
-        /// <summary>Extra parents (broader concepts other than the parent) and related terms.</summary>
-        private void writeLinks(TermNode node, Dictionary<string, Term> terms, bool isNew, bool moveTerms)
+        /// <summary>Extra parents (broader concepts other than the parent) and related terms. When terms
+        /// may be moved, extra parents and related terms among the file's terms (uris) that the file
+        /// no longer has are removed.</summary>
+        private void writeLinks(TermNode node, Dictionary<string, Term> terms, HashSet<string> uris, bool isNew, bool moveTerms)
         {
             Term term = terms[node.Uri];
             List<Term> parents = node.Broader.Where(b => terms.ContainsKey(b.Uri)).Select(b => terms[b.Uri]).ToList();
@@ -298,6 +300,10 @@ namespace Grasp.ServiceLibrary.Data
                 {
                     Term old = term.TermStore.GetTerm(new Guid(id));
                     if (old != null) TermTools.removeParentGUID(term, old);
+                }
+                foreach (Term old in TermTools.getRelatedGUIDs(term).Select(id => term.TermStore.GetTerm(new Guid(id))).Where(t => t != null && t.CustomProperties.ContainsKey("uri")).ToList())
+                {
+                    if (uris.Contains(old.CustomProperties["uri"]) && !node.Related.Any(r => r.Uri == old.CustomProperties["uri"])) TermTools.removeRelatedGUID(term, old);
                 }
             }
             // a root term takes its first extra parent as parent (TermTools); an existing root term

@@ -122,7 +122,7 @@ namespace Grasp.ServiceLibrary.Drivers
             }
             catch (WebException e) when (e.Response != null)
             {
-                throw new WebException(e.Message + " " + new StreamReader(e.Response.GetResponseStream()).ReadToEnd(), e, e.Status, e.Response);
+                throw new WebException(e.Message + " " + new StreamReader(e.Response.GetResponseStream()).ReadToEnd(), null, e.Status, e.Response);
             }
         }
     }
