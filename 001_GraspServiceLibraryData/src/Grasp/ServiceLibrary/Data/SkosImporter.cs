@@ -294,6 +294,7 @@ namespace Grasp.ServiceLibrary.Data
         {
             Term term = terms[node.Uri];
             List<Term> parents = node.Broader.Where(b => terms.ContainsKey(b.Uri)).Select(b => terms[b.Uri]).ToList();
+            List<Term> related = node.Related.Where(r => terms.ContainsKey(r.Uri)).Select(r => terms[r.Uri]).ToList();
             if (moveTerms)
             {
                 foreach (string id in TermTools.getParentGUIDs(term).Where(id => !parents.Any(p => p.Id.ToString() == id)))
@@ -301,9 +302,10 @@ namespace Grasp.ServiceLibrary.Data
                     Term old = term.TermStore.GetTerm(new Guid(id));
                     if (old != null) TermTools.removeParentGUID(term, old);
                 }
-                foreach (Term old in TermTools.getRelatedGUIDs(term).Select(id => term.TermStore.GetTerm(new Guid(id))).Where(t => t != null && t.CustomProperties.ContainsKey("uri")).ToList())
+                foreach (string id in TermTools.getRelatedGUIDs(term).Where(id => !related.Any(r => r.Id.ToString() == id)))
                 {
-                    if (uris.Contains(old.CustomProperties["uri"]) && !node.Related.Any(r => r.Uri == old.CustomProperties["uri"])) TermTools.removeRelatedGUID(term, old);
+                    Term old = term.TermStore.GetTerm(new Guid(id));
+                    if (old != null && old.CustomProperties.ContainsKey("uri") && uris.Contains(old.CustomProperties["uri"])) TermTools.removeRelatedGUID(term, old);
                 }
             }
             // a root term takes its first extra parent as parent (TermTools); an existing root term
@@ -312,10 +314,7 @@ namespace Grasp.ServiceLibrary.Data
             {
                 foreach (Term parent in parents.Where(p => p != term.Parent)) TermTools.addParentGUID(term, parent);
             }
-            foreach (TermNode related in node.Related.Where(r => terms.ContainsKey(r.Uri)))
-            {
-                TermTools.addRelatedGUID(term, terms[related.Uri]);
-            }
+            foreach (Term relatedTerm in related) TermTools.addRelatedGUID(term, relatedTerm);
         }
 
         /// <summary>Drops the term's extra parents, extra children and related terms on both sides, so
