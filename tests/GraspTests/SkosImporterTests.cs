@@ -63,6 +63,7 @@ namespace GraspTests
             string changed = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ttl");
             File.WriteAllText(changed, File.ReadAllText(Sample)
                 .Replace("skos:broader ex:pet ; skos:prefLabel \"Cat\"", "skos:broader ex:mammal ; skos:prefLabel \"Cat\"")
+                .Replace("skos:broader ex:pet, ex:mammal ; ", "")
                 .Replace("ex:tree a skos:Concept ; skos:inScheme ex:plants ; skos:prefLabel \"Tree\"@en .", "")
                 .Replace(" skos:altLabel \"Beast\"@en ;", "")
                 + "ex:cup a skos:Concept ; skos:inScheme ex:animals ; skos:prefLabel \"Cats & Dogs\"@en .\n");
@@ -78,7 +79,7 @@ namespace GraspTests
                 bool[] seen =
                 {
                     term("cup") != null && term("cup").Name == "Cats ＆ Dogs",
-                    term("cat").Parent == term("mammal"),
+                    term("cat").Parent == term("mammal") && term("dog").IsRoot && !TermTools.getParentGUIDs(term("dog")).Any() && !TermTools.getChildGUIDs(term("pet")).Any(),
                     term("tree") == null,
                     !term("animal").TermSet.Terms.Any(t => t.Name == "Manual"),
                     !term("animal").Labels.Any(l => l.Value == "Beast"),

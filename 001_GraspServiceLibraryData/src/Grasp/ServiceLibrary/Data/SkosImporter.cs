@@ -244,8 +244,9 @@ namespace Grasp.ServiceLibrary.Data
             {
                 if (moveTerms && term.TermSet == termSet && term.Parent != parent)
                 {
-                    // the new parent leaves the extra parents, on both sides
+                    // the new parent leaves the extra parents, a term moved to the top leaves them all, on both sides
                     if (parent != null && TermTools.containsParentGUID(term, parent.Id.ToString())) TermTools.removeParentGUID(term, parent);
+                    if (parent == null) foreach (string id in TermTools.getParentGUIDs(term)) TermTools.removeParentGUID(term, id);
                     if (parent == null) term.Move(termSet); else term.Move(parent);
                 }
             }
