@@ -3,7 +3,7 @@
  * then hands them back to the term store page as "name|id;name|id". */
 $(function () {
     var T = GRASP.termTree, lang = GRASP.lang || {};
-    var basket = $('[id$=tss_basket]'), message = $('#grasp_message');
+    var basket = $('[id$=tss_basket]'), terms = T.basket(basket), message = $('#grasp_message');
     var termStoreId = $('[id$=tss_termstoreguid]').val();
     var termSetId = $('[id$=tss_selectedtermset]').val();
     var termId = $('[id$=tss_selectedterm]').val();
@@ -14,31 +14,20 @@ $(function () {
     }[$.url('?editType')];
 
     function show(text) { message.text(text || ''); }
-    function add(node) {
-        var id = node.data.termGuid;
-        if (id && !basket.find('option[value="' + id + '"]').length) basket.append($('<option>').val(id).text(node.title));
-    }
-    // closes SharePoint's dialog: with the terms, or cancelled (null)
-    function close(value) {
-        var frame = window.frameElement;
-        if (!frame || !frame.commitPopup) return;
-        if (value === null) frame.cancelPopUp(); else frame.commitPopup(value);
-    }
 
-    $('[id$=tss_dialog_cancel_button]').click(function (e) { e.preventDefault(); close(null); });
+    $('[id$=tss_dialog_cancel_button]').click(function (e) { e.preventDefault(); terms.cancel(); });
     if (!termId || !edit) return;
     if (lang[edit.basket]) $('#grasp_basket_title').text(lang[edit.basket]);
     if (lang[edit.title]) document.title = lang[edit.title];
 
-    T.create('#grasp_tree', { termStoreId: termStoreId, root: T.path(termStoreId, termSetId, termId), termId: termId, pick: add });
-    basket.dblclick(function () { basket.find('option:selected').remove(); });
+    T.create('#grasp_tree', { termStoreId: termStoreId, root: T.path(termStoreId, termSetId, termId), termId: termId, pick: terms.add });
     $('[id$=tss_dialog_ok_button]').click(function (e) {
         e.preventDefault();
         var params = { termStoreId: termStoreId, termId: termId };
         params[edit.list] = basket.find('option').map(function () { return this.value; }).get().join(';');
         T.call(edit.method, params).then(function (answer) {
             if (answer.success !== 'success') { show(answer.error); return; }
-            close(basket.find('option').map(function () { return $(this).text() + '|' + this.value; }).get().join(';'));
+            terms.ok();
         }, show);
     });
 });

@@ -105,7 +105,27 @@ GRASP.termTree = (function ($) {
         return $.ui.fancytree.getTree(element);
     }
 
-    return { EMPTY: EMPTY, call: call, nodes: nodes, load: load, root: root, rootWithoutGroup: rootWithoutGroup, path: path, create: create };
+    // The basket (a select) of a dialog that picks terms: add(node) puts a picked term in once, a
+    // double click takes one out; ok() ends SharePoint's dialog with the terms as "name|id;name|id",
+    // cancel() ends it cancelled.
+    function basket(select) {
+        function close(value) {
+            var frame = window.frameElement;
+            if (!frame || !frame.commitPopup) return;
+            if (value === null) frame.cancelPopUp(); else frame.commitPopup(value);
+        }
+        select.dblclick(function () { select.find('option:selected').remove(); });
+        return {
+            add: function (node) {
+                var id = node.data.termGuid;
+                if (id && !select.find('option[value="' + id + '"]').length) select.append($('<option>').val(id).text(node.title));
+            },
+            ok: function () { close(select.find('option').map(function () { return $(this).text() + '|' + this.value; }).get().join(';')); },
+            cancel: function () { close(null); }
+        };
+    }
+
+    return { EMPTY: EMPTY, call: call, nodes: nodes, load: load, root: root, rootWithoutGroup: rootWithoutGroup, path: path, create: create, basket: basket };
 })(jQuery);
 
 /* The term tree web part (TermTreeViewUserControl.ascx): each part's tree is drawn from its hidden

@@ -3,7 +3,7 @@
  * dialog's terms parameter). */
 $(function () {
     var T = GRASP.termTree, lang = GRASP.lang || {};
-    var basket = $('[id$=tss_basket]'), store = $('[id$=tss_termstore]'), message = $('#grasp_message');
+    var basket = $('[id$=tss_basket]'), terms = T.basket(basket), store = $('[id$=tss_termstore]'), message = $('#grasp_message');
     var termStoreId = $('[id$=tss_termstoreguid]').val() || store.val() || '';
     var termSetId = $('[id$=tss_selectedtermset]').val() || T.EMPTY;
     var anchorId = $('[id$=tss_selectedterm]').val() || T.EMPTY;
@@ -13,18 +13,8 @@ $(function () {
         return termSetId !== T.EMPTY ? T.rootWithoutGroup(termStoreId, termSetId, anchorId) : T.root(termStoreId);
     }
     function show(text) { message.text(text || ''); }
-    function add(node) {
-        var id = node.data.termGuid;
-        if (id && !basket.find('option[value="' + id + '"]').length) basket.append($('<option>').val(id).text(node.title));
-    }
-    // closes SharePoint's dialog: with the terms, or cancelled (null)
-    function close(value) {
-        var frame = window.frameElement;
-        if (!frame || !frame.commitPopup) return;
-        if (value === null) frame.cancelPopUp(); else frame.commitPopup(value);
-    }
 
-    var tree = T.create('#grasp_tree', { termStoreId: termStoreId, root: root(), pick: add });
+    var tree = T.create('#grasp_tree', { termStoreId: termStoreId, root: root(), pick: terms.add });
     store.change(function () {
         termStoreId = tree.options.termStoreId = store.val();
         tree.reload(T.load(root()));
@@ -39,10 +29,6 @@ $(function () {
         T.call('searchTermTreeWithoutGroup', { termStoreId: termStoreId, termSetId: termSetId, termId: anchorId, substring: text })
             .then(function (found) { tree.reload(T.nodes(found)); }, show);
     });
-    basket.dblclick(function () { basket.find('option:selected').remove(); });
-    $('[id$=tss_dialog_ok_button]').click(function (e) {
-        e.preventDefault();
-        close(basket.find('option').map(function () { return $(this).text() + '|' + this.value; }).get().join(';'));
-    });
-    $('[id$=tss_dialog_cancel_button]').click(function (e) { e.preventDefault(); close(null); });
+    $('[id$=tss_dialog_ok_button]').click(function (e) { e.preventDefault(); terms.ok(); });
+    $('[id$=tss_dialog_cancel_button]').click(function (e) { e.preventDefault(); terms.cancel(); });
 });
