@@ -40,7 +40,8 @@ namespace Grasp.ServiceLibrary.Data {
             using (Stream sourceStream = file.OpenBinaryStream()) {
                 CopyStream(sourceStream, target);
                 target.Close();
-                return transform(fileName, file.Name);
+                // the copy is needed only for the transform
+                try { return transform(fileName, file.Name); } finally { File.Delete(fileName); }
             }
         }
 
@@ -79,18 +80,20 @@ namespace Grasp.ServiceLibrary.Data {
             XmlReader input;
             XPathDocument doc = openXmlDocument(inputFileName, out input);
 
-            // prepare the output
-            XmlWriter output = XmlWriter.Create(outputFileName, transform.OutputSettings);
+            // prepare the output; the input and the output are closed also when the transform fails
+            using (input)
+            using (XmlWriter output = XmlWriter.Create(outputFileName, transform.OutputSettings))
+            {
+                // transform it
+                transform.Transform(doc, stylesheetArgs, output);
+                output.Flush();
+                output.Close();
 
-            // transform it
-            transform.Transform(doc, stylesheetArgs, output);
-            output.Flush();
-            output.Close();
+                StringWriter consoleoutput = new StringWriter();
+                transform.Transform(doc, null, consoleoutput);
 
-            StringWriter consoleoutput = new StringWriter();
-            transform.Transform(doc, null, consoleoutput);
-
-            input.Close();
+                input.Close();
+            }
             return outputFileName;
         }
 
@@ -103,8 +106,8 @@ namespace Grasp.ServiceLibrary.Data {
             // opened here, since the resolver hands out no document but the DTD stub
             settings.CloseInput = true;
             xmlReader = XmlReader.Create(File.OpenRead(inputFileName), settings);
-            XPathDocument doc = new XPathDocument(xmlReader);
-            return doc;
+            // a file that is no well-formed XML is closed before the error goes on
+            try { return new XPathDocument(xmlReader); } catch { xmlReader.Close(); throw; }
         }
 
         private static XPathDocument openXmlDocument(SPFile inputFile, out XmlReader xmlReader) {
@@ -134,6 +137,7 @@ namespace Grasp.ServiceLibrary.Data {
         public override void importTaxonomy(SPSite site, SPListItem item, bool ignoreConstraints) {
             String skosFile = createSKOSfile(item);
             skosImporter.importTaxonomy(site, skosFile, ignoreConstraints);
+            File.Delete(skosFile);
             skosImporter.recordDeployment(item);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
@@ -141,18 +145,21 @@ namespace Grasp.ServiceLibrary.Data {
         public override void importTaxonomy(SPSite site, string fileName, bool ignoreConstraints) {
             String skosFile = createSKOSfile(fileName);
             skosImporter.importTaxonomy(site, skosFile, ignoreConstraints);
+            File.Delete(skosFile);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 
         public override void importTaxonomy(SPSite site, SPFile file, bool ignoreConstraints) {
             String skosFile = createSKOSfile(file);
             skosImporter.importTaxonomy(site, skosFile, ignoreConstraints);
+            File.Delete(skosFile);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 
         public override void updateTaxonomy(SPSite site, SPListItem item, bool ignoreConstraints, bool moveTerms, bool deleteObsoleteTerms, bool deleteManuallyCreatedTerms, bool deleteObsoleteLabels) {
             String skosFile = createSKOSfile(item);
             skosImporter.updateTaxonomy(site, skosFile, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+            File.Delete(skosFile);
             skosImporter.recordDeployment(item);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
@@ -160,12 +167,14 @@ namespace Grasp.ServiceLibrary.Data {
         public override void updateTaxonomy(SPSite site, string fileName, bool ignoreConstraints, bool moveTerms, bool deleteObsoleteTerms, bool deleteManuallyCreatedTerms, bool deleteObsoleteLabels) {
             String skosFile = createSKOSfile(fileName);
             skosImporter.updateTaxonomy(site, skosFile, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+            File.Delete(skosFile);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 
         public override void updateTaxonomy(SPSite site, SPFile file, bool ignoreConstraints, bool moveTerms, bool deleteObsoleteTerms, bool deleteManuallyCreatedTerms, bool deleteObsoleteLabels) {
             String skosFile = createSKOSfile(file);
             skosImporter.updateTaxonomy(site, skosFile, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+            File.Delete(skosFile);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 

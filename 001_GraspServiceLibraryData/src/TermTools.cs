@@ -332,8 +332,9 @@ namespace Grasp.ServiceLibrary.Data
             Logger.debug("removeParent " + t.Name + "/" + parentTerm.Name);
 
             // Removing the real server parent promotes the first extra parent to the real parent,
-            // or moves the term under the term set when no extra parents exist.
-            if (t.Parent.Id.ToString().Equals(parentTerm.Id.ToString()))
+            // or moves the term under the term set when no extra parents exist. A root term has no
+            // server parent, so only its extra parents are looked at.
+            if (!t.IsRoot && t.Parent.Id.ToString().Equals(parentTerm.Id.ToString()))
             {
                 Logger.debug("..parent is real SP-parent");
                 String[] parents = getParentGUIDs(t);

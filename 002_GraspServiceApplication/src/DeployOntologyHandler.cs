@@ -45,7 +45,7 @@ namespace GraspServiceApplication
                     {
                         if (operation.Equals("load"))
                         {
-                            System.Uri graphUri = (item["Ontology ID"].Equals("") ? null : new Uri((String)item["Ontology ID"]));
+                            System.Uri graphUri = (String.IsNullOrEmpty((String)item["Ontology ID"]) ? null : new Uri((String)item["Ontology ID"]));
                             nowShareService.LoadOntology(spFile, graphUri);
                             item["UploadStatus"] = "uploaded";
                             item.Update();
@@ -56,7 +56,7 @@ namespace GraspServiceApplication
                         }
                         else if (operation.Equals("unload"))
                         {
-                            System.Uri graphUri = (item["Ontology ID"].Equals("") ? null : new Uri((String)item["Ontology ID"]));
+                            System.Uri graphUri = (String.IsNullOrEmpty((String)item["Ontology ID"]) ? null : new Uri((String)item["Ontology ID"]));
 
                             nowShareService.Sparqlupdate("DROP SILENT GRAPH <" + (graphUri ?? Grasp.ServiceLibrary.Services.NowShare.NowShareService.graphFor(spFile)).AbsoluteUri + ">");
                             item["UploadStatus"] = "not uploaded";

@@ -52,5 +52,19 @@ namespace GraspTests
             Assert.Contains("http://example.org/dog", skos);
             Assert.Contains("http://example.org/tree", skos);
         }
+
+        [Fact]
+        public void ParentDialogFillsTheBasketWithTheTermsParents()
+        {
+            TermSet set = TestFarm.NewTermSet();
+            Term mammal = set.CreateTerm("Mammal", 1033), pet = set.CreateTerm("Pet", 1033), dog = mammal.CreateTerm("Dog", 1033);
+            TermTools.addParentGUID(dog, pet);
+            set.TermStore.CommitAll();
+            string url = Layouts + "TermStoreParentOrChildSelectDialog.aspx?editType=parents&termStoreId=" + set.TermStore.Id + "&termId=";
+
+            Assert.Equal(new[] { "Mammal", "Pet" }, TermWebPartTests.options(PageHost.Get(url + dog.Id), "tss_basket"));
+            // a term no longer in the store leaves the basket empty
+            Assert.Empty(TermWebPartTests.options(PageHost.Get(url + Guid.NewGuid()), "tss_basket"));
+        }
     }
 }

@@ -144,6 +144,8 @@ namespace GraspTests
         {
             string empty = Guid.Empty.ToString();
             Assert.ThrowsAny<Exception>(() => GraspAjax.searchTermTree(store, empty, empty, "", "Dog"));
+            // a search for nothing finds nothing, without asking the database
+            Assert.Empty(Grasp.ServiceLibrary.Tools.GraspTermStore.GetTerms(termStore(), " ", 1033, false));
         }
     }
 }

@@ -203,6 +203,15 @@ namespace GraspTests
             Assert.Contains("Ontology successfully unloaded!", html);
             Assert.Equal("not uploaded", item(name)["Upload status"]);
             Assert.False(inTripleStore(iri));
+
+            // an item whose Ontology ID was never set loads under its file's address
+            SPListItem unset = item(name);
+            unset["Ontology ID"] = null;
+            unset.Update();
+            menu("LoadOntologyIntoTriplestore", name);
+            Assert.Contains("Ontology successfully uploaded!", html);
+            menu("UnloadOntologyIntoTriplestore", name);
+            Assert.Contains("Ontology successfully unloaded!", html);
         }
 
         [Fact]

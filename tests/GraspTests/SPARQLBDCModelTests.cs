@@ -1,6 +1,7 @@
 extern alias app;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -72,6 +73,12 @@ SELECT ?text ?note ?integer ?number ?boolean ?date ?uri ?anyuri ?unbound WHERE {
             Assert.Equal("http://example.org/y", row.URL2);
             Assert.Null(row.Text2);
             Assert.StartsWith("Text1=a%7Cb|Note1=line 1\nline 2|Integer1=42|", row.SparqlResultContent);
+
+            // a number's point is its decimal point, where the server writes a comma too
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(1.5, SPARQLResultEntityService.ReadList(Query, "number=Number", TestFarm.SparqlUrl).Single().Number1); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -322,6 +322,12 @@ namespace GraspTests
 
             Assert.Null(error(html));
             Assert.Contains("<td>3600000</td>", result(html));
+
+            // a value with quotes stays one string of the query
+            update(Prefixes + "INSERT DATA { GRAPH <" + graph + "> { ex:x rdfs:label \"Berlin \\\"Mitte\\\"\" ; ex:population 380000 } }");
+            html = PageHost.PostBack(page, html, new Dictionary<string, string> { { PageHost.Name(html, "TextFilter_0$value"), "Berlin \"Mitte\"" } });
+            Assert.Null(error(html));
+            Assert.Contains("<td>380000</td>", result(html));
         }
 
         [Fact]

@@ -60,6 +60,8 @@ namespace GraspTests
             TermTools.removeParentGUID(a1, b);
             TermTools.removeParentGUID(a1, c);
             Assert.True(a1.IsRoot);
+            // a root term has no server parent to compare
+            TermTools.removeParentGUID(a1, b);
         }
 
         [Fact]

@@ -1,6 +1,11 @@
+extern alias app;
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using app::GraspServiceApplication.TermTreeView;
+using Grasp.ServiceLibrary.Data;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Taxonomy;
 using Xunit;
@@ -31,7 +36,7 @@ namespace GraspTests
             store.CommitAll();
         }
 
-        private static List<string> options(string html, string listId)
+        internal static List<string> options(string html, string listId)
         {
             string list = System.Text.RegularExpressions.Regex.Match(html, "<select[^>]*id=\"[^\"]*" + listId + "\"[^>]*>(.*?)</select>",
                 System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
@@ -42,6 +47,11 @@ namespace GraspTests
         [Fact]
         public void TermPickedInTheTreeShowsInTheConnectedDetails()
         {
+            // an extra parent that is gone from the store is left out
+            Term gone = set.CreateTerm("Gone", 1033);
+            TermTools.addParentGUID(dog, gone);
+            gone.Delete();
+            store.CommitAll();
             string html = PageHost.Get(Browser);
             Assert.Equal("true", PageHost.Value(html, "grasp_term_tree_dopostback"));
             Assert.Equal("", PageHost.Value(html, "tdv_term__prefered_content"));
@@ -58,6 +68,18 @@ namespace GraspTests
             Assert.Equal(new[] { "Mammal" }, options(html, "tdv_parents_content"));
             Assert.Equal(new[] { "Puppy" }, options(html, "tdv_children_content"));
             Assert.Contains("http://example.org/dog", html);
+
+            // a term that is not in the store shows an error, not the page's failure
+            Assert.Contains("is not in the term store", PageHost.Get(Browser + "?term=" + Guid.NewGuid()));
+        }
+
+        [Fact]
+        public void TreeSchemaNamesTheValuesItSends()
+        {
+            TermTreeView tree = new TermTreeView { FilterVariable = "Animal" };
+            IDictionary sent = null;
+            tree.GetParametersData(values => sent = values);
+            Assert.Equal(sent.Keys.Cast<string>(), tree.Schema.Cast<PropertyDescriptor>().Select(d => d.Name));
         }
 
         private static string editWebPart(string url, string part)
@@ -106,13 +128,14 @@ namespace GraspTests
         public void DetailsToolPartKeepsItsVariable()
         {
             activateGraspFeature();
-            const string page = "_layouts/webpartpage.aspx?parts=TermDetailsView";
-            string html = editWebPart(page, "TermDetailsView_0");
+            const string page = "_layouts/webpartpage.aspx?parts=TermTreeView,TermDetailsView&connect=0>1";
+            string html = editWebPart(page, "TermDetailsView_1");
             Assert.Equal("TermNode", PageHost.Value(html, "grasp_treeviewdetails_webpart_filter_variable_name"));
 
             PageHost.PostBack(page, html, new Dictionary<string, string> { { PageHost.Name(html, "$ToolPart2variable"), "Animal" }, { "MSOTlPn_Button", "OK" } });
 
-            html = editWebPart(page, "TermDetailsView_0");
+            // the tree sends no Animal values: the details show no term
+            html = editWebPart(page, "TermDetailsView_1");
             Assert.Equal("Animal", PageHost.Value(html, "grasp_treeviewdetails_webpart_filter_variable_name"));
         }
 

@@ -150,13 +150,12 @@ namespace GraspServiceApplication.DocumentList
                         control.printContent(UserData[key][0]);
                 }
 
-                PropertyDescriptorCollection pdc = TypeDescriptor.GetProperties(this);
-
-      
-                PropertyDescriptor uri = pdc.Find("TermNode.URI", false);
-                PropertyDescriptor label = pdc.Find("TermNode.Label", false);
-                PropertyDescriptor guid = pdc.Find("TermNode.GUID", false);
-                PropertyDescriptor termstore = pdc.Find("TermNode.Termstore", false);
+                // descriptors named as the values this part takes, under its TreeViewVariable (no
+                // property of this part bears such a name)
+                PropertyDescriptor uri = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".URI", typeof(string));
+                PropertyDescriptor label = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".Label", typeof(string));
+                PropertyDescriptor guid = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".GUID", typeof(string));
+                PropertyDescriptor termstore = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".Termstore", typeof(string));
 
                 PropertyDescriptorCollection syncsproc = new PropertyDescriptorCollection(null);
                 syncsproc.Add(uri);

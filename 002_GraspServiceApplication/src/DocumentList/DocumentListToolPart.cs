@@ -121,6 +121,7 @@ namespace GraspServiceApplication.DocumentList
             output.Write("<textarea rows='6' style='resize: none;width: 100%' name= '" + mQueryPrinterOptions + "'>");
             output.Write(SPEncode.HtmlEncode(currentWebPart.QueryPrinterOptions) + "</textarea>");
             output.Write("</div>");
+            output.Write("</div>");
         }
     }
 }

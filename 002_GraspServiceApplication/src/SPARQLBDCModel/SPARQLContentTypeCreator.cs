@@ -112,10 +112,10 @@ namespace GraspServiceApplication.SPARQLBDCModel
             };
 
             // The collection root shares its name with the element descriptor that gets created
-            // under it. Only the Flags value marks it as the list.
+            // under it. It is the list of entities that ReadList returns, flagged as the list.
             var tdParamsRootIEnumerable = new TypeDescriptorParams(tdParamsRoot)
             {
-                Type = typeof(SPARQLBDCEntity),
+                Type = typeof(List<SPARQLBDCEntity>),
                 Flags = Microsoft.BusinessData.MetadataModel.TypeDescriptorFlags.IsCollection,
                 MetadataCatalog = bdc
             };
@@ -316,9 +316,15 @@ namespace GraspServiceApplication.SPARQLBDCModel
             var readItemMethodInstance = readItemMethod.MethodInstances.Create(readItemMethod.Name, true, tdReadItemReturnRootElement,
         Microsoft.BusinessData.MetadataModel.MethodInstanceType.SpecificFinder, true);
 
-            // The result of validation is computed but neither reported nor used to stop anything.
+            // An entity that does not validate is not left in the catalog: its model is deleted and
+            // the caller gets the errors.
             var errors = entity.Validate();
             var isValid = errors.Length == 0;
+            if (!isValid)
+            {
+                model2.Delete();
+                throw new InvalidOperationException(String.Join(" ", errors));
+            }
         }
     }
 }

@@ -236,12 +236,12 @@ namespace GraspServiceApplication.SPARQLBDCModel
         {
             String literalType = getLiteralDataType(value);
             
-            // Only literals typed xsd:boolean are parsed. Boolean.Parse accepts "True" and "False"
-            // in any case, but throws on "1" or "0", which then give null.
+            // Only literals typed xsd:boolean are parsed: "1" and "0", and what Boolean.Parse
+            // accepts ("True" and "False" in any case); anything else gives null.
             if (literalType.Equals("http://www.w3.org/2001/XMLSchema#boolean"))
             {
                 try {
-                    return Boolean.Parse(value.Value);
+                    return value.Value == "1" || (value.Value != "0" && Boolean.Parse(value.Value));
                 } catch{
                     return null;
                 }
@@ -353,10 +353,9 @@ namespace GraspServiceApplication.SPARQLBDCModel
             {
                 try
                 {
-                    // The current culture is used, so "1.5" may fail where the decimal separator
-                    // is a comma. Values SPARQL writes as "INF" or "NaN" may also fail; failures
-                    // give null.
-                    return Double.Parse(value.Value);
+                    // The lexical form's point is the decimal point, whatever the current culture.
+                    // Values SPARQL writes as "INF" or "NaN" may fail; failures give null.
+                    return Double.Parse(value.Value, CultureInfo.InvariantCulture);
                 }
                 catch
                 {

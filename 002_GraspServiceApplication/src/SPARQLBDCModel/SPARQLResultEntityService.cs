@@ -1099,11 +1099,12 @@ namespace GraspServiceApplication.SPARQLBDCModel
             SPARQLDotNetTypeConverter fancyMap = new SPARQLDotNetTypeConverter(VariableMapping);
             List<SPARQLBDCEntity> results = new List<SPARQLBDCEntity>();
             // The same URL is passed for both the query and update endpoints of dotNetRDF's
-            // GenericManager. Only querying is done here.
+            // GenericManager. Only querying is done here, and the connection is disposed after it.
             IQueryableStorage DataStore = new GenericManager(endpointURL, endpointURL);
             // The cast assumes a SELECT or ASK query. A CONSTRUCT or DESCRIBE query returns a
             // graph, and the cast then throws.
-            SparqlResultSet sparqlResult = (SparqlResultSet) DataStore.Query(SPARQLquery);
+            SparqlResultSet sparqlResult;
+            using (DataStore) sparqlResult = (SparqlResultSet) DataStore.Query(SPARQLquery);
 
             // No paging or limit is applied here. Every row the endpoint returns is converted and
             // held in memory.

@@ -248,10 +248,11 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
                     }
                 }
 
-                PropertyDescriptorCollection dischema = TypeDescriptor.GetProperties(this);
-                PropertyDescriptor uri = dischema.Find("TermNode.URI", false);
-                PropertyDescriptor label = dischema.Find("TermNode.Label", false);
-                PropertyDescriptor id = dischema.Find("TermNode.GUID", false);
+                // descriptors named as the term values that the query takes (no property of this
+                // part bears such a name)
+                PropertyDescriptor uri = TypeDescriptor.CreateProperty(GetType(), "TermNode.URI", typeof(string));
+                PropertyDescriptor label = TypeDescriptor.CreateProperty(GetType(), "TermNode.Label", typeof(string));
+                PropertyDescriptor id = TypeDescriptor.CreateProperty(GetType(), "TermNode.GUID", typeof(string));
 
                 PropertyDescriptorCollection consumerschema = new PropertyDescriptorCollection(new PropertyDescriptor[] { uri, label, id });
                 provider.SetConsumerSchema(consumerschema);

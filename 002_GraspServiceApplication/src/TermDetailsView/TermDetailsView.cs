@@ -76,21 +76,19 @@ namespace GraspServiceApplication.TermDetailsView {
             //they are a bit ugly...
             string guidCol = TreeViewVariable + ".GUID";
             string treeCol = TreeViewVariable + ".Termstore";
-            if (userControl != null) {
+            // A provider that sends no values under this part's variable leaves the details empty.
+            if (userControl != null && UserData.ContainsKey(treeCol) && UserData.ContainsKey(guidCol)) {
                 userControl.setTermData(UserData[treeCol][0], UserData[guidCol][0]);
             }
 
             //Set the schema of the data this webpart can currently offer.
-            //CAUTION: The schema is fixed! Only a fixed number of variable names can be excepted
-            //ADDITIONALLY do they have to be prefixed with <VARIABLE_NAME_OF_TERMWEBPART>.
-            //The <VARIABLE_NAME_OF_TERMWEBPART> cannot be known at design time, therefore it would help if
-            //we could offer a way to customize that setting too...
-            PropertyDescriptorCollection propertyCollection = TypeDescriptor.GetProperties(this);
-            //Obtain PropertyDescriptors for the properties to be exposed as connection points.
-            PropertyDescriptor uri = propertyCollection.Find("TermNode.URI", false);
-            PropertyDescriptor label = propertyCollection.Find("TermNode.Label", false);
-            PropertyDescriptor guid = propertyCollection.Find("TermNode.GUID", false);
-            PropertyDescriptor termstore = propertyCollection.Find("TermNode.Termstore", false);
+            //CAUTION: The schema is fixed! Only a fixed number of variable names can be excepted,
+            //each prefixed with the variable name of the term webpart, set as TreeViewVariable.
+            //PropertyDescriptors named as these values (no property of this part bears such a name).
+            PropertyDescriptor uri = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".URI", typeof(string));
+            PropertyDescriptor label = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".Label", typeof(string));
+            PropertyDescriptor guid = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".GUID", typeof(string));
+            PropertyDescriptor termstore = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".Termstore", typeof(string));
 
             // Creates a property descriptor collection to expose the multiple
             // connection points.

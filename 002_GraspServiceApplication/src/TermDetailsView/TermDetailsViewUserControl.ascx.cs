@@ -135,10 +135,15 @@ namespace GraspServiceApplication.TermDetailsView
             tdv_parents_content.Items.Clear();
             tdv_custom_properties_content.Rows.Clear();
 
-            // getTerm throws FormatException on a malformed guid, and GetTerm can return null for
-            // an unknown id. Neither case is handled before term is dereferenced below.
-            Term term = getTerm(termStore, guid);
-
+            // A malformed guid (getTerm throws FormatException) or the id of no term in the store
+            // shows an error instead of the term.
+            Term term = null;
+            try { term = getTerm(termStore, guid); } catch (FormatException) { }
+            if (term == null)
+            {
+                tdv_error_label.Text = "The term " + SPHttpUtility.HtmlEncode(guid) + " is not in the term store.";
+                return;
+            }
 
             tdv_termstore_label_content.Text = SPHttpUtility.HtmlEncode(term.TermStore.Name);
             tdv_group_label_content.Text = SPHttpUtility.HtmlEncode(term.TermSet.Group.Name);
@@ -203,18 +208,20 @@ namespace GraspServiceApplication.TermDetailsView
             {
                 tdv_children_content.Items.Add(none);
             }
+            // "None" is shown only when there is no native parent and TermTools reports no
+            // additional ones, as for the children.
             if (term.Parent != null)
             {
                 tdv_parents_content.Items.Add(term.Parent.Name);
-            }else{tdv_parents_content.Items.Add(none);}
+            }else if (!TermTools.hasAdditionalParents(term)){tdv_parents_content.Items.Add(none);}
 
-            // Extra parent guids go through getTerm without a null check, unlike the children
-            // above.
+            // Extra parent guids that resolve to no term in this store are skipped, as the
+            // children above.
             var parentGuids= TermTools.getParentGUIDs(term);
             foreach (var parentGuid in parentGuids)
             {
                 Term parentTerm = getTerm(termStore,parentGuid);
-                tdv_parents_content.Items.Add(parentTerm.Name);
+                if (parentTerm != null) tdv_parents_content.Items.Add(parentTerm.Name);
             }
 
             // Keys starting with "parent" or "children" are left out of the table, since those

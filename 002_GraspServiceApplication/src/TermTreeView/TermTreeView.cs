@@ -25,27 +25,6 @@ namespace GraspServiceApplication.TermTreeView
     [ToolboxItemAttribute(false)]
     public class TermTreeView : Microsoft.SharePoint.WebPartPages.WebPart, IWebPartParameters
     {
-        /// <summary>
-        /// WebPart properties constants.
-        /// </summary>
-        private const string TERM_NODE_URI = "TermNode.URI";
-
-        /// <summary>
-        /// WebPart properties constants.
-        /// </summary>
-        private const string TERM_NODE_LABEL = "TermNode.Label";
-
-        /// <summary>
-        /// WebPart properties constants.
-        /// </summary>
-        private const string TERM_NODE_GUID = "TermNode.GUID";
-
-        /// <summary>
-        /// WebPart properties constants.
-        /// </summary>
-        private const string TERM_NODE_TERMSTORE = "TermNode.Termstore";
-
-
         // Visual Studio might automatically update this path when you change the Visual Web Part project item.
         private const string _ascxPath = @"~/_CONTROLTEMPLATES/GraspServiceApplication/TermTreeView/TermTreeViewUserControl.ascx";
 
@@ -266,13 +245,12 @@ namespace GraspServiceApplication.TermTreeView
         {
             get
             {
-                // Find looks up property names such as "TermNode.URI", but the public properties
-                // are named TermNodeURI and so on, so these lookups can return null entries.
-                PropertyDescriptorCollection descriptors = TypeDescriptor.GetProperties(this);
-                PropertyDescriptor uri = descriptors.Find(TERM_NODE_URI, false);
-                PropertyDescriptor label = descriptors.Find(TERM_NODE_LABEL, false);
-                PropertyDescriptor guid = descriptors.Find(TERM_NODE_GUID, false);
-                PropertyDescriptor termstore = descriptors.Find(TERM_NODE_TERMSTORE, false);
+                // The descriptors are named as the values that GetParametersData sends, such as
+                // "TermNode.URI"; no property bears such a name, so they are made here.
+                PropertyDescriptor uri = TypeDescriptor.CreateProperty(GetType(), FilterVariable + ".URI", typeof(string));
+                PropertyDescriptor label = TypeDescriptor.CreateProperty(GetType(), FilterVariable + ".Label", typeof(string));
+                PropertyDescriptor guid = TypeDescriptor.CreateProperty(GetType(), FilterVariable + ".GUID", typeof(string));
+                PropertyDescriptor termstore = TypeDescriptor.CreateProperty(GetType(), FilterVariable + ".Termstore", typeof(string));
                 return new PropertyDescriptorCollection(new PropertyDescriptor[] { uri, label, guid, termstore });
             }
         }
@@ -283,13 +261,13 @@ namespace GraspServiceApplication.TermTreeView
         // dynamic discovery of provided connection information. 
         public void SetConsumerSchema(PropertyDescriptorCollection schema)
         {
-            // This adds this part's descriptors to the collection passed in, rather than reading
-            // the consumer's schema from it.
-            PropertyDescriptorCollection descriptors = TypeDescriptor.GetProperties(this);
-            PropertyDescriptor uri = descriptors.Find(TERM_NODE_URI, false);
-            PropertyDescriptor label = descriptors.Find(TERM_NODE_LABEL, false);
-            PropertyDescriptor guid = descriptors.Find(TERM_NODE_GUID, false);
-            PropertyDescriptor termstore = descriptors.Find(TERM_NODE_TERMSTORE, false);
+            // This adds this part's descriptors (see Schema) to the collection passed in, rather
+            // than reading the consumer's schema from it.
+            PropertyDescriptorCollection descriptors = Schema;
+            PropertyDescriptor uri = descriptors[0];
+            PropertyDescriptor label = descriptors[1];
+            PropertyDescriptor guid = descriptors[2];
+            PropertyDescriptor termstore = descriptors[3];
             schema.Add(uri);
             schema.Add(label);
             schema.Add(guid);

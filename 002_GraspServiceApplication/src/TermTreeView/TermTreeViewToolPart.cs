@@ -114,9 +114,9 @@ namespace GraspServiceApplication.TermTreeView
             String lbl_filter = SPUtility.GetLocalizedString("$Resources:grasp_term_treeview_webpart_filter", "Grasp_ServiceApplication",
                 SPContext.Current.Web.Language);
 
-            //filter text field
+            //filter text field; a posted value beats the saved one, as in the lists below
             output.Write("<div style=\"margin-top: 10px;\">");
-            output.Write(lbl_filter + "<br /><input type='text' name=\"" + filtervariable + "\" id='grasp_treeview_webpart_filter_variable_name' value=\"" + SPEncode.HtmlEncode(selectedWebPart.FilterVariable) + "\" style=\"width: 100%\"/>");
+            output.Write(lbl_filter + "<br /><input type='text' name=\"" + filtervariable + "\" id='grasp_treeview_webpart_filter_variable_name' value=\"" + SPEncode.HtmlEncode(this.Page.Request.Form[this.filtervariable] ?? selectedWebPart.FilterVariable) + "\" style=\"width: 100%\"/>");
             output.Write("</div>");
 
             //do postback checkbox

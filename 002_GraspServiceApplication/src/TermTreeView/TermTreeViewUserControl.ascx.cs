@@ -163,9 +163,9 @@ namespace GraspServiceApplication.TermTreeView
                 {
                     throw new Exception("No termstores available!");
                 }
-                // The configured TermStore value is matched against store names here, while the
-                // panel saves store IDs. When nothing matches, the first store is used.
-                mTermStore = session.TermStores.FirstOrDefault(x => x.Name.Equals(this.TermStore));
+                // The configured TermStore value is the store ID that the panel saves. When nothing
+                // matches, the first store is used.
+                mTermStore = session.TermStores.FirstOrDefault(x => x.Id.ToString().Equals(this.TermStore));
                 if (mTermStore == null)
                 {
                     mTermStore = session.TermStores[0];

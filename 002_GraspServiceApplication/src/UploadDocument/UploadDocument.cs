@@ -124,7 +124,8 @@ namespace GraspServiceApplication.UploadDocument
                     Logger.debug("Properties:" + listItem.Properties);
                     Logger.debug("XML:       " + listItem.Xml);
 
-                    OntologyMetadata ontologyMetadata = new OntologyMetadata(fileStream);
+                    OntologyMetadata ontologyMetadata;
+                    using (fileStream) ontologyMetadata = new OntologyMetadata(fileStream);
                     
                     // Unsafe updates are allowed because the item is written during a request. If
                     // an exception is thrown before the reset below, the flag stays on until the
@@ -160,6 +161,9 @@ namespace GraspServiceApplication.UploadDocument
                 }
                 catch (Exception ex)
                 {
+                    // The item is added already, so the cancel cannot undo it: the log keeps why
+                    // it has no metadata.
+                    Logger.error("Cannot read the metadata of the ontology " + properties.ListItemId + ".", ex);
                     properties.Cancel = true;
                     properties.Status = SPEventReceiverStatus.CancelWithError;
                     properties.ErrorMessage = ex.Message;
@@ -256,8 +260,8 @@ namespace GraspServiceApplication.UploadDocument
                     bool isUploaded = listItem["UploadStatus"] != null && listItem["UploadStatus"].Equals("uploaded");
                     // The graph is replaced only when the item was already uploaded and the new ID
                     // is not already held by some other stored graph. If the load fails to parse
-                    // after the old graph has been dropped, the update is cancelled, but the old
-                    // graph stays dropped.
+                    // after the old graph has been dropped, the update is cancelled and the old
+                    // graph is loaded again from the stored file, which still holds the old content.
                     if ((isUploaded) && (!namespaceAlreadyUsed))
                     {
                         try
@@ -270,6 +274,7 @@ namespace GraspServiceApplication.UploadDocument
                         }
                         catch (RdfParseException ex)
                         {
+                            nowShareService.LoadOntology(file, new Uri(oldUri));
                             properties.ErrorMessage = "Error during parsing: " + ex.Message;
                             properties.Status = SPEventReceiverStatus.CancelWithError;
                             properties.Cancel = true;

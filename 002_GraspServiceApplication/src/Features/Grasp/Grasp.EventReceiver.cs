@@ -47,7 +47,9 @@ namespace GraspServiceApplication.Features.Grasp
         public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
         {
             // Same removal as on deactivation, so the gallery is cleared even if the feature is
-            // uninstalled without being deactivated first.
+            // uninstalled without being deactivated first. An uninstall that names no activated
+            // feature (properties.Feature is null) has no site whose gallery it could clear.
+            if (properties.Feature == null) return;
             removeWebPartFromCatalog(properties, "SPARQLQueryWebPart");
             removeWebPartFromCatalog(properties, "TermTreeView");
             removeWebPartFromCatalog(properties, "TermDetailsView");
@@ -56,9 +58,9 @@ namespace GraspServiceApplication.Features.Grasp
 
         private void removeWebPartContent(SPFeatureReceiverProperties properties, string webPartName)
         {
-            // The feature parent is expected to be a site collection; disposing it here disposes
-            // the object the feature properties hold.
-            using (SPSite site = properties.Feature.Parent as SPSite)
+            // The feature parent is expected to be a site collection; it is the object the feature
+            // properties hold, so it is not disposed here.
+            SPSite site = properties.Feature.Parent as SPSite;
             {
                 foreach (SPWeb web in site.AllWebs)
                 {
@@ -82,7 +84,7 @@ namespace GraspServiceApplication.Features.Grasp
 
         private void removeCTContent(SPFeatureReceiverProperties properties)
         {
-            using (SPSite site = properties.Feature.Parent as SPSite)
+            SPSite site = properties.Feature.Parent as SPSite;
             {
                 // Only library and list usages of this content type are acted on; a missing
                 // content type means there is nothing to remove.
@@ -141,7 +143,7 @@ namespace GraspServiceApplication.Features.Grasp
 
         private void removeWebPartFromCatalog(SPFeatureReceiverProperties properties, string webPartName)
         {
-            using (SPSite site = properties.Feature.Parent as SPSite)
+            SPSite site = properties.Feature.Parent as SPSite;
             {
                 SPList catalog = site.RootWeb.GetCatalog(SPListTemplateType.WebPartCatalog);
                 // Walks backwards from the last item so that the index stays valid; the loop stops

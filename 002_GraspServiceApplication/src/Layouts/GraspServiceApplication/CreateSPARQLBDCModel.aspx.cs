@@ -294,17 +294,22 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
         string msg = e.Response != null
           ? new System.IO.StreamReader(e.Response.GetResponseStream()).ReadToEnd()
           : "";
+        if (e.Response != null) e.Response.Close();
 
         this.bdc_query_error_label2.ForeColor = System.Drawing.Color.Red;
         this.bdc_query_error_label2.Text = HttpUtility.HtmlEncode(e.Message + msg);
         this.bdc_results.Text = "";
         this.bdc_variable_mapping.Controls.Clear();
+        // a later postback does not bring back the mapping of an earlier query
+        this.ViewState["_bdcVariableMapping"] = "";
       }
       catch (Exception e) {
         this.bdc_query_error_label2.ForeColor = System.Drawing.Color.Red;
         this.bdc_query_error_label2.Text = HttpUtility.HtmlEncode(e.Message);
         this.bdc_results.Text = "";
         this.bdc_variable_mapping.Controls.Clear();
+        // a later postback does not bring back the mapping of an earlier query
+        this.ViewState["_bdcVariableMapping"] = "";
       }
     }
     /// <summary>

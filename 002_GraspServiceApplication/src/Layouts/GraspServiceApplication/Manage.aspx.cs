@@ -62,7 +62,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
         {
             // Page culture follows the current web's language, so the resource strings and
             // formatting match the site.
-            CultureInfo culture = new CultureInfo(SPContext.Current.Web.Language);
+            CultureInfo culture = new CultureInfo((int)SPContext.Current.Web.Language);
             this.UICulture = culture.Name;
             this.Culture = culture.Name;
         }
@@ -307,8 +307,8 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
             updateMemcachedData();
 
-            // a refused licence stays on the page, so that its label shows why
-            if (licenseOK) Context.Response.Redirect(SPContext.Current.Site.Url.ToString() + "/_admin/ServiceApplications.aspx");
+            // a refused licence or memcached address stays on the page, so that its label shows why
+            if (licenseOK && gm_memcached_url_info_label.Text == "") Context.Response.Redirect(SPContext.Current.Site.Url.ToString() + "/_admin/ServiceApplications.aspx");
         }
 
         public void btnConnectionTest_Click(object sender, EventArgs e)
@@ -460,7 +460,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                 {
                     // Uses the same "host[:port]" rule as the connection test, with 11211 as the
                     // default. A port that is not a number leaves the stored data unchanged and
-                    // shows the error.
+                    // shows the error, on the page that Save then stays on.
                     SPARQLSettingsStorage.storeMemcachedData(this.ServiceApplication, props[0].Trim(), props.Length > 1 ? int.Parse(props[1].Trim()) : 11211);
                 }
                 catch (Exception ex)

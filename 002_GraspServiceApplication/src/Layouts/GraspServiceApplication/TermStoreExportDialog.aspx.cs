@@ -19,7 +19,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
     public partial class TermStoreExportDialog : LayoutsPageBase {
 
         protected override void InitializeCulture() {
-            String language = new CultureInfo(SPContext.Current.Web.Language).Name;
+            String language = new CultureInfo((int)SPContext.Current.Web.Language).Name;
             this.UICulture = language;
             this.Culture = language;
         }
@@ -131,7 +131,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
                                 {
                                     ts_dialog_group_name.Items.Add(new ListItem(group.Name));
 
-                                    if (!ts_dialog_group_name.Equals(grasp_please_select) && group.Name.Equals(group_name))
+                                    if (!group_name.Equals(grasp_please_select) && group.Name.Equals(group_name))
                                     {
                                         ts_dialog_termset_name.Items.Clear();
                                         ts_dialog_termset_name.Items.Add(grasp_please_select);

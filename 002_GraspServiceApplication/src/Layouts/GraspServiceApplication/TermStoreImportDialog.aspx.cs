@@ -75,7 +75,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
         }
 
         protected override void InitializeCulture() {
-            String language = new CultureInfo(SPContext.Current.Web.Language).Name;
+            String language = new CultureInfo((int)SPContext.Current.Web.Language).Name;
             this.UICulture = language;
             this.Culture = language;
         }

@@ -211,6 +211,11 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                 Logger.error("Failed, importing terminology/taxonomy.", ex);
                 return;
             }
+            finally
+            {
+                // the upload's folder is needed only for the import
+                Directory.Delete(Path.GetDirectoryName(damnedPath), true);
+            }
 
             Logger.log("Done, importing terminology/taxonomy.");            
             Message.ForeColor = Color.Green;

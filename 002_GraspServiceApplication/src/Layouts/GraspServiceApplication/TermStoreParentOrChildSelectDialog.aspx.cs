@@ -76,10 +76,11 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                     }
                         
 
-                    // An unknown editType leaves the basket empty.
+                    // An unknown editType, or a term that is no longer in the store, leaves the
+                    // basket empty.
+                    if (term == null) break;
                     if (editType == "parents")
                     {
-                        // term may be null here; the set methods dereference it.
                         setParents(termStore, term);
                     }
                     else if (editType == "children")

@@ -83,8 +83,8 @@ namespace Grasp.ServiceLibrary.Tools
 
                 // The token sequence is enumerated twice, once to build the WHERE text and once to
                 // add parameters. The tokenizer must return the same tokens in the same order both
-                // times, or @searchtermN names would not match. If there are no tokens, WHERE is
-                // left empty and the SQL is invalid.
+                // times, or @searchtermN names would not match. A string without tokens searches
+                // for nothing, and no term is returned.
                 IEnumerable<string> tokens = tokenizer.tokenize(substring);
                 int i = 0;
                 foreach (string token in tokens)
@@ -96,6 +96,7 @@ namespace Grasp.ServiceLibrary.Tools
                     where += "upper(l.Label) LIKE upper(@searchterm" + i + ")";
                     ++i;
                 }
+                if (i == 0) return result;
 
                 // Placeholders: {0} is the ANDed token conditions, {1} is the optional
                 // default-label filter, and {2} is the TOP clause. The limit is inlined as a
@@ -216,8 +217,8 @@ WHERE {0}",
             //build the where clause:
             int i = 0;
             string groupWhere = "";
-            // One OR condition is built per term set of the group. A group with no term sets
-            // leaves "WHERE " empty, which is invalid SQL.
+            // One OR condition is built per term set of the group. A group with no term sets has
+            // no terms, and no query is made.
             foreach (TermSet ts in group.TermSets)
             {
                 if (i > 0)
@@ -227,6 +228,7 @@ WHERE {0}",
                 groupWhere += "UniqueId = @termsetId" + i;
                 ++i;
             }
+            if (i == 0) return new List<Term>();
 
             //new term collection for the results:
             List<Term> result = new List<Term>();
@@ -251,6 +253,7 @@ WHERE {0}",
                     searchWhere += "upper(l.Label) LIKE upper(@searchterm" + i + ")";
                     ++i;
                 }
+                if (i == 0) return result;
 
                 string sql = String.Format(
                         @"SELECT {2} t.UniqueId FROM dbo.ECMTermLabel l 
@@ -396,6 +399,7 @@ WHERE {0}",
                     where += "upper(l.Label) LIKE upper(@searchterm" + i + ")";
                     ++i;
                 }
+                if (i == 0) return result;
 
                 string sql = String.Format(
                         @"SELECT {2} t.UniqueId FROM dbo.ECMTermLabel l 
@@ -556,6 +560,7 @@ WHERE {0}",
                     where += "upper(l.Label) LIKE upper(@searchterm" + i + ")";
                     ++i;
                 }
+                if (i == 0) return result;
 
                 // m.Path is matched three ways, as the first segment, a middle segment or the last
                 // segment, each separated by backslashes. This lets a term ID match only a whole
@@ -658,8 +663,8 @@ WHERE {0}",
 
             // {1} is a TOP of limit*10 rows, because one term returns a row per matching label,
             // and the rows are merged into at most limit terms later. For limit 5, up to 50 rows
-            // are read to fill 5 terms. PATINDEX uses only the first token, so with no tokens
-            // @searchterm0 is never added and the query fails. Rows are ordered with default
+            // are read to fill 5 terms. PATINDEX uses only the first token; a string without
+            // tokens returns no term before a query is made. Rows are ordered with default
             // labels first, then by an earlier match position, then by a shorter label. This order
             // decides which terms fill the limit.
             string sql = @"SELECT {1} l.Label, l2.Label, t.UniqueId, d.Description, p.PropertyValue, LEN(l.Label) AS l_label, PATINDEX(@searchterm0, l.Label) AS patinx FROM dbo.ECMTermLabel l 
@@ -721,6 +726,7 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
                 groupWhere += "UniqueId = @termsetId" + i;
                 ++i;
             }
+            if (i == 0) return new List<MatchingTerm>();
 
             string sql = @"SELECT {1} l.Label, l2.Label, t.UniqueId, d.Description, p.PropertyValue, LEN(l.Label) AS l_label, PATINDEX(@searchterm0, l.Label) AS patinx FROM dbo.ECMTermLabel l 
 JOIN dbo.ECMTerm t ON l.TermId = t.Id 
@@ -855,6 +861,7 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
                     where += "(upper(l.Label) LIKE upper(@searchterm" + i + "))";
                     ++i;
                 }
+                if (i == 0) return new List<MatchingTerm>();
 
                 SqlCommand command = command_f.Invoke(where, conn);
 
@@ -1067,6 +1074,7 @@ GROUP BY t.UniqueId",
                 groupWhere += "UniqueId = @termsetId" + i;
                 ++i;
             }
+            if (i == 0) return new Dictionary<Guid, int>();
 
             string sql = String.Format(
                     @"SELECT {0} t.UniqueId, COUNT(t.Id) AS freq FROM dbo.ECMUsedTerms u
@@ -1172,8 +1180,7 @@ GROUP BY t.UniqueId",
 
 
                 int i = 0;
-                // i is never incremented, so the limit check here never stops reading. The row cap
-                // comes only from the TOP in the SQL.
+                // Reading stops once limit terms are read, below the TOP in the SQL.
                 while (dreader.Read() && i < limit)
                 {
                     Guid id = (Guid)dreader.GetValue(0);
@@ -1183,6 +1190,7 @@ GROUP BY t.UniqueId",
                     int count = (int)dreader.GetValue(1);
 
                     res.Add(id, count);
+                    ++i;
                 }
 
 
