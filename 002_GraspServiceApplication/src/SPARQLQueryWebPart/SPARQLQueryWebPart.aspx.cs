@@ -365,11 +365,11 @@ namespace GraspServiceApplication.SPARQLQueryWebPart {
                     if (!UserData.ContainsKey(k)) {
                         throw new Exception("Template variable '" + k + "' not set.");
                     }
-                    // The value is percent-encoded where it fills an IRI (<{{$k}}>) and an IRI may
-                    // not hold a character, else escaped as string content: it never ends the IRI
-                    // or the string it stands in.
-                    string value = UserData[k].First();
-                    queryText = queryText.Replace("<" + varName + ">", "<" + Regex.Replace(value, "[\\x00-\\x20<>\"{}|^`\\\\]", c => Uri.HexEscape(c.Value[0])) + ">");
+                    // The value (empty while the provider has none) is percent-encoded where it fills
+                    // an IRI (<{{$k}}>) and an IRI may not hold a character, else escaped as string
+                    // content: it never ends the IRI or the string it stands in.
+                    string value = UserData[k].First() ?? "";
+                    queryText = queryText.Replace("<" + varName + ">", "<" + global::GraspServiceApplication.UploadDocument.UploadDocument.EscapeIri(value) + ">");
                     queryText = queryText.Replace(varName, Regex.Replace(value, "[\\\\\"']", "\\$0"));
                 }
             }

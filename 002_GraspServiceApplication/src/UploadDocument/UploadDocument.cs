@@ -371,7 +371,7 @@ namespace GraspServiceApplication.UploadDocument
             return stream;
         }
 
-        private static string EscapeIri(string uri)
+        internal static string EscapeIri(string uri)
         {
             // A null ID is returned as null, so the caller concatenates an empty IRI.
             if (uri == null) return uri;
