@@ -145,9 +145,9 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
             output.Write("<tr><td colspan=\"2\">");
             output.Write("<input type='text' value='" + SPEncode.HtmlEncode(wp1.EndpointURL == null ? "" : wp1.EndpointURL) + "' name='" +endpointURL + "' id='grasp_sparql_endpoint_url' " + disabledText + " style=\"width: 100%\"></input>");
             output.Write("</td><td>");
-            output.Write("<img id=\"grasp_sparql_sparqlendpoint_ajax\" alt=\"\" src=\"~/_layouts/GraspServiceApplication/Css/Images/ajax-loader.gif\" style=\"display: none\" />");
-            output.Write("<img id=\"grasp_sparql_sparqlendpoint_check_mark_green\" alt=\"\" src=\"~/_layouts/GraspServiceApplication/Css/Images/check_mark_green.png\" style=\"display: none\" />");
-            output.Write("<img id=\"grasp_sparql_sparqlendpoint_check_mark_red\" alt=\"\" src=\"~/_layouts/GraspServiceApplication/Css/Images/check_mark_red.png\" style=\"display: none\" />");
+            output.Write("<img id=\"grasp_sparql_sparqlendpoint_ajax\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/ajax-loader.gif\" style=\"display: none\" />");
+            output.Write("<img id=\"grasp_sparql_sparqlendpoint_check_mark_green\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/check_mark_green.png\" style=\"display: none\" />");
+            output.Write("<img id=\"grasp_sparql_sparqlendpoint_check_mark_red\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/check_mark_red.png\" style=\"display: none\" />");
             
             output.Write("</td></tr>");
             output.Write("</table>");
@@ -157,13 +157,13 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
             //Create the sparql query text area
             output.Write("<div style=\"margin-top: 10px;\">");
             output.Write(sparqlQueryText);
-            output.Write("<img id=\"grasp_sparql_sparqlquery_check_mark_green\" alt=\"\" src=\"~/_layouts/GraspServiceApplication/Css/Images/check_mark_green.png\" style=\"display: none\" />");
-            output.Write("<img id=\"grasp_sparql_sparqlquery_check_mark_red\" alt=\"\" src=\"~/_layouts/GraspServiceApplication/Css/Images/check_mark_red.png\" style=\"display: none\" />");
+            output.Write("<img id=\"grasp_sparql_sparqlquery_check_mark_green\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/check_mark_green.png\" style=\"display: none\" />");
+            output.Write("<img id=\"grasp_sparql_sparqlquery_check_mark_red\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/check_mark_red.png\" style=\"display: none\" />");
             output.Write("<textarea rows='20' cols='80' name= '" + inputname + "' id='grasp_sparql_query_edit'>");
             output.Write(SPEncode.HtmlEncode(wp1.Query) + "</textarea>");
             output.Write("</div>");
 
-            output.Write("<img id=\"grasp_sparql_variable_mapping_ajax\" alt=\"\" src=\"~/_layouts/GraspServiceApplication/Css/Images/ajax-loader.gif\" style=\"display: none\" />");
+            output.Write("<img id=\"grasp_sparql_variable_mapping_ajax\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/ajax-loader.gif\" style=\"display: none\" />");
 
             // The mapping JSON is HTML-encoded so its quotes survive inside the value attribute.
             // The browser decodes it when the form is posted.
