@@ -322,6 +322,8 @@ namespace Grasp.ServiceLibrary.Data
         public static void removeParentGUID(Term t, String parent)
         {
             Term sp_parentTerm = t.TermStore.GetTerm(new System.Guid(parent));
+            // a parent deleted from the store leaves only its id in this term's list
+            if (sp_parentTerm == null) { removeValue(t, parent, "parent"); return; }
             removeParentGUID(t, sp_parentTerm);
         }
 
@@ -407,6 +409,8 @@ namespace Grasp.ServiceLibrary.Data
         public static void removeChildGUID(Term t, String child)
         {
             Term c = t.TermStore.GetTerm(new System.Guid(child));
+            // a child deleted from the store leaves only its id in this term's list
+            if (c == null) { removeValue(t, child, "children"); return; }
             removeParentGUID(c, t);
         }
 
@@ -455,7 +459,10 @@ namespace Grasp.ServiceLibrary.Data
         
         public static void removeRelatedGUID(Term t, String t2)
         {
-            removeRelatedGUID(t, t.TermStore.GetTerm(new System.Guid(t2)));
+            Term relatedTerm = t.TermStore.GetTerm(new System.Guid(t2));
+            // a related term deleted from the store leaves only its id in this term's list
+            if (relatedTerm == null) { removeValue(t, t2, "related"); return; }
+            removeRelatedGUID(t, relatedTerm);
         }
         /// <summary>Remove a related term of this term</summary>
         /// <param name="t2">the related term to remove</param>

@@ -89,6 +89,25 @@ namespace GraspTests
         }
 
         [Fact]
+        public void WritesDropTheLinksOfTermsDeletedOutsideGrasp()
+        {
+            const string success = "\"success\":\"success\"";
+            Assert.Contains(success, GraspAjax.updateParentTerms(store, id("Cat"), id("Pet") + ";" + id("Mammal")));
+            string dog = id("Dog"), mammal = id("Mammal"), dogsExtraParent = TermTools.getParentGUIDs(termStore().GetTerm(new Guid(dog))).Single();
+            // SharePoint's own term store manager deletes a term and leaves the ids that link to it
+            termStore().GetTerm(new Guid(dog)).Delete();
+            termStore().CommitAll();
+
+            Assert.Contains(success, GraspAjax.updateChildTerms(store, dogsExtraParent, id("Cat")));
+            Assert.Contains(success, GraspAjax.updateRelatedTerms(store, id("Cat"), ""));
+            termStore().GetTerm(new Guid(mammal)).Delete();
+            termStore().CommitAll();
+            Assert.Contains(success, GraspAjax.updateParentTerms(store, id("Cat"), id("Pet")));
+            Term cat = termStore().GetTerm(new Guid(id("Cat")));
+            Assert.Empty(TermTools.getParentGUIDs(cat).Concat(TermTools.getRelatedGUIDs(cat)).Concat(TermTools.getChildGUIDs(cat.Parent)));
+        }
+
+        [Fact]
         public void ExpandTermByPathShowsTheTermUnderEachOfItsParents()
         {
             JObject path = JObject.Parse(GraspAjax.expandTermByPath(store, Guid.Empty.ToString(), id("Dog"), "false", "false", "false"));

@@ -281,6 +281,8 @@ namespace GraspTests
             menu("LoadTermsIntoTriplestore", name, "false,false,true,false,false,Managed Metadata Service," + group);
             Assert.Equal(new[] { "Dog" }, animals().Terms.Select(t => t.Name));
 
+            // a new version of the glossary replaces the file
+            upload(tbx, File.ReadAllText(Path.Combine(Shell.DataFolder, "sample.tbx")));
             menu("LoadTermsIntoTriplestore", tbx, "false,false,false,false,false,Managed Metadata Service,__createnew__");
             Assert.Contains("Terms successfully imported!", html);
             string tbxGroup = (string)item(tbx)["Deployed to group"];

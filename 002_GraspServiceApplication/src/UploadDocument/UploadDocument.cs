@@ -196,11 +196,12 @@ namespace GraspServiceApplication.UploadDocument
 
             // A failed parse has already set Cancel and the redirect, so it ends the method here
             // (as does a list without the content type); a valid file, or no HTTP context, goes on
-            // to the graph handling below.
+            // to the graph handling below. A TBX file (not checked) is no RDF and has no graph.
             if (!checkForValidOntology(properties)) 
             {
                 return;
             }
+            if (MimeTypesHelper.GetTrueFileExtension(properties.BeforeUrl).ToLower().Equals(".tbx")) return;
 
             if (properties.List.ContentTypes["OntologyMetadata"] == null)
             {
