@@ -71,6 +71,15 @@ namespace GraspTests
 
             // a term that is not in the store shows an error, not the page's failure
             Assert.Contains("is not in the term store", PageHost.Get(Browser + "?term=" + Guid.NewGuid()));
+
+            // a linked term shows in the language chosen on its page
+            store.AddLanguage(1031);
+            dog.CreateLabel("Hund", 1031, true);
+            store.CommitAll();
+            html = PageHost.Get(Browser + "?term=" + dog.Id);
+            string language = PageHost.Name(html, "tdv_language_selector");
+            html = PageHost.PostBack(Browser + "?term=" + dog.Id, html, new Dictionary<string, string> { { "__EVENTTARGET", language }, { language, "1031" } });
+            Assert.Equal("Hund", PageHost.Value(html, "tdv_term__prefered_content"));
         }
 
         [Fact]
@@ -106,8 +115,11 @@ namespace GraspTests
             html = PageHost.PostBack(page, html, new Dictionary<string, string> {
                 { PageHost.Name(html, "$ToolPart2termstore"), store.Id.ToString() }, { PageHost.Name(html, "$ToolPart2group"), group.Id.ToString() },
                 { PageHost.Name(html, "$ToolPart2termset"), set.Id.ToString() }, { PageHost.Name(html, "$ToolPart2term"), "Dog" },
-                { PageHost.Name(html, "$ToolPart2filtervariable"), "Animal" }, { "MSOTlPn_Button", "OK" } });
+                { PageHost.Name(html, "$ToolPart2filtervariable"), "Animal" }, { "MSOTlPn_Button", "OK" },
+                { PageHost.Name(html, "grasp_term_tree_view_guid"), dog.Id.ToString() } });
             Assert.DoesNotContain("TermTreeView Webpart settings", html);
+            // the term picked before is not opened in the tree of the new settings
+            Assert.Equal("", PageHost.Value(html, "grasp_term_tree_view_guid"));
 
             html = PageHost.Get(page);
             Assert.Equal(store.Id.ToString(), PageHost.Value(html, "grasp_term_tree_termstore"));

@@ -84,10 +84,10 @@ namespace GraspServiceApplication.TermDetailsView
                     tdv_language_selector.Items.Add(new ListItem(new CultureInfo(lang.LCID).DisplayName, lang.LCID.ToString()));
                 }
                 tdv_language_selector.SelectedValue = CultureInfo.CurrentUICulture.LCID.ToString();
-
-                //set termId_parameter
-                termId_parameter = Request.QueryString["term"];
             }
+
+            //set termId_parameter
+            termId_parameter = Request.QueryString["term"];
         }
 
         /// <summary>
@@ -97,10 +97,9 @@ namespace GraspServiceApplication.TermDetailsView
         /// <param name="guid">The GUID.</param>
         public void setTermData(String termStoreName, String guid)
         {
-            // A "term" query-string value read on first load replaces the guid passed in, so a
-            // linked term wins over the connected tree selection. On postbacks the field is never
-            // set, so the passed guid is used.
-            if (termId_parameter != null) guid = termId_parameter;
+            // A "term" query-string value stands for the guid while the connected tree passes none,
+            // as on the first load and on postbacks (another language) before a term is picked.
+            if (guid == null) guid = termId_parameter;
             // With no guid there is nothing to show, and the controls keep what they held before.
             if (guid == null)
             {

@@ -67,8 +67,8 @@ namespace GraspServiceApplication.TermTreeView
             selectedWebPart.TermViewControl.setTermSet(this.Page.Request.Form[this.termset]);
             selectedWebPart.TermViewControl.setTerm(this.Page.Request.Form[this.term]);
             selectedWebPart.TermViewControl.setPostbackValue(this.Page.Request.Form[this.doPostback] == "on");
-            // Emptying the cached JSON makes the client rebuild the tree for the new store, group,
-            // set or term instead of showing the previous one.
+            // Emptying the cached JSON and the picked term makes the client rebuild the tree for the
+            // new store, group, set or term instead of showing the previous one.
             selectedWebPart.TermViewControl.clearJsonTree();
         }
 

@@ -232,6 +232,8 @@ namespace GraspServiceApplication.TermTreeView
         public void clearJsonTree()
         {
             grasp_term_tree_view_treejson.Value = "";
+            // the term picked in the previous tree, which the client would open again
+            grasp_term_tree_view_guid.Value = "";
         }
 
         public void onTreeNodeSelect()
