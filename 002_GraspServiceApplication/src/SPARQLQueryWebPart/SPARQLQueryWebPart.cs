@@ -162,7 +162,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
             CustomPropertyToolPart customToolPart = new CustomPropertyToolPart();
             toolparts[0] = customToolPart;
             toolparts[1] = standardToolPart;
-            toolparts[2] = new ToolPart1();
+            toolparts[2] = new SPARQLQueryWebPartToolPart();
 
             return toolparts;
 

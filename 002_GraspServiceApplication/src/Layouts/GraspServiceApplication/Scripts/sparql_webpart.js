@@ -1,4 +1,4 @@
-/* The SPARQL query web part (SPARQLQueryWebPartUserControl.ascx) and its tool pane (ToolPart1).
+/* The SPARQL query web part (SPARQLQueryWebPartUserControl.ascx) and its tool pane (SPARQLQueryWebPartToolPart).
  *
  * In the part: a click on a sent value (a.grasp_qp_send, written by the query printers) writes
  * "variable;value" into the part's hidden field sparql_webpart_send_data and posts the page back,

@@ -14,7 +14,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
     /// SPARQLQueryWebPart. RenderToolPart writes the form fields, and ApplyChanges reads them back
     /// from the posted form under the same names.
     /// </summary>
-    public class ToolPart1 : ToolPart
+    public class SPARQLQueryWebPartToolPart : ToolPart
     {
         private string inputname;
         private string endpointURL;
@@ -23,7 +23,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
         private string variableMapping;
         private string externalEndpointType;
 
-        private void ToolPart1_Init(object sender, EventArgs e)
+        private void SPARQLQueryWebPartToolPart_Init(object sender, EventArgs e)
         {
             // Field names are prefixed with UniqueID so they do not clash with other controls on
             // the page. They are built in Init so that rendering and postback handling use the
@@ -37,10 +37,10 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
 
         }
 
-        public ToolPart1()
+        public SPARQLQueryWebPartToolPart()
         {
             Title = "SPARQL Query Webpart settings";
-            Init += new EventHandler(ToolPart1_Init);
+            Init += new EventHandler(SPARQLQueryWebPartToolPart_Init);
         }
 
         public override void ApplyChanges()
