@@ -618,10 +618,10 @@ WHERE {0}",
                 while (dreader.Read())
                 {
                     Guid termId = (Guid)dreader.GetValue(0);
-                    Term term2 = term.TermStore.GetTerm(termId);
-                    if (term2 != null)
+                    Term found = term.TermStore.GetTerm(termId);
+                    if (found != null)
                     {
-                        result.Add(term2);
+                        result.Add(found);
                     }
                 }
 
