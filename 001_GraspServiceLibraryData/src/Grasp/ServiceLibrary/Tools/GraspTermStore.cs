@@ -604,9 +604,9 @@ WHERE {0}",
                 i = 0;
                 foreach (Guid g in subTreeRoots)
                 {
-                    SqlParameter termsetPar = new SqlParameter("@termId" + i, System.Data.SqlDbType.UniqueIdentifier);
-                    termsetPar.Value = g;
-                    command.Parameters.Add(termsetPar);
+                    SqlParameter termIdPar = new SqlParameter("@termId" + i, System.Data.SqlDbType.UniqueIdentifier);
+                    termIdPar.Value = g;
+                    command.Parameters.Add(termIdPar);
                     i++;
                 }
 
