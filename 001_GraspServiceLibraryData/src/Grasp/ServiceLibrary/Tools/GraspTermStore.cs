@@ -1353,19 +1353,19 @@ GROUP BY t.UniqueId",
             {
 
                 //search for the node as child, it is missing:
-                foreach (string parent in multipleParents.Keys)
+                foreach (string child in multipleParents.Keys)
                 {
                     // multipleParents maps a child ID to the full path of one of its parents, and
                     // that path includes the parent itself and every ancestor up to the root. So a
                     // match means id is some ancestor of this key, not only its direct parent. The
                     // key is added even when id is a grandparent, which lets one pass reach a
                     // whole subtree.
-                    if (multipleParents[parent].Contains(id))
+                    if (multipleParents[child].Contains(id))
                     {
-                        if (!visitedIds.Contains(parent))
+                        if (!visitedIds.Contains(child))
                         {
-                            //it is, thus add this parent node the set which we are going to expand next:
-                            result.Add(parent);
+                            //it is, thus add this child node the set which we are going to expand next:
+                            result.Add(child);
                         }
                     }
                 }
