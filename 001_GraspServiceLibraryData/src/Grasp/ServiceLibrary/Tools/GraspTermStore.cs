@@ -1207,14 +1207,14 @@ GROUP BY t.UniqueId",
         /// At every step of the term acquisition, <paramref name="func"/> is executed with the currently collected term IDs:
         /// This way you can for example prematurely end the acquisition.</para>
         /// 
-        /// <para>At the end, <paramref name="func2"/> is executed per term to pass pairs of term and accordingly collected subtree Ids. This way
+        /// <para>At the end, <paramref name="onTermSubtree"/> is executed per term to pass pairs of term and accordingly collected subtree Ids. This way
         /// fine-granular information about which terms actually were complete will be provided, and assigned to the respective given term from your collection.</para>
         /// </summary>
         /// <param name="terms">A set of terms to collect subtrees</param>
         /// <param name="func">Function to execute at every step of the term acquisition.</param>
-        /// <param name="func2">Function to execute for any given term together with its collected subtrees.</param>
+        /// <param name="onTermSubtree">Function to execute for any given term together with its collected subtrees.</param>
         /// <returns>A list of all terms within all subtrees.</returns>
-        public static List<Guid> getMultiSubtrees(List<Term> terms, Action<List<string>> func, Action<Term, List<Guid>> func2)
+        public static List<Guid> getMultiSubtrees(List<Term> terms, Action<List<string>> func, Action<Term, List<Guid>> onTermSubtree)
         {
             List<Guid> all = new List<Guid>();
             // An empty input returns an empty list before terms[0] is read.
@@ -1228,11 +1228,11 @@ GROUP BY t.UniqueId",
             foreach (Term term in terms)
             {
                 List<Guid> local = getMultiSubtrees(term, func, parentsMap);
-                func2.Invoke(term, local);
+                onTermSubtree.Invoke(term, local);
                 all.AddRange(local);
             }
 
-            // Subtrees of different roots can overlap, so the union is made distinct. func2 has
+            // Subtrees of different roots can overlap, so the union is made distinct. onTermSubtree has
             // already received each term's own list, and those lists may overlap.
             return all.Distinct().ToList();
         }
