@@ -1227,9 +1227,9 @@ GROUP BY t.UniqueId",
 
             foreach (Term term in terms)
             {
-                List<Guid> local = getMultiSubtrees(term, func, parentsMap);
-                onTermSubtree.Invoke(term, local);
-                all.AddRange(local);
+                List<Guid> subtree = getMultiSubtrees(term, func, parentsMap);
+                onTermSubtree.Invoke(term, subtree);
+                all.AddRange(subtree);
             }
 
             // Subtrees of different roots can overlap, so the union is made distinct. onTermSubtree has
