@@ -675,7 +675,7 @@ LEFT JOIN dbo.ECMTermDescription d ON l.TermId = d.TermId
 LEFT JOIN dbo.ECMTermProperty p ON l.TermId = p.TermId AND p.PropertyName = '{3}'
 WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
 
-            List<MatchingTerm> result = GetTermsAndSynonyms(delegate(string where, SqlConnection conn)
+            return GetTermsAndSynonyms(delegate(string where, SqlConnection conn)
             {
                 // termIdWhere and subTreeRoots are captured from the outer method. The parameters
                 // are added in the same order as the placeholders were numbered.
@@ -695,8 +695,6 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
 
                 return command;
             }, term.TermStore.Name, substring, limit, tokenizer);
-
-            return result;
         }
 
         /// <summary>
@@ -974,7 +972,7 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
 JOIN dbo.ECMTerm t ON t.Id = u.TermId
 JOIN dbo.ECMTermLabel l ON l.TermId = t.Id
 GROUP BY t.UniqueId";
-            Dictionary<Guid, int> result = getUsedTerms(delegate(string x, SqlConnection conn)
+            return getUsedTerms(delegate(string x, SqlConnection conn)
            {
                string sqlTemp = String.Format(sql, "TOP " + limit*10);
 
@@ -984,7 +982,6 @@ GROUP BY t.UniqueId";
                return command;
 
            }, termStore.Name, limit);
-            return result;
         }
 
         /// <summary>
@@ -1026,7 +1023,7 @@ GROUP BY t.UniqueId",
     
 
 
-            Dictionary<Guid, int> result = getUsedTerms(delegate(string x, SqlConnection conn)
+            return getUsedTerms(delegate(string x, SqlConnection conn)
             {
                 // The sql string has already been formatted, so no {0} remains and this second
                 // Format leaves the text unchanged. The lambda's x argument is not used.
@@ -1047,7 +1044,6 @@ GROUP BY t.UniqueId",
                 return command;
 
             }, term.TermStore.Name, limit);
-            return result;
 
         }
 
@@ -1088,7 +1084,7 @@ GROUP BY t.UniqueId",
 
 
 
-            Dictionary<Guid, int> result = getUsedTerms(delegate(string x, SqlConnection conn)
+            return getUsedTerms(delegate(string x, SqlConnection conn)
             {
                 string sqlTemp = String.Format(sql, "TOP " + limit * 10);
 
@@ -1107,7 +1103,6 @@ GROUP BY t.UniqueId",
                 return command;
 
             }, group.TermStore.Name, limit);
-            return result;
         }
 
 
@@ -1132,7 +1127,7 @@ GROUP BY t.UniqueId",
 
 
 
-            Dictionary<Guid, int> result = getUsedTerms(delegate(string x, SqlConnection conn)
+            return getUsedTerms(delegate(string x, SqlConnection conn)
             {
                 string sqlTemp = String.Format(sql, "TOP " + limit * 10);
 
@@ -1146,7 +1141,6 @@ GROUP BY t.UniqueId",
                 return command;
 
             }, termSet.TermStore.Name, limit);
-            return result;
         }
 
         /// <summary>
