@@ -826,9 +826,7 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
                 string sqlTemp = String.Format(sql, where, "TOP " + limit * 10, "uri");
 
                 //create the SQL command object used for execution:
-                SqlCommand command = new SqlCommand(sqlTemp, conn);
-
-                return command;
+                return new SqlCommand(sqlTemp, conn);
 
             }, termStore.Name, substring, limit, tokenizer);
 
@@ -977,9 +975,7 @@ GROUP BY t.UniqueId";
                string sqlTemp = String.Format(sql, "TOP " + limit*10);
 
                //create the SQL command object used for execution:
-               SqlCommand command = new SqlCommand(sqlTemp, conn);
-
-               return command;
+               return new SqlCommand(sqlTemp, conn);
 
            }, termStore.Name, limit);
         }
