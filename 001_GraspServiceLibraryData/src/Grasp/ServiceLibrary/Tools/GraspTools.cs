@@ -21,10 +21,6 @@ namespace Grasp.ServiceLibrary.Tools
     /// </summary>
     public static class GraspTools
     {
-        /// <summary>
-        /// The site collections of the farm's content web applications, the portal's first; with
-        /// withoutAdministration false, Central Administration's sites follow.
-        /// </summary>
         /// <summary>The managed-metadata fields of the site: its site columns, then those of its webs' lists.</summary>
         public static IEnumerable<ManagedMetadataProperty> getAllManagedMetadataProperties(SPSite site)
         {
@@ -46,6 +42,10 @@ namespace Grasp.ServiceLibrary.Tools
             return properties;
         }
 
+        /// <summary>
+        /// The site collections of the farm's content web applications, the portal's first; with
+        /// withoutAdministration false, Central Administration's sites follow.
+        /// </summary>
         public static List<SPSite> getAllSites(bool withoutAdministration)
         {
             List<SPSite> sites = new List<SPSite>();
