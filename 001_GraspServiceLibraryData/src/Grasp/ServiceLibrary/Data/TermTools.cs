@@ -227,7 +227,7 @@ namespace Grasp.ServiceLibrary.Data
         {
             if (t.CustomProperties.ContainsKey(customProperty))
             {
-                return t.CustomProperties[customProperty] as String;
+                return t.CustomProperties[customProperty];
             }
             return null;
         }
