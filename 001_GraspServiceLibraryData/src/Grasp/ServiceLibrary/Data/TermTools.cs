@@ -490,8 +490,7 @@ namespace Grasp.ServiceLibrary.Data
         public static string getTaggingRule(Term t)
         {
             // The rule sits in a single unnumbered key; null means no rule.
-            string s = getValue(t, "L2RULE");
-            return s;
+            return getValue(t, "L2RULE");
         }
 
         /// <summary>check whether this term has a tagging rule</summary>
