@@ -432,51 +432,51 @@ namespace Grasp.ServiceLibrary.Data
         }
 
         /// <summary>Check if the given term-guid is a related term</summary>
-        /// <param name="t2">the GUID to check</param>
+        /// <param name="related">the GUID to check</param>
         /// <returns>True, if the guid is a related term</returns>
-        public static bool containsRelatedGUID(Term t, String t2)
+        public static bool containsRelatedGUID(Term t, String related)
         {
-            return containsValue(t, t2, "related");
+            return containsValue(t, related, "related");
         }
 
-        public static void addRelatedGUID(Term t, String t2)
+        public static void addRelatedGUID(Term t, String related)
         {
-            Term relatedTerm = t.TermStore.GetTerm(new System.Guid(t2));
+            Term relatedTerm = t.TermStore.GetTerm(new System.Guid(related));
             addRelatedGUID(t, relatedTerm);
         }
 
         /// <summary>Add a related Term to this term</summary>
-        /// <param name="t2">the new related term</param>
-        public static void addRelatedGUID(Term t, Term t2)
+        /// <param name="relatedTerm">the new related term</param>
+        public static void addRelatedGUID(Term t, Term relatedTerm)
         {
-            Logger.debug("addRelated " + t.Name + "/" + t2.Name);
+            Logger.debug("addRelated " + t.Name + "/" + relatedTerm.Name);
             // Related links are symmetric and written to both terms.
-            addValue(t, t2.Id.ToString(), "related");
-            addValue(t2, t.Id.ToString(), "related");
+            addValue(t, relatedTerm.Id.ToString(), "related");
+            addValue(relatedTerm, t.Id.ToString(), "related");
            Logger.debug("done!");
         }
 
         
-        public static void removeRelatedGUID(Term t, String t2)
+        public static void removeRelatedGUID(Term t, String related)
         {
-            Term relatedTerm = t.TermStore.GetTerm(new System.Guid(t2));
+            Term relatedTerm = t.TermStore.GetTerm(new System.Guid(related));
             // a related term deleted from the store leaves only its id in this term's list
-            if (relatedTerm == null) { removeValue(t, t2, "related"); return; }
+            if (relatedTerm == null) { removeValue(t, related, "related"); return; }
             removeRelatedGUID(t, relatedTerm);
         }
         /// <summary>Remove a related term of this term</summary>
-        /// <param name="t2">the related term to remove</param>
-        public static void removeRelatedGUID(Term t, Term t2)
+        /// <param name="relatedTerm">the related term to remove</param>
+        public static void removeRelatedGUID(Term t, Term relatedTerm)
         {
-            Logger.debug("removeRelated " + t.Name + "/" + t2.Name);
+            Logger.debug("removeRelated " + t.Name + "/" + relatedTerm.Name);
             // Each side is checked on its own, so a one-sided link is still removed.
-            if (containsRelatedGUID(t, t2.Id.ToString()))
+            if (containsRelatedGUID(t, relatedTerm.Id.ToString()))
             {
-                removeValue(t, t2.Id.ToString(), "related");
+                removeValue(t, relatedTerm.Id.ToString(), "related");
             }
-            if (containsRelatedGUID(t2, t.Id.ToString()))
+            if (containsRelatedGUID(relatedTerm, t.Id.ToString()))
             {
-                removeValue(t2, t.Id.ToString(), "related");
+                removeValue(relatedTerm, t.Id.ToString(), "related");
             }
             Logger.debug("done!");
         }
