@@ -16,14 +16,14 @@ namespace Grasp.ServiceLibrary.Data.Dynatree
         public Boolean isLazy { get; set; }
         public string uri { get; set; }
 
-        protected TreeNode[] cldrn;
+        protected TreeNode[] childNodes;
 
         public TreeNode[] children
         {
-            get { return this.cldrn; }
+            get { return this.childNodes; }
             // Setting children also marks the node as lazy whenever it has at least one child, so
             // every add or clear updates the flag.
-            set { this.cldrn = value; isLazy = (value.Length > 0); }
+            set { this.childNodes = value; isLazy = (value.Length > 0); }
         }
 
         public string AddClass
