@@ -9,7 +9,7 @@ namespace Grasp.ServiceLibrary.Data.Dynatree
     {
         public static List<TreeNode> createParentsUpToRoot(TermStore termStore, Term t, TreeNode startNode, List<Term> termsAsRootNodes, Dictionary<String, TreeNode> existingNodes, bool showTermset, bool showGroup, bool showRootTerms, bool showSiblings, bool showIcons)
         {
-            TermTreeNode child = null;
+            TermTreeNode parentNode = null;
             List<TreeNode> topList = new List<TreeNode>();
             List<Term> parents = new List<Term>();
             TreeNode oldStartNode = startNode;
@@ -34,35 +34,35 @@ namespace Grasp.ServiceLibrary.Data.Dynatree
                     {
                         if (!existingNodes.ContainsKey("" + pterm.Id))
                         {
-                            child = new TermTreeNode(pterm.Id);
-                            if (!showIcons) child.AddClass = "";
-                            child.title = pterm.Name;
-                            child.key = pterm.Name;
-                            child.isFolder = false;
-                            child.isLazy = false;
-                            child.uri = pterm.CustomProperties.ContainsKey("uri") ? pterm.CustomProperties["uri"] : null;
-                            child.addChild(startNode);
-                            existingNodes.Add("" + pterm.Id, child);
-                            startNode = child;
+                            parentNode = new TermTreeNode(pterm.Id);
+                            if (!showIcons) parentNode.AddClass = "";
+                            parentNode.title = pterm.Name;
+                            parentNode.key = pterm.Name;
+                            parentNode.isFolder = false;
+                            parentNode.isLazy = false;
+                            parentNode.uri = pterm.CustomProperties.ContainsKey("uri") ? pterm.CustomProperties["uri"] : null;
+                            parentNode.addChild(startNode);
+                            existingNodes.Add("" + pterm.Id, parentNode);
+                            startNode = parentNode;
                         }
                         else
                         {
-                            child = (TermTreeNode)existingNodes["" + pterm.Id];
-                            if (!child.children.Contains(startNode) && !child.Equals(startNode))
+                            parentNode = (TermTreeNode)existingNodes["" + pterm.Id];
+                            if (!parentNode.children.Contains(startNode) && !parentNode.Equals(startNode))
                             {
-                                child.addChild(startNode);
+                                parentNode.addChild(startNode);
                             }
-                            startNode = child;
+                            startNode = parentNode;
                         }
 
-                        if (showSiblings) addSiblings(startNode, child, pterm, existingNodes);
+                        if (showSiblings) addSiblings(startNode, parentNode, pterm, existingNodes);
 
                         if (termsAsRootNodes != null && termsAsRootNodes.Any(x => x.Id.ToString().Equals(pterm.Id.ToString()))) {
                             break;
                         }
                         pterm = pterm.Parent;
                     }
-                    if (!topList.Contains(child)) topList.Add(child);
+                    if (!topList.Contains(parentNode)) topList.Add(parentNode);
                 }
             }
             if (topList.Count == 0)
