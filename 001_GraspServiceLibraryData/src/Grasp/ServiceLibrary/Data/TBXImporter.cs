@@ -118,8 +118,7 @@ namespace Grasp.ServiceLibrary.Data {
             settings.MaxCharactersFromEntities = 10000000L;
             using (Stream stream = inputFile.OpenBinaryStream()) {
                 xmlReader = XmlReader.Create(stream, settings);
-                XPathDocument doc = new XPathDocument(xmlReader);
-                return doc;
+                return new XPathDocument(xmlReader);
             }
         }
 
