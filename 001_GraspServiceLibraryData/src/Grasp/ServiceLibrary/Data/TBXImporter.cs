@@ -24,9 +24,9 @@ namespace Grasp.ServiceLibrary.Data {
             skosImporter = new SkosImporter(termStoreName, groupName);
         }
 
-        public TBXImporter(Guid termStore, Guid group)
-            : base(termStore, group) {
-            skosImporter = new SkosImporter(termStore, group);
+        public TBXImporter(Guid termStoreId, Guid groupId)
+            : base(termStoreId, groupId) {
+            skosImporter = new SkosImporter(termStoreId, groupId);
         }
 
         private string createSKOSfile(SPListItem item) {
