@@ -36,9 +36,9 @@ namespace Grasp.ServiceLibrary.Data
             XPathNodeIterator it = navigator.Select(xpath);
             while (it.MoveNext())
             {
-                String retString = it.Current.GetAttribute("Type", "");
+                String type = it.Current.GetAttribute("Type", "");
                 String mmd = it.Current.GetAttribute("MappedProperty", "");
-                ret.Add(retString + ":" + mmd);
+                ret.Add(type + ":" + mmd);
             }
 
             return ret;
