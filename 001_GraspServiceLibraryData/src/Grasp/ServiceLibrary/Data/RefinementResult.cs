@@ -66,9 +66,9 @@ namespace Grasp.ServiceLibrary.Data {
             List<FacetNode> retList = new List<FacetNode>();
 
             string facet = navigator.Value;
-            string[] ids0 = facet.Split(new string[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string id in ids0) {
-                string[] facetdata = id.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] entries = facet.Split(new string[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string entry in entries) {
+                string[] facetdata = entry.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                 string metadata = facetdata[0];
                 string metadataDisplay = facetdata[1];
                 string term = facetdata[4].Substring(1);
