@@ -157,13 +157,13 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
             IQueryableStorage queryManager = GenericManager.getQueryStorage(endpointType,endpointURL);
 
-            object lll = GraspTools.RunAsync<object>(new TimeSpan(0,0,30), () => queryManager.Query(queryText));
-            if (lll is SparqlResultSet){
-                SparqlResultSet rs = (SparqlResultSet)lll;
+            object queryResult = GraspTools.RunAsync<object>(new TimeSpan(0,0,30), () => queryManager.Query(queryText));
+            if (queryResult is SparqlResultSet){
+                SparqlResultSet rs = (SparqlResultSet)queryResult;
                 resultSet = GraspTools.rewriteUnboundVars(rs);
 
-            } else if (lll is Graph){
-                Graph graph = (Graph)lll;
+            } else if (queryResult is Graph){
+                Graph graph = (Graph)queryResult;
                 resultSet = GraspTools.convertGraphToSparqlResultSet(graph);
             } else {
                 throw new Exception("Did not get a valid SPARQL result as expected");
