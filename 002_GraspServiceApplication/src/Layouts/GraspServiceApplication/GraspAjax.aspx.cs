@@ -628,8 +628,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
             var returnvalue = terms.Select(x => new { label = x.Name + (x.Parent != null ? "; " + x.Parent.Name : ""), value = x.Name }).ToArray();
 
-            string jsonstring = JsonConvert.SerializeObject(returnvalue);
-            return jsonstring;
+            return JsonConvert.SerializeObject(returnvalue);
 
         }
 
@@ -1332,9 +1331,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
 
 
-            var returnvalue = JsonConvert.SerializeObject(keyvalues.ToArray());
-
-            return returnvalue;
+            return JsonConvert.SerializeObject(keyvalues.ToArray());
         }
 
         /// <summary>
