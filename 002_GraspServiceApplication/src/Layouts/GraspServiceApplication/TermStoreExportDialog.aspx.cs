@@ -208,7 +208,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
                 exportAvailableForTagging, exportGUID, exportCreationDate, exportCreator,
                 exportModificationDate);
 
-            string csv = System.Text.Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length);
+            string exportText = System.Text.Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length);
 
             Response.ContentType = "application/octet-stream";
             Response.Clear();
@@ -221,7 +221,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
             }
             Response.AddHeader("Content-Disposition", "attachment; filename=" + filename + "." + SkosExporter.suffixForFormat[format]);
             Response.Flush();
-            Response.Write(csv);
+            Response.Write(exportText);
             Response.Flush();
             Response.End();
         }
@@ -305,7 +305,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
                 }
             }
 
-            MemoryStream csv = new MemoryStream();
+            MemoryStream exportStream = new MemoryStream();
 
             // set prefix for uris (if one is given)
             if (uri_prefix != null) {
@@ -313,7 +313,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
             }
 
             // retrieve all available terms of specified term store
-            exporter.exportTaxonomyAsSKOS(csv,
+            exporter.exportTaxonomyAsSKOS(exportStream,
                 format,
                 exportAvailableForTagging,
                 exportGUID,
@@ -321,7 +321,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
                 exportCreator,
                 exportModificationDate);
 
-            return csv;
+            return exportStream;
         }
     }
 }
