@@ -141,9 +141,9 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
         {
             //Upload file and save to local directory
             // under the upload's own name, which the TBX import gives its term set
-            String damnedPath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, Path.GetFileName(FileUpload.FileName));
+            String uploadPath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, Path.GetFileName(FileUpload.FileName));
             // The importers read from a path, so the upload is first written to a temp file.
-            FileUpload.SaveAs(damnedPath);
+            FileUpload.SaveAs(uploadPath);
 
             String fileExtension = FileUpload.FileName;           
 
@@ -162,7 +162,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             }
             else 
             {
-                isTBX = TBXImporter.isTBXformat(damnedPath);
+                isTBX = TBXImporter.isTBXformat(uploadPath);
             }
 
             //get controls
@@ -181,12 +181,12 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                     // The ids come from the hidden fields, not from the drop-downs, so the import
                     // target is the one passed in the query string or the fallback store.
                     importer = new TBXImporter(new Guid(TermstoreId.Value), new Guid(GroupId.Value));
-                    importer.updateTaxonomy(SPContext.Current.Site, damnedPath, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+                    importer.updateTaxonomy(SPContext.Current.Site, uploadPath, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
                 }
                 else
                 {
                     importer = new SkosImporter(new Guid(TermstoreId.Value), new Guid(GroupId.Value));
-                    importer.updateTaxonomy(SPContext.Current.Site, damnedPath, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+                    importer.updateTaxonomy(SPContext.Current.Site, uploadPath, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
                 }
 
                 // Errors collected by the importer count as a failure even when no exception was
@@ -214,7 +214,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             finally
             {
                 // the upload's folder is needed only for the import
-                Directory.Delete(Path.GetDirectoryName(damnedPath), true);
+                Directory.Delete(Path.GetDirectoryName(uploadPath), true);
             }
 
             Logger.log("Done, importing terminology/taxonomy.");            
