@@ -145,13 +145,13 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             // The importers read from a path, so the upload is first written to a temp file.
             FileUpload.SaveAs(uploadPath);
 
-            String fileExtension = FileUpload.FileName;           
+            String fileName = FileUpload.FileName;           
 
             //determine file format extension
             bool isTBX = false;
 
             // An extension not in either list falls through to a content check of the saved file.
-            String extension = MimeTypesHelper.GetTrueFileExtension(fileExtension).ToLower();
+            String extension = MimeTypesHelper.GetTrueFileExtension(fileName).ToLower();
             if (extension.Equals(".tbx"))
             {
                 isTBX = true;
