@@ -263,8 +263,8 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             // by hand with the real client id.
             fileSizeScript = fileSizeScript.Replace("<%=ts_dialog_fileupload.ClientID %>", FileUpload.ClientID);
 
-            String GetJqueryWithNoConflicts = "/~/_layouts/GraspServiceApplication/Scripts/jquery-1.8.3.min.js";
-            Page.ClientScript.RegisterClientScriptInclude("jquery_int", GetJqueryWithNoConflicts);
+            String jqueryScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/jquery-1.8.3.min.js";
+            Page.ClientScript.RegisterClientScriptInclude("jquery_int", jqueryScriptPath);
             Page.ClientScript.RegisterClientScriptBlock(GetType(), "ti_ca_init", fileSizeScript);
         }
     }
