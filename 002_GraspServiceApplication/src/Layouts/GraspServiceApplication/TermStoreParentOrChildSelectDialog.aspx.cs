@@ -179,20 +179,20 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
         {
             // Scripts are included in this order: jQuery UI, cookie, dynatree, then the scripts
             // that use them.
-            String GetTreeViewJSJSStandard = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery-ui.custom.js";
-            Page.ClientScript.RegisterClientScriptInclude("jquery-ui.custom", GetTreeViewJSJSStandard);
+            String jqueryUiScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery-ui.custom.js";
+            Page.ClientScript.RegisterClientScriptInclude("jquery-ui.custom", jqueryUiScriptPath);
 
-            String GetTreeViewJSJSCookie = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery.cookie.js";
-            Page.ClientScript.RegisterClientScriptInclude("jquery.cookie", GetTreeViewJSJSCookie);
+            String cookieScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery.cookie.js";
+            Page.ClientScript.RegisterClientScriptInclude("jquery.cookie", cookieScriptPath);
 
-            String GetTreeViewJSJS = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery.dynatree.js";
-            Page.ClientScript.RegisterClientScriptInclude("jquery.dynatree", GetTreeViewJSJS);
+            String dynatreeScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery.dynatree.js";
+            Page.ClientScript.RegisterClientScriptInclude("jquery.dynatree", dynatreeScriptPath);
 
-            String GetTreeViewJSJSInit = "/~/_layouts/GraspServiceApplication/Scripts/termtreeview_webpart.js";
-            Page.ClientScript.RegisterClientScriptInclude("jquery.dynatree_init", GetTreeViewJSJSInit);
+            String treeViewScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/termtreeview_webpart.js";
+            Page.ClientScript.RegisterClientScriptInclude("jquery.dynatree_init", treeViewScriptPath);
 
-            String getCaTv = "/~/_layouts/GraspServiceApplication/Scripts/select_terms_dialog_ca.js";
-            Page.ClientScript.RegisterClientScriptInclude("select_terms_dialog_ca", getCaTv);
+            String selectTermsDialogScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/select_terms_dialog_ca.js";
+            Page.ClientScript.RegisterClientScriptInclude("select_terms_dialog_ca", selectTermsDialogScriptPath);
 
             String site = SPContext.Current.Site.Url;
             CssRegistration.Register(site + "/_layouts/GraspServiceApplication/Scripts/dynatree/ui.dynatree.css");
