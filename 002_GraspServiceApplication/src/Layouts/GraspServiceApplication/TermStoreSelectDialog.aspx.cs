@@ -102,20 +102,20 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
         private void WebPart_ClientScript_PreRender(Object sender, EventArgs e)
         {
-            string GetTreeViewJSJSStandard = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery-ui.custom.js";
-            Page.ClientScript.RegisterClientScriptInclude("jquery-ui.custom", GetTreeViewJSJSStandard);
+            string jqueryUiScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery-ui.custom.js";
+            Page.ClientScript.RegisterClientScriptInclude("jquery-ui.custom", jqueryUiScriptPath);
 
-            string GetTreeViewJSJSCookie = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery.cookie.js";
-            Page.ClientScript.RegisterClientScriptInclude("jquery.cookie", GetTreeViewJSJSCookie);
+            string cookieScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery.cookie.js";
+            Page.ClientScript.RegisterClientScriptInclude("jquery.cookie", cookieScriptPath);
 
-            string GetTreeViewJSJS = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery.dynatree.js";
-            Page.ClientScript.RegisterClientScriptInclude("jquery.dynatree", GetTreeViewJSJS);
+            string dynatreeScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/dynatree/jquery.dynatree.js";
+            Page.ClientScript.RegisterClientScriptInclude("jquery.dynatree", dynatreeScriptPath);
 
-            string GetTreeViewJSJSInit = "/~/_layouts/GraspServiceApplication/Scripts/termtreeview_webpart.js";
-            Page.ClientScript.RegisterClientScriptInclude("jquery.dynatree_init", GetTreeViewJSJSInit);
+            string treeViewScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/termtreeview_webpart.js";
+            Page.ClientScript.RegisterClientScriptInclude("jquery.dynatree_init", treeViewScriptPath);
 
-            String GetUsePropertyJS = "/~/_layouts/GraspServiceApplication/Scripts/use_mmd_property.js";
-            Page.ClientScript.RegisterClientScriptInclude("use_mmd_property", GetUsePropertyJS);
+            String usePropertyScriptPath = "/~/_layouts/GraspServiceApplication/Scripts/use_mmd_property.js";
+            Page.ClientScript.RegisterClientScriptInclude("use_mmd_property", usePropertyScriptPath);
 
             string site = SPContext.Current.Site.Url;
             CssRegistration.Register(site + "/_layouts/GraspServiceApplication/Scripts/dynatree/ui.dynatree.css");
