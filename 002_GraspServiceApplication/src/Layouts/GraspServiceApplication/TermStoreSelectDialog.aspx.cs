@@ -48,8 +48,8 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             else
             {
                 String currentListUrl = Page.Request["currentListUrl"];
-                SPList list1 = SPContext.Current.Web.GetList(currentListUrl);
-                field = list1.Fields.GetField(fieldRawFromRequest);
+                SPList currentList = SPContext.Current.Web.GetList(currentListUrl);
+                field = currentList.Fields.GetField(fieldRawFromRequest);
             }
             if (field == null || !(field is Microsoft.SharePoint.Taxonomy.TaxonomyField))
             {
