@@ -75,8 +75,8 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             tss_selectedterm.Value = termId;
 
 
-            TaxonomySession taxonomySite = new TaxonomySession(SPContext.Current.Site);
-            foreach (TermStore termStore in taxonomySite.TermStores)
+            TaxonomySession taxonomySession = new TaxonomySession(SPContext.Current.Site);
+            foreach (TermStore termStore in taxonomySession.TermStores)
             {
                 // The store is matched by comparing Id.ToString() with the raw parameter, so
                 // termStoreId must be in the default lowercase, hyphenated GUID form.
