@@ -47,9 +47,9 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
         {
             // Page culture follows the web's language, so a web with LCID 1033 gives "en-US" for
             // both UI text and formatting.
-            String SPWebLCID = new CultureInfo((int)SPContext.Current.Web.Language).Name;
-            UICulture = SPWebLCID;
-            Culture = SPWebLCID;
+            String cultureName = new CultureInfo((int)SPContext.Current.Web.Language).Name;
+            UICulture = cultureName;
+            Culture = cultureName;
         }
 
 
