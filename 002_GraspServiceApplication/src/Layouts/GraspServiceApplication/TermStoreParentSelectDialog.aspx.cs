@@ -87,13 +87,13 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
                     // termId must be a valid GUID string whenever a store matches, or the Guid
                     // constructor throws; a null termId also throws here.
-                    Microsoft.SharePoint.Taxonomy.Term res = termStore.GetTerm(new Guid(termId));
+                    Microsoft.SharePoint.Taxonomy.Term selectedTerm = termStore.GetTerm(new Guid(termId));
                     // Group and term set labels stay unset when the term is not in the matched
                     // store.
-                    if (res != null)
+                    if (selectedTerm != null)
                     {
-                        tdv_group_label_content.Text = res.TermSet.Group.Name;
-                        tdv_termset_label_content.Text = res.TermSet.Name;
+                        tdv_group_label_content.Text = selectedTerm.TermSet.Group.Name;
+                        tdv_termset_label_content.Text = selectedTerm.TermSet.Name;
                     }
                     
                 }
