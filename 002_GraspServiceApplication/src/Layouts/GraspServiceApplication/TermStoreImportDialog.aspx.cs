@@ -196,16 +196,16 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             }
 
 
-            string taxoValue = Page.Request["ListId"];
-            if (taxoValue == null || taxoValue.Equals(string.Empty)) {
+            string taxoListId = Page.Request["ListId"];
+            if (taxoListId == null || taxoListId.Equals(string.Empty)) {
                 return;
             }
-            int taxoID = int.Parse(Page.Request["ItemId"]);
+            int taxoItemId = int.Parse(Page.Request["ItemId"]);
 
             var web = SPContext.Current.Web;
-            SPList taxoList = web.Lists.GetList(new Guid(taxoValue), true);
+            SPList taxoList = web.Lists.GetList(new Guid(taxoListId), true);
 
-            SPListItem item = taxoList.GetItemById(taxoID);
+            SPListItem item = taxoList.GetItemById(taxoItemId);
 
             // Hidden input field values with the size in bytes in order to check if the dialog value contains a value within the given range
             FileSize.Value = item.File.Length.ToString();
