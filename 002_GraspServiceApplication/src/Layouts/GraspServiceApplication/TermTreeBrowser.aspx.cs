@@ -41,24 +41,24 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
             // The tree is expected at index 0 and the details view at index 1 of the web part
             // collection; the casts throw if the zones hold other parts or another order.
-            global::GraspServiceApplication.TermTreeView.TermTreeView __UserControl = (global::GraspServiceApplication.TermTreeView.TermTreeView)_WebPartManager.WebParts[0];
+            global::GraspServiceApplication.TermTreeView.TermTreeView termTreeView = (global::GraspServiceApplication.TermTreeView.TermTreeView)_WebPartManager.WebParts[0];
             // Empty or missing ids fall back to Guid.Empty; a non-empty value that is not a GUID
             // throws. Parsing and re-formatting puts the GUID in the default form.
-            __UserControl.TermStore = (_termstoreguid == "" || _termstoreguid == null) ? System.Guid.Empty.ToString() : new Guid(_termstoreguid).ToString();
-            __UserControl.Group = (_groupguid == "" || _groupguid == null) ? System.Guid.Empty.ToString() : new Guid(_groupguid).ToString();
-            __UserControl.TermSet = (_termsetguid == "" || _termsetguid == null) ? System.Guid.Empty.ToString() : new Guid(_termsetguid).ToString();
+            termTreeView.TermStore = (_termstoreguid == "" || _termstoreguid == null) ? System.Guid.Empty.ToString() : new Guid(_termstoreguid).ToString();
+            termTreeView.Group = (_groupguid == "" || _groupguid == null) ? System.Guid.Empty.ToString() : new Guid(_groupguid).ToString();
+            termTreeView.TermSet = (_termsetguid == "" || _termsetguid == null) ? System.Guid.Empty.ToString() : new Guid(_termsetguid).ToString();
             // The term id is passed as given, with no GUID check, and missing becomes an empty
             // string.
-            __UserControl.Term = (_termguid == "" || _termguid == null) ? "" : _termguid;
-            __UserControl.SearchMode = true;
-            __UserControl.Title = " ";
-            __UserControl.DialogCSS = " { \"overflow-y\": \"auto\" } ";
+            termTreeView.Term = (_termguid == "" || _termguid == null) ? "" : _termguid;
+            termTreeView.SearchMode = true;
+            termTreeView.Title = " ";
+            termTreeView.DialogCSS = " { \"overflow-y\": \"auto\" } ";
 
 
 
 
-            global::GraspServiceApplication.TermDetailsView.TermDetailsView _UserControl = (global::GraspServiceApplication.TermDetailsView.TermDetailsView)_WebPartManager.WebParts[1];
-            _UserControl.Title = "  ";
+            global::GraspServiceApplication.TermDetailsView.TermDetailsView termDetailsView = (global::GraspServiceApplication.TermDetailsView.TermDetailsView)_WebPartManager.WebParts[1];
+            termDetailsView.Title = "  ";
 
 
             WebPart _WebPart1 = (WebPart)_WebPartManager.WebParts[0];
