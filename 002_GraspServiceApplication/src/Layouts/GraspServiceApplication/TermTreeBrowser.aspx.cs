@@ -61,20 +61,20 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             termDetailsView.Title = "  ";
 
 
-            WebPart _WebPart1 = (WebPart)_WebPartManager.WebParts[0];
+            WebPart providerWebPart = (WebPart)_WebPartManager.WebParts[0];
             // The connection point ids must match the ones the two web parts declare, or the
             // indexer finds no point.
-            ProviderConnectionPoint _ProviderConnectionPoint = _WebPartManager.GetProviderConnectionPoints(_WebPart1)["grasp_termtreeview_webpart_provider"];
+            ProviderConnectionPoint _ProviderConnectionPoint = _WebPartManager.GetProviderConnectionPoints(providerWebPart)["grasp_termtreeview_webpart_provider"];
 
-            WebPart _WebPart2 = (WebPart)_WebPartManager.WebParts[1];
-            ConsumerConnectionPoint _ConsumerConnectionPoint = _WebPartManager.GetConsumerConnectionPoints(_WebPart2)["grasp_termtreeview_webpart_consumer"];
+            WebPart consumerWebPart = (WebPart)_WebPartManager.WebParts[1];
+            ConsumerConnectionPoint _ConsumerConnectionPoint = _WebPartManager.GetConsumerConnectionPoints(consumerWebPart)["grasp_termtreeview_webpart_consumer"];
 
 
 
             // The parts are connected only when the manager accepts the pairing.
-            if (_WebPartManager.CanConnectWebParts(_WebPart1, _ProviderConnectionPoint, _WebPart2, _ConsumerConnectionPoint))
+            if (_WebPartManager.CanConnectWebParts(providerWebPart, _ProviderConnectionPoint, consumerWebPart, _ConsumerConnectionPoint))
             {
-                _WebPartManager.SPConnectWebParts(_WebPart1, _ProviderConnectionPoint,_WebPart2, _ConsumerConnectionPoint);
+                _WebPartManager.SPConnectWebParts(providerWebPart, _ProviderConnectionPoint,consumerWebPart, _ConsumerConnectionPoint);
             }
 
         }
