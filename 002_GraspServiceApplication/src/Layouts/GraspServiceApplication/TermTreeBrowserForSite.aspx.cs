@@ -22,10 +22,10 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
-            String tsGUID = Page.Request.QueryString["termstore"];
-            String tsgGUID = Page.Request.QueryString["group"];
-            String tsGtsGUID = Page.Request.QueryString["termset"];
-            String tsGtstGUID = Page.Request.QueryString["term"];
+            String termStoreId = Page.Request.QueryString["termstore"];
+            String groupId = Page.Request.QueryString["group"];
+            String termSetId = Page.Request.QueryString["termset"];
+            String termId = Page.Request.QueryString["term"];
 
             Microsoft.SharePoint.WebPartPages.SPWebPartManager webPartManager = (Microsoft.SharePoint.WebPartPages.SPWebPartManager)System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page);
 
@@ -34,10 +34,10 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
 
             // Missing ids become the all-zero GUID; a malformed one throws. The term id is passed
             // through unparsed.
-            ttvExtended.TermStore = (String.IsNullOrEmpty(tsGUID)) ? Guid.Empty.ToString() : (new Guid(tsGUID)).ToString();
-            ttvExtended.Group = (String.IsNullOrEmpty(tsgGUID)) ? Guid.Empty.ToString() : (new Guid(tsgGUID)).ToString();
-            ttvExtended.TermSet = (String.IsNullOrEmpty(tsGtsGUID)) ? Guid.Empty.ToString() : (new Guid(tsGtsGUID)).ToString();
-            ttvExtended.Term = (String.IsNullOrEmpty(tsGtstGUID)) ? "" : tsGtstGUID;
+            ttvExtended.TermStore = (String.IsNullOrEmpty(termStoreId)) ? Guid.Empty.ToString() : (new Guid(termStoreId)).ToString();
+            ttvExtended.Group = (String.IsNullOrEmpty(groupId)) ? Guid.Empty.ToString() : (new Guid(groupId)).ToString();
+            ttvExtended.TermSet = (String.IsNullOrEmpty(termSetId)) ? Guid.Empty.ToString() : (new Guid(termSetId)).ToString();
+            ttvExtended.Term = (String.IsNullOrEmpty(termId)) ? "" : termId;
 
             ttvExtended.SearchMode = true;
             ttvExtended.Title = " ";
