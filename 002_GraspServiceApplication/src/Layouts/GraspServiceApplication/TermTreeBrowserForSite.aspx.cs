@@ -30,21 +30,21 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             Microsoft.SharePoint.WebPartPages.SPWebPartManager webPartManager = (Microsoft.SharePoint.WebPartPages.SPWebPartManager)System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page);
 
             // Relies on web part order: index 0 is the tree view, index 1 the details view.
-            global::GraspServiceApplication.TermTreeView.TermTreeView ttvExtended = (global::GraspServiceApplication.TermTreeView.TermTreeView)webPartManager.WebParts[0];
+            global::GraspServiceApplication.TermTreeView.TermTreeView termTreeView = (global::GraspServiceApplication.TermTreeView.TermTreeView)webPartManager.WebParts[0];
 
             // Missing ids become the all-zero GUID; a malformed one throws. The term id is passed
             // through unparsed.
-            ttvExtended.TermStore = (String.IsNullOrEmpty(termStoreId)) ? Guid.Empty.ToString() : (new Guid(termStoreId)).ToString();
-            ttvExtended.Group = (String.IsNullOrEmpty(groupId)) ? Guid.Empty.ToString() : (new Guid(groupId)).ToString();
-            ttvExtended.TermSet = (String.IsNullOrEmpty(termSetId)) ? Guid.Empty.ToString() : (new Guid(termSetId)).ToString();
-            ttvExtended.Term = (String.IsNullOrEmpty(termId)) ? "" : termId;
+            termTreeView.TermStore = (String.IsNullOrEmpty(termStoreId)) ? Guid.Empty.ToString() : (new Guid(termStoreId)).ToString();
+            termTreeView.Group = (String.IsNullOrEmpty(groupId)) ? Guid.Empty.ToString() : (new Guid(groupId)).ToString();
+            termTreeView.TermSet = (String.IsNullOrEmpty(termSetId)) ? Guid.Empty.ToString() : (new Guid(termSetId)).ToString();
+            termTreeView.Term = (String.IsNullOrEmpty(termId)) ? "" : termId;
 
-            ttvExtended.SearchMode = true;
-            ttvExtended.Title = " ";
-            ttvExtended.DialogCSS = @" { ""overflow-y"": ""auto"" } ";
+            termTreeView.SearchMode = true;
+            termTreeView.Title = " ";
+            termTreeView.DialogCSS = @" { ""overflow-y"": ""auto"" } ";
             
-            global::GraspServiceApplication.TermDetailsView.TermDetailsView tdvExtended = (global::GraspServiceApplication.TermDetailsView.TermDetailsView)webPartManager.WebParts[1];
-            tdvExtended.Title = @"  ";
+            global::GraspServiceApplication.TermDetailsView.TermDetailsView termDetailsView = (global::GraspServiceApplication.TermDetailsView.TermDetailsView)webPartManager.WebParts[1];
+            termDetailsView.Title = @"  ";
 
             Microsoft.SharePoint.WebPartPages.WebPart providerWebPart = (Microsoft.SharePoint.WebPartPages.WebPart)webPartManager.WebParts[0];
             System.Web.UI.WebControls.WebParts.ProviderConnectionPoint p = webPartManager.GetProviderConnectionPoints(providerWebPart)["grasp_termtreeview_webpart_provider"];
