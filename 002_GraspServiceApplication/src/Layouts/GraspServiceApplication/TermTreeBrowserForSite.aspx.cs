@@ -47,14 +47,14 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
             termDetailsView.Title = @"  ";
 
             Microsoft.SharePoint.WebPartPages.WebPart providerWebPart = (Microsoft.SharePoint.WebPartPages.WebPart)webPartManager.WebParts[0];
-            System.Web.UI.WebControls.WebParts.ProviderConnectionPoint p = webPartManager.GetProviderConnectionPoints(providerWebPart)["grasp_termtreeview_webpart_provider"];
+            System.Web.UI.WebControls.WebParts.ProviderConnectionPoint providerConnectionPoint = webPartManager.GetProviderConnectionPoints(providerWebPart)["grasp_termtreeview_webpart_provider"];
             Microsoft.SharePoint.WebPartPages.WebPart consumerWebPart = (Microsoft.SharePoint.WebPartPages.WebPart)webPartManager.WebParts[1];
-            System.Web.UI.WebControls.WebParts.ConsumerConnectionPoint c = webPartManager.GetConsumerConnectionPoints(consumerWebPart)["grasp_termtreeview_webpart_consumer"];
+            System.Web.UI.WebControls.WebParts.ConsumerConnectionPoint consumerConnectionPoint = webPartManager.GetConsumerConnectionPoints(consumerWebPart)["grasp_termtreeview_webpart_consumer"];
 
             // The connection is made only when both connection points are found and compatible.
-            if (webPartManager.CanConnectWebParts(providerWebPart, p, consumerWebPart, c))
+            if (webPartManager.CanConnectWebParts(providerWebPart, providerConnectionPoint, consumerWebPart, consumerConnectionPoint))
             {
-                webPartManager.SPConnectWebParts(providerWebPart, p, consumerWebPart, c);
+                webPartManager.SPConnectWebParts(providerWebPart, providerConnectionPoint, consumerWebPart, consumerConnectionPoint);
             }
         }
     }
