@@ -186,19 +186,19 @@ namespace GraspServiceApplication.SPARQLBDCModel
             switch (type)
             {
                  case  SPARQLBDCEntity.Types.Boolean:
-                     return convertToBoolean((ILiteralNode)value);
+                     return convertToBoolean(value);
                  case  SPARQLBDCEntity.Types.DateTime:
-                     return convertToDateTime((ILiteralNode)value);
+                     return convertToDateTime(value);
                  case  SPARQLBDCEntity.Types.Integer:
-                     return convertToInteger((ILiteralNode)value);
+                     return convertToInteger(value);
                  case  SPARQLBDCEntity.Types.Note:
-                     return convertToNote((ILiteralNode)value);
+                     return convertToNote(value);
                  case  SPARQLBDCEntity.Types.Number:
-                     return convertToNumber((ILiteralNode)value);
+                     return convertToNumber(value);
                  case  SPARQLBDCEntity.Types.Text:
-                     return convertToText((ILiteralNode)value);
+                     return convertToText(value);
                  case  SPARQLBDCEntity.Types.URL:
-                     return convertToURL((ILiteralNode)value);
+                     return convertToURL(value);
                 default:
                      return null;
             }
