@@ -128,14 +128,12 @@ namespace GraspServiceApplication.Features.Grasp
             // Matches are copied into a separate list first so that deleting does not change the
             // collection being enumerated.
             List<System.Web.UI.WebControls.WebParts.WebPart> deleteThese = new List<System.Web.UI.WebControls.WebParts.WebPart>();
-            foreach (object obj in allWebParts)
+            foreach (System.Web.UI.WebControls.WebParts.WebPart wpart in allWebParts)
             {
-                System.Web.UI.WebControls.WebParts.WebPart wpart = (System.Web.UI.WebControls.WebParts.WebPart)obj;
                 deleteThese.Add(wpart);
             }
-            foreach (var d in deleteThese)
+            foreach (var wpart in deleteThese)
             {
-                System.Web.UI.WebControls.WebParts.WebPart wpart = (System.Web.UI.WebControls.WebParts.WebPart)d;
                 manager.DeleteWebPart(wpart);
             }
             web.Update();
