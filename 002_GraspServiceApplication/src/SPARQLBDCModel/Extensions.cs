@@ -44,10 +44,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
             Entity entity = identifier.Entity;
             EntityReference entityReference = entity.GetReference();
 
-            IdentifierReference identifierReference =
-                new IdentifierReference(identifier.Name, entityReference, entity.GetCatalog());
-
-            return identifierReference;
+            return new IdentifierReference(identifier.Name, entityReference, entity.GetCatalog());
         }
 
         public static Microsoft.SharePoint.BusinessData.Administration.Client.EntityReference GetReference(this Microsoft.SharePoint.BusinessData.Administration.Client.Entity entity)
@@ -57,10 +54,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
                 throw new ArgumentNullException("entity");
             }
 
-            EntityReference entityReference =
-                new EntityReference(entity.Namespace, entity.Name, entity.GetCatalog());
-
-            return entityReference;
+            return new EntityReference(entity.Namespace, entity.Name, entity.GetCatalog());
         }
 
         /// <summary>
@@ -103,7 +97,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
             // If one property is null we copy the other one into it
             typeDescrParams.ResolveNames();
 
-            TypeDescriptor childTypeDescriptor = typeDescriptor.ChildTypeDescriptors.Create(
+            return typeDescriptor.ChildTypeDescriptors.Create(
                 typeDescrParams.Name,
                 typeDescrParams.IsCached,
                 ResolveForBcs(typeDescrParams.Type),
@@ -112,8 +106,6 @@ namespace GraspServiceApplication.SPARQLBDCModel
                 typeDescrParams.FilterDescriptor,
                 typeDescrParams.Flags,
                 typeDescrParams.AssociationReference);
-
-            return childTypeDescriptor;
         }
 
         /// <summary>
@@ -131,7 +123,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
             // If one property is null we copy the other one into it
             typeDescrParams.ResolveNames();
 
-            TypeDescriptor typeDescriptor = parameter.CreateRootTypeDescriptor(
+            return parameter.CreateRootTypeDescriptor(
                 typeDescrParams.Name,
                 typeDescrParams.IsCached,
                 ResolveForBcs(typeDescrParams.Type),
@@ -141,8 +133,6 @@ namespace GraspServiceApplication.SPARQLBDCModel
                 typeDescrParams.Flags,
                 typeDescrParams.AssociationReference,
                 typeDescrParams.MetadataCatalog);
-
-            return typeDescriptor;
         }
 
         public static Identifier CreateIdentifier(this Entity entity, string name, 
@@ -152,8 +142,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
             {
                 throw new ArgumentNullException("entity");
             }
-            Identifier identifier = entity.Identifiers.Create(name, isCached, ResolveForBcs(type));
-            return identifier;
+            return entity.Identifiers.Create(name, isCached, ResolveForBcs(type));
         }
 
         /// <summary>
