@@ -41,8 +41,8 @@ namespace GraspServiceApplication.SPARQLBDCModel
 
             // Nothing is removed beforehand, so creating a model whose name already exists relies
             // on how the catalog handles duplicates.
-            SharePointBCS.Model model2 = SharePointBCS.Model.Create(name, true, bdc);
-            var entity = SharePointBCS.Entity.Create(name, "GraspServiceApplication.SPARQLBDCModel", true, new Version(1, 0, 0, 0), 1000, 0, system, model2, bdc);
+            SharePointBCS.Model model = SharePointBCS.Model.Create(name, true, bdc);
+            var entity = SharePointBCS.Entity.Create(name, "GraspServiceApplication.SPARQLBDCModel", true, new Version(1, 0, 0, 0), 1000, 0, system, model, bdc);
             // The class whose methods the LobSystem's connector calls.
             entity.Properties.Add("Class", typeof(SPARQLResultEntityService).FullName + ", " + system.Name);
 
@@ -322,7 +322,7 @@ namespace GraspServiceApplication.SPARQLBDCModel
             var isValid = errors.Length == 0;
             if (!isValid)
             {
-                model2.Delete();
+                model.Delete();
                 throw new InvalidOperationException(String.Join(" ", errors));
             }
         }
