@@ -63,20 +63,20 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
 
           string data = (string)this.ViewState["_bdcVariableMapping"];
           string[] headings = data.Split(new char[]{','});
-          string[] colonHeadings;
+          string[] nameAndType;
           foreach(string heading in headings)
           {
-            colonHeadings = heading.Split(new char[]{'='});
+            nameAndType = heading.Split(new char[]{'='});
 
             // first cell (label).
             Label label = new Label();
-            label.Text = (colonHeadings[0]);
+            label.Text = (nameAndType[0]);
             label.EnableViewState = true;
 
             // second cell (type dropdown list), named after its column so that it gets its posted choice.
             DropDownList typeSelector = CreateTypeDropDown();
-            typeSelector.ID = "bdc_type_" + colonHeadings[0];
-            switch (colonHeadings[1])
+            typeSelector.ID = "bdc_type_" + nameAndType[0];
+            switch (nameAndType[1])
             {
               case "Text":
                 typeSelector.SelectedIndex = 0;
