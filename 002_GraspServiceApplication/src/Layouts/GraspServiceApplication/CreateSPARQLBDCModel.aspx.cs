@@ -148,8 +148,8 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
       };
       string javascriptODcode="";
       foreach(System.Web.UI.Control c in allcontrols) {
-        string[] temp = c.UniqueID.Split(new char[]{'$'});
-        javascriptODcode += "\nASPNETObjs." + temp[temp.Length-1] + " = jQuery('#" + c.ClientID + "');";
+        string[] uniqueIdParts = c.UniqueID.Split(new char[]{'$'});
+        javascriptODcode += "\nASPNETObjs." + uniqueIdParts[uniqueIdParts.Length-1] + " = jQuery('#" + c.ClientID + "');";
       }
 
       //  JQuery/Javascript to access and orchestrate components on the GUI.
