@@ -103,11 +103,11 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
 
             TableCell cell_label = new TableCell();
             cell_label.Controls.Add(label);
-            TableCell cell_radio = new TableCell();
-            cell_radio.Controls.Add(typeSelector);
+            TableCell cell_type = new TableCell();
+            cell_type.Controls.Add(typeSelector);
             TableRow row = new TableRow();
             row.Cells.Add(cell_label);
-            row.Cells.Add(cell_radio);
+            row.Cells.Add(cell_type);
             bdc_variable_mapping.Rows.Add(row);
           }
         }
@@ -349,13 +349,13 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication {
         // create table.
         TableCell cell_label = new TableCell();
         cell_label.Controls.Add(label);
-        TableCell cell_radio = new TableCell();
-        cell_radio.Controls.Add(typeSelector);
+        TableCell cell_type = new TableCell();
+        cell_type.Controls.Add(typeSelector);
 
         // create row and add both cells in a row.
         TableRow row = new TableRow();
         row.Cells.Add(cell_label);
-        row.Cells.Add(cell_radio);
+        row.Cells.Add(cell_type);
 
         bdc_variable_mapping.Rows.Add(row);
       }
