@@ -33,17 +33,17 @@ namespace GraspServiceApplication.cmdlet {
                 if (termstore != null && !"".Equals(termstore)) {
                     Console.WriteLine("\ttermstore=" + termstore);
                     if (group != null && !"".Equals(group)) {
-                        // Every update option is switched on, so existing terms, term sets and
-                        // custom properties are all rewritten.
-                        bool overwrite = true,
-                            updateCustomProperties = true,
-                            updateTerms = true,
-                            updateTermsets = true,
-                            force = true;
+                        // Every update option is switched on: constraints are ignored, terms are
+                        // moved, and obsolete terms, manually created terms and obsolete labels deleted.
+                        bool ignoreConstraints = true,
+                            moveTerms = true,
+                            deleteObsoleteTerms = true,
+                            deleteManuallyCreatedTerms = true,
+                            deleteObsoleteLabels = true;
                         Console.WriteLine("\tgroup=" + group);
                         Console.WriteLine("\tUrl=" + Url);
                         SkosImporter importer = new SkosImporter(termstore, group);
-                        importer.updateTaxonomy(site, item, overwrite, updateCustomProperties, updateTerms, updateTermsets, force);
+                        importer.updateTaxonomy(site, item, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
                     }
                     else {
                         Console.WriteLine("Error: ontology-item does not have an associated Group.");
