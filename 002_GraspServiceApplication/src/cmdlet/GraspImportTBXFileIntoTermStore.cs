@@ -45,8 +45,8 @@ namespace GraspServiceApplication.cmdlet
                 this.mGroup = "New Group-" + Guid.NewGuid().ToString("N").Substring(0, 5);
             }
 
-            // Always true here, and passed to importTaxonomy as its delete argument.
-            bool delete = true;
+            // Always true here, and passed to importTaxonomy as its ignoreConstraints argument.
+            bool ignoreConstraints = true;
             // Uses the first site returned and throws if the farm has no sites.
             var site = Grasp.ServiceLibrary.Tools.GraspTools.getAllSites(true).First();
 
@@ -57,7 +57,7 @@ namespace GraspServiceApplication.cmdlet
 			Console.WriteLine("\tFile     =" + this.mFile);
 
 			TBXImporter importer = new TBXImporter(this.mTermStore, this.mGroup);
-			importer.importTaxonomy(site, this.mFile, delete);
+			importer.importTaxonomy(site, this.mFile, ignoreConstraints);
 
             Console.WriteLine("done.");
         }
