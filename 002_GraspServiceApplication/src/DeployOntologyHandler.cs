@@ -37,9 +37,9 @@ namespace GraspServiceApplication
                     Microsoft.SharePoint.SPServiceContext context = Microsoft.SharePoint.SPServiceContext.Current;
                     GraspClient graspClient = new GraspClient(context);
                     string sagUid = graspClient.GetGraspSAGUID();
-                    Guid sagIuid = new Guid(sagUid);
+                    Guid sagGuid = new Guid(sagUid);
 
-                    Grasp.ServiceLibrary.GraspServiceApplication graspSA = Microsoft.SharePoint.Administration.SPFarm.Local.GetObject(sagIuid) as Grasp.ServiceLibrary.GraspServiceApplication;
+                    Grasp.ServiceLibrary.GraspServiceApplication graspSA = Microsoft.SharePoint.Administration.SPFarm.Local.GetObject(sagGuid) as Grasp.ServiceLibrary.GraspServiceApplication;
                     Grasp.ServiceLibrary.Services.NowShare.INowShareService nowShareService = new Grasp.ServiceLibrary.Services.NowShare.NowShareService(graspSA);
                     try
                     {
