@@ -228,7 +228,7 @@ namespace GraspServiceApplication.UploadDocument
                 // streamed again for the graph load.
                 StreamReader reader = new StreamReader(updatedStream);
                 string newContent = reader.ReadToEnd();
-                OntologyMetadata ontologymetadata = new OntologyMetadata(new StringBuilder(newContent));
+                OntologyMetadata newMeta = new OntologyMetadata(new StringBuilder(newContent));
                 reader.Close();
                 var context = SPServiceContext.Current;
                 var graspClient = new GraspClient(context);
@@ -240,7 +240,7 @@ namespace GraspServiceApplication.UploadDocument
                 nowShareService = new NowShareService(serviceApp as Grasp.ServiceLibrary.GraspServiceApplication);
                 // as on upload, an ontology without IRI stands under its file's address
                 string oldUri = oldMeta.uri ?? NowShareService.graphFor(file).AbsoluteUri;
-                string newUri = ontologymetadata.uri ?? NowShareService.graphFor(file).AbsoluteUri;
+                string newUri = newMeta.uri ?? NowShareService.graphFor(file).AbsoluteUri;
                 //if uri is the same: replace graph (drop,load)
                 if (oldUri.Equals(newUri))
                 {
@@ -270,7 +270,7 @@ namespace GraspServiceApplication.UploadDocument
                             nowShareService.Sparqlupdate("DROP SILENT GRAPH <" + EscapeIri(oldUri) + ">");
                             using (Stream stream = GenerateStreamFromString(newContent))
                                 nowShareService.LoadGraphFromStream(new StreamReader(stream), new Uri(newUri));
-                            listItem["OntologyID"] = ontologymetadata.uri ?? "";
+                            listItem["OntologyID"] = newMeta.uri ?? "";
                             listItem.SystemUpdate(false);
                         }
                         catch (RdfParseException ex)
@@ -285,7 +285,7 @@ namespace GraspServiceApplication.UploadDocument
                     // rejected, so no existing graph gets overwritten.
                     if ((isUploaded) && (namespaceAlreadyUsed))
                     {
-                        properties.ErrorMessage = "Cannot upload this ontology. An ontology with its ID '" + ontologymetadata.uri + "' is already uploaded.";
+                        properties.ErrorMessage = "Cannot upload this ontology. An ontology with its ID '" + newMeta.uri + "' is already uploaded.";
                         properties.Status = SPEventReceiverStatus.CancelWithError;
                         properties.Cancel = true;
                     }
@@ -293,7 +293,7 @@ namespace GraspServiceApplication.UploadDocument
                     // is not touched.
                     if (!isUploaded)
                     {
-                        listItem["OntologyID"] = ontologymetadata.uri ?? "";
+                        listItem["OntologyID"] = newMeta.uri ?? "";
                         listItem.SystemUpdate(false);
                     }
                 }
