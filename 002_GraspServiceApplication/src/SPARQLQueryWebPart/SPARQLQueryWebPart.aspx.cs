@@ -414,8 +414,8 @@ namespace GraspServiceApplication.SPARQLQueryWebPart {
 
             GraspQueryPrinter printer = GraspQueryPrinter.getQueryPrinter(QueryPrinter);
 
-            int height = convertCSSLength(WebPartControl.Width);
-            int width = convertCSSLength(WebPartControl.Height);
+            int width = convertCSSLength(WebPartControl.Width);
+            int height = convertCSSLength(WebPartControl.Height);
 
             printer.Options = QueryPrinterOptions;
             printer.VariableMappings = VariablesToShow;
@@ -437,7 +437,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart {
                         "<span>" + SPEncode.HtmlEncode(WebPartControl.VariableMappings) + "</span>" +
                         "</div>";
 
-            li.Text += printer.getHTML(results, height, width);
+            li.Text += printer.getHTML(results, width, height);
 
             PanelResult.Controls.Add(li);
 
