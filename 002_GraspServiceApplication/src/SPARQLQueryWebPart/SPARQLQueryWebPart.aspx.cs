@@ -226,9 +226,8 @@ namespace GraspServiceApplication.SPARQLQueryWebPart {
         /// <param name="qp"></param>
         private void registerClientElementsFromQueryPrinter(GraspQueryPrinter qp)
         {
-            foreach (string s in qp.ScriptURIs)
+            foreach (string script in qp.ScriptURIs)
             {
-                string script = s;
                 if (script.StartsWith("ext:"))
                 {
                     Uri u = new Uri(script);
@@ -241,9 +240,8 @@ namespace GraspServiceApplication.SPARQLQueryWebPart {
                     this.Page.ClientScript.RegisterClientScriptInclude(name, "~" + script);
                 }
             }
-            foreach (string s in qp.CSSURIs)
+            foreach (string css in qp.CSSURIs)
             {
-                string css = s;
                 string siteUrl = SPContext.Current.Site.Url;
                 CssRegistration.Register(siteUrl + css);
             }
