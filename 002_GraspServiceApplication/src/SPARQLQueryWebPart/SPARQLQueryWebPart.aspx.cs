@@ -450,11 +450,9 @@ namespace GraspServiceApplication.SPARQLQueryWebPart {
             object res = GraspTools.RunAsync<object>(new TimeSpan(0, 0, 30), () => queryManager.Query(queryText));
 
             if (res is SparqlResultSet) {
-                SparqlResultSet queryRewriteResults = (SparqlResultSet)res;
-                results = GraspTools.rewriteUnboundVars(queryRewriteResults);
+                results = GraspTools.rewriteUnboundVars((SparqlResultSet)res);
             } else if (res is Graph) {
-                Graph g = (Graph)res;
-                results = GraspTools.convertGraphToSparqlResultSet(g);
+                results = GraspTools.convertGraphToSparqlResultSet((Graph)res);
             } else {
                 throw new Exception("Did not get a valid SPARQL result as expected");
             }
