@@ -16,7 +16,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
     /// </summary>
     public class SPARQLQueryWebPartToolPart : ToolPart
     {
-        private string inputname;
+        private string queryName;
         private string endpointURL;
         private string queryPrinterName;
         private string queryPrinterOptionsName;
@@ -28,7 +28,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
             // Field names are prefixed with UniqueID so they do not clash with other controls on
             // the page. They are built in Init so that rendering and postback handling use the
             // same names.
-            inputname = UniqueID + "message";
+            queryName = UniqueID + "message";
             endpointURL = UniqueID + "endpointURL";
             queryPrinterName = UniqueID + "qprinter";
             queryPrinterOptionsName = UniqueID + "qprinteroptions";
@@ -51,7 +51,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
             // Browsers do not post disabled fields. When the external-endpoint box is unchecked,
             // EndpointURL and EndpointType therefore become null, and the rest of this class
             // treats null like an empty string.
-            wp.Query = Page.Request.Form[inputname];
+            wp.Query = Page.Request.Form[queryName];
             wp.EndpointURL = Page.Request.Form[endpointURL];
             wp.QueryPrinter = Page.Request.Form[queryPrinterName];
             wp.QueryPrinterOptions = Page.Request.Form[queryPrinterOptionsName];
@@ -159,7 +159,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
             output.Write(sparqlQueryText);
             output.Write("<img id=\"grasp_sparql_sparqlquery_check_mark_green\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/check_mark_green.png\" style=\"display: none\" />");
             output.Write("<img id=\"grasp_sparql_sparqlquery_check_mark_red\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/check_mark_red.png\" style=\"display: none\" />");
-            output.Write("<textarea rows='20' cols='80' name= '" + inputname + "' id='grasp_sparql_query_edit'>");
+            output.Write("<textarea rows='20' cols='80' name= '" + queryName + "' id='grasp_sparql_query_edit'>");
             output.Write(SPEncode.HtmlEncode(wp1.Query) + "</textarea>");
             output.Write("</div>");
 
