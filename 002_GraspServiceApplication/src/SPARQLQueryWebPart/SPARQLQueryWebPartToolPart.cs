@@ -106,7 +106,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
 
         protected override void RenderToolPart(HtmlTextWriter output)
         {
-            SPARQLQueryWebPart wp1 = (SPARQLQueryWebPart)ParentToolPane.SelectedWebPart;
+            SPARQLQueryWebPart wp = (SPARQLQueryWebPart)ParentToolPane.SelectedWebPart;
 
             string externalEndpointText = SPUtility.GetLocalizedString("$Resources:grasp_sparql_webpart_external_endpoint", "Grasp_ServiceApplication", SPContext.Current.Web.Language);
             string sparqlQueryText = SPUtility.GetLocalizedString("$Resources:grasp_sparql_webpart_sparqlquery", "Grasp_ServiceApplication", SPContext.Current.Web.Language);
@@ -119,8 +119,8 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
 
             // The checkbox has no name and is never posted. External-endpoint mode is inferred
             // from a non-empty EndpointURL, and the same test disables the type and URL inputs.
-            string checkedText = wp1.EndpointURL != null && !wp1.EndpointURL.Equals("") ? "checked=\"checked\"" : "";
-            string disabledText = wp1.EndpointURL != null && !wp1.EndpointURL.Equals("") ? "" : "disabled='true'";
+            string checkedText = wp.EndpointURL != null && !wp.EndpointURL.Equals("") ? "checked=\"checked\"" : "";
+            string disabledText = wp.EndpointURL != null && !wp.EndpointURL.Equals("") ? "" : "disabled='true'";
 
             output.Write("<table style=\"width: 100%\">");
             output.Write("<tr><td>");
@@ -136,14 +136,14 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
             string[] drivers = GenericManager.getDriverTypesForExternalEndpoints();
             foreach (string driver in drivers)
             {
-                string isSelected = wp1.EndpointType != null && wp1.EndpointType.Equals(driver) ? "selected=\"true\"" : "";
+                string isSelected = wp.EndpointType != null && wp.EndpointType.Equals(driver) ? "selected=\"true\"" : "";
                 string driverName = SPUtility.GetLocalizedString("$Resources:grasp_sparql_webpart_driver_" + driver, "Grasp_ServiceApplication", SPContext.Current.Web.Language);
                 output.Write("<option name=\"" + driver + "\" value=\"" + driver + "\" " + isSelected + ">" + driverName + "</option>");
             }
             output.Write("</select>");
             output.Write("</td></tr>");
             output.Write("<tr><td colspan=\"2\">");
-            output.Write("<input type='text' value='" + SPEncode.HtmlEncode(wp1.EndpointURL == null ? "" : wp1.EndpointURL) + "' name='" +endpointURL + "' id='grasp_sparql_endpoint_url' " + disabledText + " style=\"width: 100%\"></input>");
+            output.Write("<input type='text' value='" + SPEncode.HtmlEncode(wp.EndpointURL == null ? "" : wp.EndpointURL) + "' name='" +endpointURL + "' id='grasp_sparql_endpoint_url' " + disabledText + " style=\"width: 100%\"></input>");
             output.Write("</td><td>");
             output.Write("<img id=\"grasp_sparql_sparqlendpoint_ajax\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/ajax-loader.gif\" style=\"display: none\" />");
             output.Write("<img id=\"grasp_sparql_sparqlendpoint_check_mark_green\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/check_mark_green.png\" style=\"display: none\" />");
@@ -160,14 +160,14 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
             output.Write("<img id=\"grasp_sparql_sparqlquery_check_mark_green\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/check_mark_green.png\" style=\"display: none\" />");
             output.Write("<img id=\"grasp_sparql_sparqlquery_check_mark_red\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/check_mark_red.png\" style=\"display: none\" />");
             output.Write("<textarea rows='20' cols='80' name= '" + queryName + "' id='grasp_sparql_query_edit'>");
-            output.Write(SPEncode.HtmlEncode(wp1.Query) + "</textarea>");
+            output.Write(SPEncode.HtmlEncode(wp.Query) + "</textarea>");
             output.Write("</div>");
 
             output.Write("<img id=\"grasp_sparql_variable_mapping_ajax\" alt=\"\" src=\"/~/_layouts/GraspServiceApplication/Css/Images/ajax-loader.gif\" style=\"display: none\" />");
 
             // The mapping JSON is HTML-encoded so its quotes survive inside the value attribute.
             // The browser decodes it when the form is posted.
-            output.Write("<input type=\"hidden\" id=\"grasp_sparql_variable_mapping_json\" name=\""+variableMapping+"\" value=\"" + SPEncode.HtmlEncode(wp1.VariableMappings)+"\"/>");
+            output.Write("<input type=\"hidden\" id=\"grasp_sparql_variable_mapping_json\" name=\""+variableMapping+"\" value=\"" + SPEncode.HtmlEncode(wp.VariableMappings)+"\"/>");
             output.Write("<div id=\"grasp_sparql_variable_mapping\">");
             output.Write("</div>");
 
@@ -178,7 +178,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
             // Lists the printers registered in GraspQueryPrinter and marks the one whose ID
             // matches the stored QueryPrinter as selected.
             String html = GraspQueryPrinter.foreachQueryPrinter(x => {
-                String isSelected = wp1.QueryPrinter.Equals(x.ID) ? "selected=\"true\"" : "";
+                String isSelected = wp.QueryPrinter.Equals(x.ID) ? "selected=\"true\"" : "";
                 GraspQueryPrinter qprinter = GraspQueryPrinter.getQueryPrinter(x.ID);
                 return String.Format("<option name=\"{0}\" value=\"{1}\" {2} helpURL=\"{3}\" hasAdditionalOptions=\"{4}\">{0}</option>",
                     x.Name, x.ID, isSelected, qprinter.HelpURL, qprinter.HasAdditionalOptions);
@@ -194,7 +194,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart
 
             output.Write("<div>");
             output.Write("<textarea rows='6' style='resize: none;width: 100%' name= '" + queryPrinterOptionsName + "' id='grasp_sparql_additionaloptions'>");
-            output.Write(SPEncode.HtmlEncode(wp1.QueryPrinterOptions) + "</textarea>");
+            output.Write(SPEncode.HtmlEncode(wp.QueryPrinterOptions) + "</textarea>");
             output.Write("</div>");
             
         }
