@@ -204,9 +204,9 @@ namespace GraspServiceApplication.TermTreeView
             grasp_term_tree_css.Value = this.DialogCSS;
         }
 
-        public void setPostbackValue(Boolean b)
+        public void setPostbackValue(Boolean doPostbackOnSelect)
         {
-            grasp_term_tree_dopostback.Value = b ? "true" : "false";
+            grasp_term_tree_dopostback.Value = doPostbackOnSelect ? "true" : "false";
         }
 
         public void setTermStore(String termStore)
