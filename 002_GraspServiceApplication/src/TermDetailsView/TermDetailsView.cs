@@ -75,10 +75,10 @@ namespace GraspServiceApplication.TermDetailsView {
             //parse the results of the connected term webpart. 
             //they are a bit ugly...
             string guidCol = TreeViewVariable + ".GUID";
-            string treeCol = TreeViewVariable + ".Termstore";
+            string termStoreCol = TreeViewVariable + ".Termstore";
             // A provider that sends no values under this part's variable leaves the details empty.
-            if (userControl != null && UserData.ContainsKey(treeCol) && UserData.ContainsKey(guidCol)) {
-                userControl.setTermData(UserData[treeCol][0], UserData[guidCol][0]);
+            if (userControl != null && UserData.ContainsKey(termStoreCol) && UserData.ContainsKey(guidCol)) {
+                userControl.setTermData(UserData[termStoreCol][0], UserData[guidCol][0]);
             }
 
             //Set the schema of the data this webpart can currently offer.
