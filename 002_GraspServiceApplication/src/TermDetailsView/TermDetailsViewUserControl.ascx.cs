@@ -258,11 +258,9 @@ namespace GraspServiceApplication.TermDetailsView
         /// <returns></returns>
         private Term getTerm(TermStore termStore,String guid)
         {
-            Term term =null;
            // new Guid throws FormatException or ArgumentNullException on a bad or null string,
            // before the store is queried.
-           term = termStore.GetTerm(new Guid(guid));
-           return term;
+           return termStore.GetTerm(new Guid(guid));
         }
 
         /// <summary>
