@@ -306,11 +306,11 @@ namespace GraspServiceApplication.TermDetailsView
                     this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(),
                         "grasp_tdv_init", js_script);
                 }
-                string css_path = SPContext.Current.Site.Url;
+                string siteUrl = SPContext.Current.Site.Url;
 
                 // The stylesheet path is built from the site collection URL, so it resolves under
                 // that site's _layouts.
-                CssRegistration.Register(css_path + @"/_layouts/GraspServiceApplication/Css/grasp_termdetails_webpart.css");
+                CssRegistration.Register(siteUrl + @"/_layouts/GraspServiceApplication/Css/grasp_termdetails_webpart.css");
             
             }
         }
