@@ -157,14 +157,14 @@ namespace GraspServiceApplication.DocumentList
                 PropertyDescriptor guid = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".GUID", typeof(string));
                 PropertyDescriptor termstore = TypeDescriptor.CreateProperty(GetType(), TreeViewVariable + ".Termstore", typeof(string));
 
-                PropertyDescriptorCollection syncsproc = new PropertyDescriptorCollection(null);
-                syncsproc.Add(uri);
-                syncsproc.Add(label);
-                syncsproc.Add(guid);
-                syncsproc.Add(termstore);
+                PropertyDescriptorCollection consumerSchema = new PropertyDescriptorCollection(null);
+                consumerSchema.Add(uri);
+                consumerSchema.Add(label);
+                consumerSchema.Add(guid);
+                consumerSchema.Add(termstore);
 
 
-                provider.SetConsumerSchema(syncsproc); 
+                provider.SetConsumerSchema(consumerSchema); 
             }
         }
 
