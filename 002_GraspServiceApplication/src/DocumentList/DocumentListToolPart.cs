@@ -28,7 +28,7 @@ namespace GraspServiceApplication.DocumentList
         string mIncludeSubterms;
         
 
-        private void TermDetailsViewToolPart_Init(object sender, EventArgs e)
+        private void DocumentListToolPart_Init(object sender, EventArgs e)
         {
             mTermStore = this.UniqueID + "termstore";
             mProperty = this.UniqueID + "properties";
@@ -41,7 +41,7 @@ namespace GraspServiceApplication.DocumentList
         public DocumentListToolPart()
         {
             this.Title = "Document List Webpart settings";
-            this.Init += new EventHandler(TermDetailsViewToolPart_Init);
+            this.Init += new EventHandler(DocumentListToolPart_Init);
         }
 
         public override void ApplyChanges()
