@@ -79,18 +79,18 @@ namespace GraspServiceApplication.DocumentList
         /// <summary>
         /// Prints the content of the document list
         /// </summary>
-        /// <param name="termId"></param>
-        public void printContent(string termId)
+        /// <param name="termUri"></param>
+        public void printContent(string termUri)
         {
 
 
-            if (termId == null || termId.Trim()=="")
+            if (termUri == null || termUri.Trim()=="")
             {
                 return;
             }
 
 
-            SparqlResultSet results = createResultSet(termId);
+            SparqlResultSet results = createResultSet(termUri);
 
             GraspDocumentListPrinter qp = new GraspDocumentListPrinter();
 
@@ -127,7 +127,7 @@ namespace GraspServiceApplication.DocumentList
         }
 
         // Create dummy SPARQL result set
-        private SparqlResultSet createResultSet(string termId)
+        private SparqlResultSet createResultSet(string termUri)
         {
             SparqlResultSet rset = new SparqlResultSet();
             rdf::VDS.RDF.Parsing.Handlers.ResultSetHandler rsh = new rdf::VDS.RDF.Parsing.Handlers.ResultSetHandler(rset);
@@ -146,7 +146,7 @@ namespace GraspServiceApplication.DocumentList
 <binding name=""X""><uri>{0}</uri></binding>
 </result>
 </results>
-</sparql>", System.Security.SecurityElement.Escape(termId));
+</sparql>", System.Security.SecurityElement.Escape(termUri));
 
             parser.Load(rsh, new StringReader(xmlresult));
 
