@@ -162,27 +162,23 @@ namespace GraspServiceApplication.DocumentList
         {
             foreach (String scriptUri in qp.ScriptURIs)
             {
-                String scriptId = scriptUri;
-
-                if (scriptId.StartsWith("ext:"))
+                if (scriptUri.StartsWith("ext:"))
                 {
-                    Uri reqUri = new Uri(scriptId);
-                    this.Page.ClientScript.RegisterClientScriptInclude(reqUri.LocalPath, scriptId.Substring(4));
+                    Uri reqUri = new Uri(scriptUri);
+                    this.Page.ClientScript.RegisterClientScriptInclude(reqUri.LocalPath, scriptUri.Substring(4));
                 }
                 else
                 {
-                    String[] pathparts = scriptId.Split(new char[] { '/' });
+                    String[] pathparts = scriptUri.Split(new char[] { '/' });
                     string litId = pathparts[pathparts.Length - 1];
 
-                    this.Page.ClientScript.RegisterClientScriptInclude(litId, "~" + scriptId);
+                    this.Page.ClientScript.RegisterClientScriptInclude(litId, "~" + scriptUri);
 
                 }
             }
 
-            foreach (String uri in qp.CSSURIs)
+            foreach (String cssHREF in qp.CSSURIs)
             {
-                String cssHREF = uri;
-
                 string currentSiteUrl = Microsoft.SharePoint.SPContext.Current.Site.Url;
                 Microsoft.SharePoint.WebControls.CssRegistration.Register(currentSiteUrl + cssHREF);
             }
