@@ -212,7 +212,7 @@ namespace GraspServiceApplication.Layouts.GraspServiceApplication
                 }
 
                 var deploymentURL = (string)SPFarm.Local.Properties["BCSDefaultDeploymentUrl"];
-                if (deploymentURL != null && deploymentURL.ToString() != "")
+                if (deploymentURL != null && deploymentURL != "")
                 {
                     // If no site matches the stored URL, IndexOf returns -1, and a SelectedIndex
                     // of -1 clears the selection.
