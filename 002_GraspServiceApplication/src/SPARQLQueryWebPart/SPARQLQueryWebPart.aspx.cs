@@ -387,10 +387,10 @@ namespace GraspServiceApplication.SPARQLQueryWebPart {
             SparqlResultSet results = new SparqlResultSet();
 
             Grasp.ServiceLibrary.GraspServiceApplication app = Grasp.ServiceLibrary.GraspServiceApplication.getGraspServiceApplication();
-            MemcachedManager m = new MemcachedManager(app);
+            MemcachedManager memcachedManager = new MemcachedManager(app);
 
             if (!nocache) {
-                results = m.getSparqlXMLQueryResult(queryText);
+                results = memcachedManager.getSparqlXMLQueryResult(queryText);
             }
 
             if (results == null || nocache) {
@@ -404,7 +404,7 @@ namespace GraspServiceApplication.SPARQLQueryWebPart {
                     _queried = true;
                     results = client.Sparql(queryText);
                 }
-                m.storeSparqlXMLResult(queryText, results);
+                memcachedManager.storeSparqlXMLResult(queryText, results);
             }
 
             PanelResult.Controls.Clear();
